@@ -61,7 +61,7 @@ namespace Valheim_Serverside.Features
                     $"ZNet.RPC_PeerInfo: found {replaced} player limit check(s), expected 1. The game changed this method; the patch needs reviewing.");
 
                 ServersidePlugin.logger.LogInfo(
-                    $"Player limit: {MaxPlayers()} players may be in the game at once (the game: {VanillaMaxPlayers})");
+                    $"Player limit: {PlayerLimit.MaxPlayers()} players may be in the game at once (the game: {VanillaMaxPlayers})");
                 return code;
             }
         }

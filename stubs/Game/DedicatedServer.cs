@@ -1,0 +1,48 @@
+/*
+ * The stand-in for the game's own start of a dedicated server, shared by the stand-in server and
+ * the tests: with the plugin loaded and the arguments parsed, it makes the world's objects (zone
+ * system, scene, game, network) as the game does, and Stop saves, shuts down and takes them away.
+ */
+using System.IO;
+using UnityEngine;
+
+public static class DedicatedServer
+{
+    static GameObject s_root;
+
+    /// <summary>Starts (or loads) the world of that name, saved under saveDir.</summary>
+    public static void Start(string worldName, string saveDir, long worldUid = 0, int seed = 0)
+    {
+        SaveSystem.s_saveRoot = saveDir;
+        ZNet.World = new World { m_name = worldName, m_uid = worldUid != 0 ? worldUid : worldName.GetStableHashCode(), m_seed = seed != 0 ? seed : worldName.GetStableHashCode() };
+        s_root = new GameObject("_GameMain");
+        s_root.AddComponent<ZoneSystem>();
+        s_root.AddComponent<ZNetScene>();
+        s_root.AddComponent<Game>();
+        s_root.AddComponent<ZNet>();
+        ZSteamMatchmaking.instance.RegisterServer(FejdStartup.s_serverName, !string.IsNullOrEmpty(FejdStartup.s_password), "1.0.0", FejdStartup.s_public, worldName);
+        ZLog.Log("Dedicated server started: world " + worldName + " in " + Path.GetFullPath(saveDir));
+    }
+
+    /// <summary>Saves (when asked), shuts the network down and takes the world's objects away.</summary>
+    public static void Stop(bool save = true)
+    {
+        if (ZNet.instance != null) ZNet.instance.Shutdown(save);
+        if (s_root) Object.Destroy(s_root);
+        s_root = null;
+        ZNet.World = null;
+    }
+}
+
+/// <summary>Stand-in for the game's session object.</summary>
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+
+    void Awake() => instance = this;
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+}

@@ -1,0 +1,172 @@
+/*
+ * The stand-in's client side: one simulated player's game, joined as an in-process peer. It joins
+ * through ZNet.RPC_PeerInfo as a real join goes, owns a character ZDO, and sends what a player's
+ * game sends through the methods that a real client's packets reach (ZRpc.HandlePackage, and so
+ * ZDOMan.RPC_ZDOData and ZRoutedRpc.RPC_RoutedRPC). It records what the server sends it.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class SimulatedPlayer : ISocket
+{
+    static long s_nextUid = 1000;
+
+    public readonly string m_hostName;
+    public readonly string m_name;
+    public readonly long m_uid;
+    public ZNetPeer m_peer;
+    public ZDO m_character;
+    public ZNet.ConnectionStatus m_error = ZNet.ConnectionStatus.None;
+    /// <summary>Every package the server sent, in order: its method hash and the rest.</summary>
+    public readonly List<(int method, ZPackage pkg)> m_received = new();
+    public readonly List<ZRoutedRpc.RoutedRPCData> m_routed = new();
+    /// <summary>The objects as the server last sent them, by id.</summary>
+    public readonly Dictionary<ZDOID, ZDO> m_zdos = new();
+    uint m_nextZdo = 1;
+
+    public SimulatedPlayer(string name, string hostName)
+    {
+        m_name = name;
+        m_hostName = hostName;
+        m_uid = s_nextUid++;
+    }
+
+    public string GetHostName() => m_hostName;
+    public bool IsConnected() => m_peer != null && m_peer.m_connected;
+    public bool Joined => m_peer != null && ZNet.instance.GetPeer(m_uid) == m_peer;
+
+    /// <summary>Connects and sends the handshake; unless refused, makes the character and tells the server its id.</summary>
+    public static SimulatedPlayer Join(string name, string hostName, Vector3 position, string password = "")
+    {
+        var player = new SimulatedPlayer(name, hostName);
+        player.m_peer = new ZNetPeer(player, false);
+        player.m_peer.m_rpc.m_send = player.Receive;
+        ZNet.instance.OnNewConnection(player.m_peer);
+        var info = new ZPackage();
+        info.Write(player.m_uid);
+        info.Write("1.0.0");
+        info.Write(position);
+        info.Write(name);
+        info.Write(password);
+        player.Send("PeerInfo", info);
+        if (!player.Joined) return player;
+        player.m_character = player.NewZDO("Player", position);
+        player.m_character.Set(ZDOVars.s_playerName, name);
+        player.m_character.Set(ZDOVars.s_playerID, player.m_uid);
+        player.SendZDOs(player.m_character);
+        player.Send("CharacterID", player.m_character.m_uid);
+        return player;
+    }
+
+    /// <summary>An object made by this player's game (owned by it), not yet sent.</summary>
+    public ZDO NewZDO(string prefab, Vector3 position)
+    {
+        var zdo = new ZDO(new ZDOID(m_uid, m_nextZdo++), position);
+        zdo.SetPrefab(prefab.GetStableHashCode());
+        zdo.SetOwnerInternal(m_uid);
+        zdo.DataRevision = 1;
+        return zdo;
+    }
+
+    /// <summary>Calls a method on the server's end of this connection, as a packet from the player's game does.</summary>
+    public void Send(string method, params object[] parameters)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(method.GetStableHashCode());
+        foreach (var p in parameters) ZRpc.WriteParameter(pkg, p);
+        pkg.SetPos(0);
+        m_peer.m_rpc.HandlePackage(pkg);
+    }
+
+    /// <summary>A routed call from this player to a peer (0 for everybody) and, when given, on an object.</summary>
+    public void SendRouted(long target, ZDOID targetZDO, string method, params object[] parameters)
+    {
+        var data = new ZRoutedRpc.RoutedRPCData
+        {
+            m_msgID = m_uid + DateTime.UtcNow.Ticks,
+            m_senderPeerID = m_uid,
+            m_targetPeerID = target,
+            m_targetZDO = targetZDO,
+            m_methodHash = method.GetStableHashCode(),
+        };
+        foreach (var p in parameters) ZRpc.WriteParameter(data.m_parameters, p);
+        var pkg = new ZPackage();
+        data.Serialize(pkg);
+        Send("RoutedRPC", pkg);
+    }
+
+    /// <summary>Sends this game's objects with their present revisions, owners, positions and fields.</summary>
+    public void SendZDOs(params ZDO[] zdos)
+    {
+        var pkg = new ZPackage();
+        foreach (var zdo in zdos)
+        {
+            var data = new ZPackage();
+            zdo.Serialize(data);
+            pkg.Write(zdo.m_uid);
+            pkg.Write(zdo.OwnerRevision);
+            pkg.Write(zdo.DataRevision);
+            pkg.Write(zdo.GetOwner());
+            pkg.Write(zdo.GetPosition());
+            pkg.Write(data);
+        }
+        pkg.Write(ZDOID.None);
+        Send("ZDOData", pkg);
+    }
+
+    /// <summary>Moves the character and tells the server, as the game does each frame.</summary>
+    public void MoveTo(Vector3 position)
+    {
+        m_character.InternalSetPosition(position);
+        m_character.IncreaseDataRevision();
+        m_peer.m_refPos = position;
+        SendZDOs(m_character);
+    }
+
+    public void Leave() => Send("Disconnect");
+
+    void Receive(ZPackage pkg)
+    {
+        pkg.SetPos(0);
+        int method = pkg.ReadInt();
+        int at = pkg.GetPos();
+        m_received.Add((method, new ZPackage(pkg.GetArray())));
+        if (method == "Error".GetStableHashCode()) m_error = (ZNet.ConnectionStatus)pkg.ReadInt();
+        else if (method == "Disconnect".GetStableHashCode()) m_peer.m_connected = false;
+        else if (method == "RoutedRPC".GetStableHashCode())
+        {
+            var data = new ZRoutedRpc.RoutedRPCData();
+            data.Deserialize(pkg.ReadPackage());
+            m_routed.Add(data);
+        }
+        else if (method == "ZDOData".GetStableHashCode())
+        {
+            var list = pkg.ReadPackage();
+            for (var id = list.ReadZDOID(); !id.IsNone(); id = list.ReadZDOID())
+            {
+                var zdo = new ZDO(id, Vector3.zero) { OwnerRevision = list.ReadUShort(), DataRevision = list.ReadUInt() };
+                zdo.SetOwnerInternal(list.ReadLong());
+                zdo.InternalSetPosition(list.ReadVector3());
+                zdo.Deserialize(list.ReadPackage());
+                m_zdos[id] = zdo;
+            }
+        }
+    }
+
+    /// <summary>The routed calls of that method the server sent this player, each one's parameters at their start.</summary>
+    public List<ZPackage> RoutedCalls(string method) =>
+        m_routed.Where(r => r.m_methodHash == method.GetStableHashCode()).Select(r => { r.m_parameters.SetPos(0); return r.m_parameters; }).ToList();
+
+    /// <summary>The centre and top-left messages this player was shown, in order.</summary>
+    public List<(MessageHud.MessageType type, string text)> Messages() =>
+        RoutedCalls("ShowMessage").Select(p => ((MessageHud.MessageType)p.ReadInt(), p.ReadString())).ToList();
+}
+
+/// <summary>Stand-in for the game's hashes of object fields.</summary>
+public static class ZDOVars
+{
+    public static readonly int s_playerName = "playerName".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+}

@@ -1,0 +1,8 @@
+/*
+ * Stand-in for the game's portal component.
+ */
+using UnityEngine;
+
+public class TeleportWorld : MonoBehaviour
+{
+}

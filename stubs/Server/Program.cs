@@ -1,0 +1,70 @@
+/*
+ * The stand-in dedicated server. Its working folder stands for the game's folder (BepInEx/config
+ * and BepInEx/LogOutput.log are under it). It loads the plugin through the stand-in loader, parses
+ * the game's own arguments (-name, -world, -password, -public, -savedir), starts or loads the
+ * world, steps frames at real pace and runs console lines from standard input: `save` saves the
+ * world, `quit` or the end of input saves and shuts down, a registered command runs and shows its
+ * answer. `join NAME [HOST]` and `leave NAME` bring simulated players in and out.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+Chainloader.Load(Assembly.Load("Valheim_Serverside"));
+if (!FejdStartup.ParseServerArguments())
+{
+    ZLog.LogError(FejdStartup.s_error);
+    return 1;
+}
+DedicatedServer.Start(FejdStartup.s_worldName, FejdStartup.s_saveDir ?? "saves");
+
+var lines = new BlockingCollection<string>();
+new Thread(() =>
+{
+    for (string line; (line = Console.ReadLine()) != null;) lines.Add(line);
+    lines.CompleteAdding();
+}) { IsBackground = true }.Start();
+
+var players = new Dictionary<string, SimulatedPlayer>(StringComparer.OrdinalIgnoreCase);
+var console = new Terminal();
+const float Frame = 0.05f;
+var clock = Stopwatch.StartNew();
+double stepped = 0;
+while (true)
+{
+    while (stepped < clock.Elapsed.TotalSeconds)
+    {
+        PlayerLoop.Step(Frame);
+        stepped += Frame;
+    }
+    if (!lines.TryTake(out var line, (int)Math.Max(1, (stepped - clock.Elapsed.TotalSeconds) * 1000)))
+    {
+        if (lines.IsCompleted) break;
+        continue;
+    }
+    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0) continue;
+    switch (words[0].ToLowerInvariant())
+    {
+        case "quit": goto end;
+        case "save": ZNet.instance.SaveWorld(true); break;
+        case "join" when words.Length > 1:
+            var player = SimulatedPlayer.Join(words[1], words.Length > 2 ? words[2] : "host-" + words[1], Vector3.zero);
+            if (player.Joined) players[words[1]] = player;
+            else Console.WriteLine($"{words[1]} was refused: {player.m_error}");
+            break;
+        case "leave" when words.Length > 1 && players.Remove(words[1], out var leaving): leaving.Leave(); break;
+        default:
+            if (!console.TryRunCommand(line)) Console.WriteLine("unknown command: " + words[0]);
+            break;
+    }
+}
+end:
+DedicatedServer.Stop();
+Application.Quit();
+return 0;
