@@ -54,7 +54,7 @@ while (true)
         case "quit": goto end;
         case "save": ZNet.instance.SaveWorld(true); break;
         case "join" when words.Length > 1:
-            var player = SimulatedPlayer.Join(words[1], words.Length > 2 ? words[2] : "host-" + words[1], Vector3.zero);
+            var player = SimulatedPlayer.Join(words[1], words.Length > 2 ? words[2] : "host-" + words[1], Vector3.zero, FejdStartup.s_password);
             if (player.Joined) players[words[1]] = player;
             else Console.WriteLine($"{words[1]} was refused: {player.m_error}");
             break;

@@ -26,9 +26,9 @@ namespace UnityEngine
             if (!o) return;
             if (o is GameObject go)
             {
-                foreach (var c in go.m_components.ToList()) Destroy(c);
                 foreach (var child in go.transform.m_children.ToList()) Destroy(child.gameObject);
                 go.transform.SetParent(null);
+                foreach (var c in go.m_components.Skip(1).ToList()) Destroy(c);
             }
             else if (o is Component c)
             {
