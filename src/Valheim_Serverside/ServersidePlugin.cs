@@ -34,7 +34,8 @@ namespace Valheim_Serverside
 
             s_features = new AvailableFeatures()
                 .AddFeature(new PlayerLimit())
-                .AddFeature(new PublicWithoutPassword());
+                .AddFeature(new PublicWithoutPassword())
+                .AddFeature(new DeathLog());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

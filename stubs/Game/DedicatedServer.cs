@@ -15,6 +15,8 @@ public static class DedicatedServer
     {
         SaveSystem.s_saveRoot = saveDir;
         ZNet.World = new World { m_name = worldName, m_uid = worldUid != 0 ? worldUid : worldName.GetStableHashCode(), m_seed = seed != 0 ? seed : worldName.GetStableHashCode() };
+        Directory.CreateDirectory(SaveSystem.GetWorldsSaveRootPath(ZNet.World.m_fileSource));
+        WorldGenerator.Initialize(ZNet.World);
         s_root = new GameObject("_GameMain");
         s_root.AddComponent<ZoneSystem>();
         s_root.AddComponent<ZNetScene>();

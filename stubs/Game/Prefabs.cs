@@ -9,7 +9,8 @@ public static class Prefabs
 {
     public static List<GameObject> Make() => new()
     {
-        Make("Player"),
+        Make("Player", go => go.AddComponent<Player>().m_health = 25f),
+        Make("Greydwarf", go => { var c = go.AddComponent<Character>(); c.m_name = "$enemy_greydwarf"; c.m_health = 40f; }),
     };
 
     static GameObject Make(string name, System.Action<GameObject> setUp = null)

@@ -55,6 +55,7 @@ public class SimulatedPlayer : ISocket
         player.m_character = player.NewZDO("Player", position);
         player.m_character.Set(ZDOVars.s_playerName, name);
         player.m_character.Set(ZDOVars.s_playerID, player.m_uid);
+        player.m_character.Set(ZDOVars.s_health, 25f);
         player.SendZDOs(player.m_character);
         player.Send("CharacterID", player.m_character.m_uid);
         return player;
@@ -125,6 +126,15 @@ public class SimulatedPlayer : ISocket
         SendZDOs(m_character);
     }
 
+    /// <summary>The character dies, as the game does it: health 0 and the dead flag sent, then the OnDeath call.</summary>
+    public void Die()
+    {
+        m_character.Set(ZDOVars.s_health, 0f);
+        m_character.Set(ZDOVars.s_dead, true);
+        SendZDOs(m_character);
+        SendRouted(ZRoutedRpc.Everybody, m_character.m_uid, "OnDeath");
+    }
+
     public void Leave() => Send("Disconnect");
 
     void Receive(ZPackage pkg)
@@ -169,4 +179,8 @@ public static class ZDOVars
 {
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_stamina = "stamina".GetStableHashCode();
+    public static readonly int s_dead = "dead".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
 }

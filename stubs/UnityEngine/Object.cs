@@ -139,6 +139,7 @@ namespace UnityEngine
                 for (var type = from.GetType(); type != typeof(Component) && type != null; type = type.BaseType)
                     foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
+                        if (field.IsInitOnly) continue; // as in Unity, readonly fields are not copied: the copy keeps its own
                         var value = field.GetValue(from);
                         field.SetValue(to, value is Component ref1 && map.TryGetValue(ref1, out var mapped) ? mapped : value);
                     }

@@ -522,8 +522,9 @@ public class DeathLog : IFeature {
         ZNetPeer owner = PeerOfCharacter(target);
         // Only hits on another connected peer's character are kept.
         if (owner is null || owner == peer) return; // a peer hitting its own character
-        // The HitData payload follows the method hash in the package.
-        ZPackage data = pkg.ReadPackage();
+        // The parameters package follows the method hash; the HitData is its first parameter, in a
+        // package of its own.
+        ZPackage data = pkg.ReadPackage().ReadPackage();
         var hit = new HitData();
         hit.Deserialize(ref data);
         var note = new Hit { t = Time.time, hitType = hit.m_hitType.ToString(),

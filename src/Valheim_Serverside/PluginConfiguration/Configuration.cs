@@ -11,6 +11,7 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<bool> publicWithoutPassword;
         public static ConfigEntry<int> messageLineLength;
         public static ConfigEntry<float> messageSecondsPerLine;
+        public static ConfigEntry<bool> deathLogEnabled;
 
         public static void Bind(ConfigFile config)
         {
@@ -22,6 +23,8 @@ namespace Valheim_Serverside.PluginConfiguration
                 "Messages to players are wrapped at this many characters a line (top-left messages at twice as many); 0 or less does not wrap");
             messageSecondsPerLine = config.Bind("PlayerMessages", "SecondsPerLine", 2f,
                 "A centre message is shown again each second until this many seconds a line have passed (at most 30); 0 shows it once");
+            deathLogEnabled = config.Bind("DeathLog", "Enabled", false,
+                "Writes one JSON line for each player death, with its cause, to <world>.deaths.log beside the world save");
         }
     }
 }

@@ -1,0 +1,7 @@
+/*
+ * Stand-in for the game's Player, a player's character: a Character with the player's name in its ZDO.
+ */
+public class Player : Character
+{
+    public string GetPlayerName() => m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_playerName) : "";
+}
