@@ -4,7 +4,8 @@
  * the game's own arguments (-name, -world, -password, -public, -savedir), starts or loads the
  * world, steps frames at real pace and runs console lines from standard input: `save` saves the
  * world, `quit` or the end of input saves and shuts down, a registered command runs and shows its
- * answer. `join NAME [HOST]` and `leave NAME` bring simulated players in and out.
+ * answer. `join NAME [HOST]` and `leave NAME` bring simulated players in and out; `move NAME X Y Z`,
+ * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send.
  */
 using System;
 using System.Collections.Concurrent;
@@ -59,6 +60,13 @@ while (true)
             else Console.WriteLine($"{words[1]} was refused: {player.m_error}");
             break;
         case "leave" when words.Length > 1 && players.Remove(words[1], out var leaving): leaving.Leave(); break;
+        case "move" when words.Length > 4 && players.TryGetValue(words[1], out var mover):
+            mover.MoveTo(new Vector3(float.Parse(words[2]), float.Parse(words[3]), float.Parse(words[4])));
+            break;
+        case "hit" when words.Length > 2 && players.TryGetValue(words[1], out var by) && players.TryGetValue(words[2], out var victim):
+            by.SendRouted(victim.m_uid, victim.m_character.m_uid, "RPC_Damage", new HitData { m_attacker = by.m_character.m_uid, m_hitType = HitData.HitType.PlayerHit, m_damage = { m_slash = 30f } });
+            break;
+        case "die" when words.Length > 1 && players.TryGetValue(words[1], out var dying): dying.Die(); break;
         default:
             if (!console.TryRunCommand(line)) Console.WriteLine("unknown command: " + words[0]);
             break;
