@@ -1,7 +1,8 @@
 /*
  * The stand-in for the game's own start of a dedicated server, shared by the stand-in server and
- * the tests: with the plugin loaded and the arguments parsed, it makes the world's objects (zone
- * system, scene, game, network) as the game does, and Stop saves, shuts down and takes them away.
+ * the tests: with the plugin loaded and the arguments parsed, it makes the world's save folder, its
+ * generator and its objects (zone system, scene, game, network) as the game does, and Stop saves,
+ * shuts down and takes them away.
  */
 using System.IO;
 using UnityEngine;

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum HitType { Undefined, PlayerHit, EnemyHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, Edge, Impact, Structural }
+    public enum HitType { Undefined, PlayerHit, Impact, Burning }
 
     public struct DamageTypes
     {

@@ -9,7 +9,7 @@ using Xunit;
 [Collection("Server")]
 public class DeathLogTests
 {
-    static object Field(string name) => typeof(DeathLog).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    static IDictionary States => (IDictionary)typeof(DeathLog).GetField("s_states", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
     static void Start(bool enabled = true)
     {
@@ -121,7 +121,7 @@ public class DeathLogTests
         Start();
         var victim = TestServer.Join("victim", new Vector3(100, 40, 0));
         PlayerLoop.Run(1f);
-        int Hits() => ((IList)((IDictionary)Field("s_states"))[victim.m_character.m_uid].GetType().GetField("hits").GetValue(((IDictionary)Field("s_states"))[victim.m_character.m_uid])).Count;
+        int Hits() { var state = States[victim.m_character.m_uid]; return ((IList)state.GetType().GetField("hits").GetValue(state)).Count; }
         Strike(victim, "object");
         PlayerLoop.Run(20f);
         Strike(victim, "fire");
@@ -131,6 +131,6 @@ public class DeathLogTests
 
         victim.Leave();
         PlayerLoop.Run(1f);
-        Assert.False(((IDictionary)Field("s_states")).Contains(victim.m_character.m_uid));
+        Assert.False(States.Contains(victim.m_character.m_uid));
     }
 }
