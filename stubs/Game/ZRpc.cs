@@ -71,7 +71,7 @@ public class ZRpc
             case Vector3 v: pkg.Write(v); break;
             case Quaternion v: pkg.Write(v); break;
             case Vector2s v: pkg.Write(v); break;
-            case HitData v: { var hit = new ZPackage(); v.Serialize(hit); pkg.Write(hit); break; }
+            case HitData v: v.Serialize(pkg); break;
             case Enum v: pkg.Write(Convert.ToInt32(v)); break;
             default: throw new ArgumentException($"ZRpc: no way to send a {p?.GetType().Name ?? "null"}");
         }
@@ -94,7 +94,7 @@ public class ZRpc
         if (t == typeof(Vector3)) return pkg.ReadVector3();
         if (t == typeof(Quaternion)) return pkg.ReadQuaternion();
         if (t == typeof(Vector2s)) return pkg.ReadVector2s();
-        if (t == typeof(HitData)) { var hit = new HitData(); var data = pkg.ReadPackage(); hit.Deserialize(ref data); return hit; }
+        if (t == typeof(HitData)) { var hit = new HitData(); hit.Deserialize(ref pkg); return hit; }
         if (t.IsEnum) return Enum.ToObject(t, pkg.ReadInt());
         throw new ArgumentException($"ZRpc: no way to read a {t.Name}");
     }

@@ -522,9 +522,8 @@ public class DeathLog : IFeature {
         ZNetPeer owner = PeerOfCharacter(target);
         // Only hits on another connected peer's character are kept.
         if (owner is null || owner == peer) return; // a peer hitting its own character
-        // The parameters package follows the method hash; the HitData is its first parameter, in a
-        // package of its own.
-        ZPackage data = pkg.ReadPackage().ReadPackage();
+        // The HitData payload follows the method hash in the package.
+        ZPackage data = pkg.ReadPackage();
         var hit = new HitData();
         hit.Deserialize(ref data);
         var note = new Hit { t = Time.time, hitType = hit.m_hitType.ToString(),
