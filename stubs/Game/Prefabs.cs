@@ -11,6 +11,10 @@ public static class Prefabs
     {
         Make("Player", go => go.AddComponent<Player>().m_health = 25f),
         Make("Greydwarf", go => { var c = go.AddComponent<Character>(); c.m_name = "$enemy_greydwarf"; c.m_health = 40f; }),
+        Make("Beech1", go => go.AddComponent<TreeBase>()),
+        Make("Beech_log", go => go.AddComponent<TreeLog>()),
+        Make("MineRock_Tin", go => go.AddComponent<MineRock>()),
+        Make("rock4_copper", go => go.AddComponent<MineRock5>()),
     };
 
     static GameObject Make(string name, System.Action<GameObject> setUp = null)

@@ -2,8 +2,8 @@
  * Stand-in for the game's ZDOMan, the server's store of objects: by id and by sector (objects
  * beyond the sector grid are kept apart), creating and destroying them (destroying raises
  * m_onZDODestroyed), the object data that peers send (RPC_ZDOData) and the destroy requests they
- * route (RPC_DestroyZDO), sending each peer what changed since it was last sent (SendZDOs), and
- * loading and saving the world's objects.
+ * route (RPC_DestroyZDO), sending each peer what changed since it was last sent (SendZDOs; not
+ * while its connection is backed up), and loading and saving the world's objects.
  */
 using System;
 using System.Collections.Generic;
@@ -181,9 +181,10 @@ public class ZDOMan
         foreach (var peer in m_peers.ToList()) SendZDOs(peer, false);
     }
 
-    /// <summary>Sends the peer every object it has not been sent at its present revisions.</summary>
+    /// <summary>Sends the peer every object it has not been sent at its present revisions, unless its connection is backed up.</summary>
     bool SendZDOs(ZDOPeer peer, bool flush)
     {
+        if (peer.m_peer.m_socket.GetSendQueueSize() > 10240) return false;
         var pkg = new ZPackage();
         int count = 0;
         foreach (var zdo in m_objectsByID.Values.ToList())

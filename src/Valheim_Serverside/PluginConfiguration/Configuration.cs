@@ -12,6 +12,7 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<int> messageLineLength;
         public static ConfigEntry<float> messageSecondsPerLine;
         public static ConfigEntry<bool> deathLogEnabled;
+        public static ConfigEntry<bool> fixStatCredit;
 
         public static void Bind(ConfigFile config)
         {
@@ -25,6 +26,8 @@ namespace Valheim_Serverside.PluginConfiguration
                 "A centre message is shown again each second until this many seconds a line have passed (at most 30); 0 shows it once");
             deathLogEnabled = config.Bind("DeathLog", "Enabled", false,
                 "Writes one JSON line for each player death, with its cause, to <world>.deaths.log beside the world save");
+            fixStatCredit = config.Bind("StatCredit", "Fix", false,
+                "Hits on trees, logs and rocks the server owns are handed to the attacking player's game, so that player gets the skill credit for them");
         }
     }
 }

@@ -1,0 +1,25 @@
+/*
+ * Stand-in for the game's TreeBase, a standing tree: its owner applies a hit's chop damage to the
+ * health in its ZDO (routed as "RPC_Damage") and takes the tree away at 0.
+ */
+using UnityEngine;
+
+public class TreeBase : MonoBehaviour
+{
+    public float m_health = 100f;
+    public ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop;
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
+}
