@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's MineRock, a rock of several hit areas: its owner applies a hit's pickaxe
  * damage to the struck area's health in its ZDO (routed as "Hit") and takes the rock away once
- * every area is at 0.
+ * every area is at 0, logging each hit it takes.
  */
 using System.Linq;
 using UnityEngine;
@@ -25,6 +25,7 @@ public class MineRock : MonoBehaviour
         if (!m_nview.IsValid() || !m_nview.IsOwner() || hitAreaIndex < 0 || hitAreaIndex >= m_areas) return;
         var zdo = m_nview.GetZDO();
         zdo.Set(Health(hitAreaIndex), zdo.GetFloat(Health(hitAreaIndex), m_health) - hit.m_damage.m_pickaxe);
+        ZLog.Log($"{name} {zdo.m_uid} takes {hit.m_damage.m_pickaxe} damage on the server: area {hitAreaIndex} has {zdo.GetFloat(Health(hitAreaIndex))} left");
         if (Enumerable.Range(0, m_areas).All(i => zdo.GetFloat(Health(i), m_health) <= 0f)) ZNetScene.instance.Destroy(gameObject);
     }
 }

@@ -5,12 +5,16 @@
  * world, steps frames at real pace and runs console lines from standard input: `save` saves the
  * world, `quit` or the end of input saves and shuts down, a registered command runs and shows its
  * answer. `join NAME [HOST]` and `leave NAME` bring simulated players in and out; `move NAME X Y Z`,
- * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send.
+ * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send. `hit NAME
+ * PREFAB [DAMAGE]` has a player hit the world's first object of that prefab (making one when there
+ * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
+ * sent on objects are shown.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BepInEx.Bootstrap;
@@ -32,6 +36,7 @@ new Thread(() =>
 }) { IsBackground = true }.Start();
 
 var players = new Dictionary<string, SimulatedPlayer>(StringComparer.OrdinalIgnoreCase);
+var shown = new Dictionary<SimulatedPlayer, int>();
 var console = new Terminal();
 const float Frame = 0.05f;
 var clock = Stopwatch.StartNew();
@@ -43,6 +48,10 @@ while (true)
         PlayerLoop.Step(Frame);
         stepped += Frame;
     }
+    foreach (var p in players.Values)
+        for (int n = shown.GetValueOrDefault(p); n < p.m_routed.Count; shown[p] = ++n)
+            if (p.m_routed[n] is { m_targetZDO: var on } call && !on.IsNone())
+                Console.WriteLine($"{p.m_name}'s game was sent {(call.m_methodHash == "Hit".GetStableHashCode() ? "Hit" : "RPC_Damage")} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
     if (!lines.TryTake(out var line, (int)Math.Max(1, (stepped - clock.Elapsed.TotalSeconds) * 1000)))
     {
         if (lines.IsCompleted) break;
@@ -65,6 +74,21 @@ while (true)
             break;
         case "hit" when words.Length > 2 && players.TryGetValue(words[1], out var by) && players.TryGetValue(words[2], out var victim):
             by.SendRouted(victim.m_uid, victim.m_character.m_uid, "RPC_Damage", new HitData { m_attacker = by.m_character.m_uid, m_hitType = HitData.HitType.PlayerHit, m_damage = { m_slash = 30f } });
+            break;
+        case "hit" when words.Length > 2 && players.TryGetValue(words[1], out var attacker):
+            int hash = words[2].GetStableHashCode();
+            var target = ZDOMan.instance.m_objectsByID.Values.FirstOrDefault(z => z.GetPrefab() == hash) ?? ZDOMan.instance.CreateNewZDO(attacker.m_character.GetPosition(), hash);
+            ZNetScene.instance.CreateDestroyObjects();
+            var view = ZNetScene.instance.FindInstance(target);
+            float damage = words.Length > 3 ? float.Parse(words[3]) : 10f;
+            var hit = new HitData { m_damage = { m_chop = damage, m_pickaxe = damage }, m_attacker = attacker.m_character.m_uid };
+            if (!view) Console.WriteLine("no such prefab: " + words[2]);
+            else if (view.GetComponent<MineRock>()) attacker.SendRouted(ZRoutedRpc.Everybody, target.m_uid, "Hit", hit, 0);
+            else attacker.SendRouted(ZRoutedRpc.Everybody, target.m_uid, "RPC_Damage", view.GetComponent<MineRock5>() ? [hit, 0] : [hit]);
+            break;
+        case "stall" when players.TryGetValue(words.ElementAtOrDefault(1) ?? "", out var stalled):
+            stalled.m_sendQueueSize = stalled.m_sendQueueSize == 0 ? 1 << 20 : 0;
+            Console.WriteLine($"{stalled.m_name}'s connection is {(stalled.m_sendQueueSize == 0 ? "free" : "backed up")}");
             break;
         case "die" when words.Length > 1 && players.TryGetValue(words[1], out var dying): dying.Die(); break;
         default:
