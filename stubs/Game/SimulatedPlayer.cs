@@ -35,6 +35,9 @@ public class SimulatedPlayer : ISocket
 
     public string GetHostName() => m_hostName;
     public bool IsConnected() => m_peer != null && m_peer.m_connected;
+    /// <summary>Bytes waiting to go out to this player; set it high to stand for a backed-up connection.</summary>
+    public int m_sendQueueSize;
+    public int GetSendQueueSize() => m_sendQueueSize;
     public bool Joined => m_peer != null && ZNet.instance.GetPeer(m_uid) == m_peer;
 
     /// <summary>Connects and sends the handshake; unless refused, makes the character and tells the server its id.</summary>

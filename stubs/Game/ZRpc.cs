@@ -105,6 +105,8 @@ public interface ISocket
 {
     string GetHostName();
     bool IsConnected();
+    /// <summary>Bytes waiting to go out on this connection.</summary>
+    int GetSendQueueSize();
 }
 
 public static class StringExtensionMethods
