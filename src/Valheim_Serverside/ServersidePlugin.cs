@@ -36,7 +36,8 @@ namespace Valheim_Serverside
                 .AddFeature(new PlayerLimit())
                 .AddFeature(new PublicWithoutPassword())
                 .AddFeature(new DeathLog())
-                .AddFeature(new StatCredit());
+                .AddFeature(new StatCredit())
+                .AddFeature(new WorldIndex());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

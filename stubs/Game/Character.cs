@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's Character, a living thing: its name token, level and boss flag, its
  * health in its ZDO, and damage. Damage sends the hit to the character's owner as the routed
- * RPC_Damage; the owner's RPC_Damage takes the health off and marks the character dead at zero.
+ * RPC_Damage; the owner's RPC_Damage takes the health off and marks the character dead at zero. Its
+ * factions.
  */
 using UnityEngine;
 
@@ -36,4 +37,6 @@ public class Character : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
         if (health <= 0f) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
     }
+
+    public enum Faction { Players }
 }

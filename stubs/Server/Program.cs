@@ -8,7 +8,9 @@
  * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send. `hit NAME
  * PREFAB [DAMAGE]` has a player hit the world's first object of that prefab (making one when there
  * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
- * sent on objects are shown.
+ * sent on objects are shown. `place`, `remove` and `sneak` make and take away objects, `index` and
+ * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
+ * line to its guard log.
  */
 using System;
 using System.Collections.Concurrent;
@@ -19,6 +21,7 @@ using System.Reflection;
 using System.Threading;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using Valheim_Serverside.Features;
 
 Chainloader.Load(Assembly.Load("Valheim_Serverside"));
 if (!FejdStartup.ParseServerArguments())
@@ -91,6 +94,34 @@ while (true)
             Console.WriteLine($"{stalled.m_name}'s connection is {(stalled.m_sendQueueSize == 0 ? "free" : "backed up")}");
             break;
         case "die" when words.Length > 1 && players.TryGetValue(words[1], out var dying): dying.Die(); break;
+        // place NAME PREFAB X Z: the player builds an object; remove NAME USER:ID: the player asks for one to be destroyed
+        case "place" when words.Length > 4 && players.TryGetValue(words[1], out var builder):
+            var placed = builder.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
+            builder.SendZDOs(placed);
+            Console.WriteLine($"placed {words[2]} {placed.m_uid}");
+            break;
+        case "remove" when words.Length > 2 && players.TryGetValue(words[1], out var remover):
+            var ids = new ZPackage();
+            ids.Write(1);
+            ids.Write(new ZDOID(long.Parse(words[2].Split(':')[0]), uint.Parse(words[2].Split(':')[1])));
+            remover.SendRouted(ZRoutedRpc.Everybody, ZDOID.None, "DestroyZDO", ids);
+            break;
+        // sneak PREFAB X Z: an object put into the store past the methods that report new objects
+        case "sneak" when words.Length > 3:
+            var sneaked = ZDOMan.instance.CreateNewZDO(new Vector3(float.Parse(words[2]), 0, float.Parse(words[3])), 0);
+            sneaked.SetPrefab(words[1].GetStableHashCode());
+            Console.WriteLine($"sneaked {words[1]} {sneaked.m_uid}");
+            break;
+        // index: the plugin's world index; whois ID: what its character guard knows of a player id
+        case "index":
+            Console.WriteLine($"wards: {string.Join(" ", WorldIndex.Wards)}; portals: {string.Join(" ", WorldIndex.Portals)}; boss stones: {string.Join(" ", WorldIndex.BossStones)}; built: {string.Join(" ", WorldIndex.Built)}");
+            break;
+        case "guardlog" when words.Length > 1: GuardLog.Write(line.Substring(line.IndexOf(' ') + 1)); break;
+        case "whois" when words.Length > 1 && long.TryParse(words[1], out var playerId):
+            var online = ZNet.instance.GetConnectedPeers().FirstOrDefault(p => ZDOMan.instance.GetZDO(p.m_characterID)?.GetLong(ZDOVars.s_playerID) == playerId);
+            Console.WriteLine($"{playerId}: account {CharacterGuard.AccountOf(playerId) ?? "unknown"}, name {CharacterGuard.NameOfCharacter(playerId) ?? "unknown"}"
+                + (online != null ? $", online, brand new: {CharacterGuard.IsBrandNew(online, ZDOMan.instance.GetZDO(online.m_characterID), playerId)}" : ""));
+            break;
         default:
             if (!console.TryRunCommand(line)) Console.WriteLine("unknown command: " + words[0]);
             break;
