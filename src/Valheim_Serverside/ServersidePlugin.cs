@@ -35,7 +35,8 @@ namespace Valheim_Serverside
             s_features = new AvailableFeatures()
                 .AddFeature(new PlayerLimit())
                 .AddFeature(new PublicWithoutPassword())
-                .AddFeature(new DeathLog());
+                .AddFeature(new DeathLog())
+                .AddFeature(new DvergrTrade());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

@@ -2,12 +2,16 @@
  * Stand-in for the game's Character, a living thing: its name token, level and boss flag, its
  * health in its ZDO, and damage. Damage sends the hit to the character's owner as the routed
  * RPC_Damage; the owner's RPC_Damage takes the health off and marks the character dead at zero.
+ * And the faction it belongs to.
  */
 using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public enum Faction { Players, Dverger }
+
     public string m_name = "";
+    public Faction m_faction;
     public float m_health = 10f;
     public bool m_boss;
     public ZNetView m_nview;

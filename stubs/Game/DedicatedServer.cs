@@ -19,6 +19,7 @@ public static class DedicatedServer
         Directory.CreateDirectory(SaveSystem.GetWorldsSaveRootPath(ZNet.World.m_fileSource));
         WorldGenerator.Initialize(ZNet.World);
         s_root = new GameObject("_GameMain");
+        s_root.AddComponent<ObjectDB>();
         s_root.AddComponent<ZoneSystem>();
         s_root.AddComponent<ZNetScene>();
         s_root.AddComponent<Game>();

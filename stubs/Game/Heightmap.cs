@@ -5,5 +5,5 @@ using UnityEngine;
 
 public class Heightmap : MonoBehaviour
 {
-    public enum Biome { None = 0, Meadows = 1, Mountain = 4, AshLands = 32, DeepNorth = 64, Ocean = 256 }
+    public enum Biome { None = 0, Meadows = 1, Mountain = 4, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 }

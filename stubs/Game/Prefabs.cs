@@ -11,7 +11,48 @@ public static class Prefabs
     {
         Make("Player", go => go.AddComponent<Player>().m_health = 25f),
         Make("Greydwarf", go => { var c = go.AddComponent<Character>(); c.m_name = "$enemy_greydwarf"; c.m_health = 40f; }),
+        Make("dverger_guardstone", go =>
+        {
+            go.AddComponent<PrivateArea>().m_radius = 32f;
+            go.AddComponent<WearNTear>().m_health = 1000f;
+        }),
+        Make("TreasureChest_dvergrtown", go => { var c = go.AddComponent<Container>(); c.m_width = 4; c.m_height = 2; }),
+        Make("sign", go => go.AddComponent<Sign>()),
+        Make("Dverger", go =>
+        {
+            go.AddComponent<Character>().m_faction = Character.Faction.Dverger;
+            go.AddComponent<BaseAI>();
+        }),
     };
+
+    /// <summary>The items of the item database: name token and stack size.</summary>
+    public static List<GameObject> Items() => new()
+    {
+        Item("Stone", "$item_stone", 50),
+        Item("Wood", "$item_wood", 50),
+        Item("Coins", "$item_coins", 999),
+    };
+
+    /// <summary>The locations the world can hold: a dwarf camp in the Mistlands and in the Ashlands, each a ward and two dvergrs.</summary>
+    public static List<ZoneSystem.ZoneLocation> Locations() => new()
+    {
+        Camp("Mistlands_DvergrCamp", Heightmap.Biome.Mistlands),
+        Camp("Ashlands_DvergrCamp", Heightmap.Biome.AshLands),
+    };
+
+    static ZoneSystem.ZoneLocation Camp(string name, Heightmap.Biome biome) => new()
+    {
+        m_prefabName = name,
+        m_biome = biome,
+        m_objects = { ("dverger_guardstone", Vector3.zero), ("Dverger", new Vector3(6f, 0f, -4f)), ("Dverger", new Vector3(-5f, 0f, 8f)) },
+    };
+
+    static GameObject Item(string name, string token, int stack) => Make(name, go =>
+    {
+        var drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = token;
+        drop.m_itemData.m_shared.m_maxStackSize = stack;
+    });
 
     static GameObject Make(string name, System.Action<GameObject> setUp = null)
     {

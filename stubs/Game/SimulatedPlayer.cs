@@ -183,4 +183,11 @@ public static class ZDOVars
     public static readonly int s_stamina = "stamina".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_aggravated = "aggravated".GetStableHashCode();
+    public static readonly int s_text = "text".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_inUse = "InUse".GetStableHashCode();
+    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
+    public static readonly int s_cheated = "cheated".GetStableHashCode();
 }

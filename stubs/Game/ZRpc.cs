@@ -119,4 +119,7 @@ public static class StringExtensionMethods
             return (int)hash;
         }
     }
+
+    /// <summary>The text without its rich-text tags (<size=..>, <b>, ...).</summary>
+    public static string RemoveRichTextTags(this string str) => System.Text.RegularExpressions.Regex.Replace(str, "<[^<>]*>", "");
 }

@@ -1,7 +1,10 @@
 /*
- * Stand-in for the game's zone system: the 64 m zones that sectors follow, the water level, and the
- * ground and lava at a point (from the world generator's map).
+ * Stand-in for the game's zone system: the 64 m zones that sectors follow, the water level, the
+ * ground and lava at a point (from the world generator's map), and the locations (a camp, a
+ * dungeon entrance) placed in the world, one per zone. The stand-in places a catalogue location on
+ * demand (PlaceLocation), making its objects on the ground there.
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
@@ -10,7 +13,33 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
 
-    void Awake() => instance = this;
+    public class ZoneLocation
+    {
+        public string m_prefabName = "";
+        public Heightmap.Biome m_biome;
+        /// <summary>The stand-in's: the prefabs the location is made of, by their offset from its centre.</summary>
+        public List<(string prefab, Vector3 offset)> m_objects = new();
+    }
+
+    public struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new();
+
+    void Awake()
+    {
+        instance = this;
+        Physics.s_terrain = (x, z) => GetGroundHeight(new Vector3(x, 0f, z));
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
 
     public static Vector2s GetZone(Vector3 point) =>
         new(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
@@ -25,4 +54,24 @@ public class ZoneSystem : MonoBehaviour
     public bool IsLava(Vector3 p) => WorldGenerator.instance.GetBiome(p) == Heightmap.Biome.AshLands && WorldGenerator.instance.GetHeight(p.x, p.z) > m_waterLevel;
 
     public static Vector3 GetZonePos(Vector2s id) => new(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
+
+    public ICollection<LocationInstance> GetLocationList() => m_locationInstances.Values;
+
+    /// <summary>The stand-in's: registers the catalogue's location at the point (on the ground) and makes its objects, owned by the server; a location's wards stand switched on.</summary>
+    public Vector3 PlaceLocation(string name, Vector3 point)
+    {
+        var location = Prefabs.Locations().Find(l => l.m_prefabName == name);
+        point.y = GetGroundHeight(point);
+        m_locationInstances[GetZone(point)] = new LocationInstance { m_location = location, m_position = point, m_placed = true };
+        foreach (var (prefab, offset) in location.m_objects)
+        {
+            var at = point + offset;
+            at.y = GetGroundHeight(at);
+            var zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
+            if (ZNetScene.instance.GetPrefab(prefab).GetComponent<PrivateArea>()) zdo.Set(ZDOVars.s_enabled, true);
+        }
+        return point;
+    }
 }

@@ -73,6 +73,9 @@ namespace UnityEngine
             return Euler(pitch, yaw, 0f);
         }
 
+        /// <summary>Here always with the world's up as up.</summary>
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) => LookRotation(forward);
+
         public Vector3 eulerAngles
         {
             get

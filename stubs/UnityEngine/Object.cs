@@ -115,6 +115,7 @@ namespace UnityEngine
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>() =>
             m_components.OfType<T>().Concat(transform.m_children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
         public T GetComponentInParent<T>() => GetComponent<T>() is { } own && own is not null ? own : transform.parent != null ? transform.parent.gameObject.GetComponentInParent<T>() : default;

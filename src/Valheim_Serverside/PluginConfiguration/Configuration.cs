@@ -12,6 +12,23 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<int> messageLineLength;
         public static ConfigEntry<float> messageSecondsPerLine;
         public static ConfigEntry<bool> deathLogEnabled;
+        public static ConfigEntry<bool> dvergrTradeEnabled;
+        public static ConfigEntry<string> dvergrTradeOffers;
+        public static ConfigEntry<string> dvergrTradeOffersAshlands;
+        public static ConfigEntry<float> dvergrTradeStandRange;
+        public static ConfigEntry<string> dvergrTradeSignTitle;
+        public static ConfigEntry<string> dvergrTradeSignLanguage;
+        public static ConfigEntry<int> dvergrTradeSignTextSize;
+        public static ConfigEntry<string> dvergrTradeWardOffText;
+        public static ConfigEntry<string> dvergrTradeWardStateOn;
+        public static ConfigEntry<string> dvergrTradeWardStateOff;
+        public static ConfigEntry<string> dvergrTradeMessageOpen;
+        public static ConfigEntry<string> dvergrTradeMessageTrade;
+        public static ConfigEntry<string> dvergrTradeMessageMissing;
+        public static ConfigEntry<string> dvergrTradeMessageFull;
+        public static ConfigEntry<string> dvergrTradeMessageWardOn;
+        public static ConfigEntry<string> dvergrTradeMessageWardOff;
+        public static ConfigEntry<string> dvergrTradeMessageWardMax;
 
         public static void Bind(ConfigFile config)
         {
@@ -25,6 +42,40 @@ namespace Valheim_Serverside.PluginConfiguration
                 "A centre message is shown again each second until this many seconds a line have passed (at most 30); 0 shows it once");
             deathLogEnabled = config.Bind("DeathLog", "Enabled", false,
                 "Writes one JSON line for each player death, with its cause, to <world>.deaths.log beside the world save");
+            dvergrTradeEnabled = config.Bind("DvergrTrade", "Enabled", false,
+                "Puts up a trade chest and a sign beside each dwarf-camp ward that a player comes near, and trades what is put in the chest");
+            dvergrTradeOffers = config.Bind("DvergrTrade", "Offers", "Stone:5+Wood:2>Coins:10, Coins:100>Ward:24",
+                "The offers, split by commas: price>reward, price items joined by '+', each Item:count (an item of the game's database); a reward Ward:<hours> switches the camp's ward off for that long (up to 7 days)");
+            dvergrTradeOffersAshlands = config.Bind("DvergrTrade", "OffersAshlands", "",
+                "The offers of the camps in the Ashlands, written as Offers; empty: they take Offers");
+            dvergrTradeStandRange = config.Bind("DvergrTrade", "StandRange", 50f,
+                "A ward's stand is put up and its trades weighed while a player is within this many metres of it");
+            dvergrTradeSignTitle = config.Bind("DvergrTrade", "SignTitle", "Dvergr trade",
+                "The first line of the sign, above the offers");
+            dvergrTradeSignLanguage = config.Bind("DvergrTrade", "SignLanguage", "",
+                "The language of the item names on the sign (English, German, ...); empty: the server's own");
+            dvergrTradeSignTextSize = config.Bind("DvergrTrade", "SignTextSize", 100,
+                "The size of the sign's text, in percent");
+            dvergrTradeWardOffText = config.Bind("DvergrTrade", "WardOffText", "ward off for {hours} h",
+                "How a Ward reward reads on the sign and to players ({hours}: the hours it buys)");
+            dvergrTradeWardStateOn = config.Bind("DvergrTrade", "WardStateOn", "The ward is on.",
+                "The ward's state shown on opening the chest while the ward is on");
+            dvergrTradeWardStateOff = config.Bind("DvergrTrade", "WardStateOff", "The ward is off for {hours} h more.",
+                "The ward's state shown on opening the chest while the ward is off ({hours}: the hours left)");
+            dvergrTradeMessageOpen = config.Bind("DvergrTrade", "MessageOpen", "{ward} {offers}",
+                "Shown to a player who opens the chest ({offers}: the offers, one a line; {ward}: the ward's state); empty: nothing");
+            dvergrTradeMessageTrade = config.Bind("DvergrTrade", "MessageTrade", "You paid {paid} and got {got}",
+                "Told after a trade ({paid}, {got}: the items)");
+            dvergrTradeMessageMissing = config.Bind("DvergrTrade", "MessageMissing", "Still missing: {missing}",
+                "Told when the chest holds part of a price ({missing}: what is lacking)");
+            dvergrTradeMessageFull = config.Bind("DvergrTrade", "MessageFull", "No room in the chest for {got}",
+                "Told when the reward does not fit in the chest ({got}: the reward)");
+            dvergrTradeMessageWardOn = config.Bind("DvergrTrade", "MessageWardOn", "The ward is on again",
+                "Told to players near a ward whose switched-off time is up");
+            dvergrTradeMessageWardOff = config.Bind("DvergrTrade", "MessageWardOff", "The ward is off for {hours} h",
+                "Told to players near a ward that was switched off ({hours}: the hours it is off for)");
+            dvergrTradeMessageWardMax = config.Bind("DvergrTrade", "MessageWardMax", "The ward is off for {hours} h, at most {max} h",
+                "Told when a Ward offer would pass the cap ({hours}: the hours it would be off for; {max}: the cap)");
         }
     }
 }

@@ -1,0 +1,29 @@
+/*
+ * Stand-in for the game's container (a chest): its size, and the open request that a player's game
+ * routes to it. The chest is handed to the asking player (who becomes its owner) unless it is in
+ * use; the answer goes back as RPC_OpenResponse. Its items are kept in its ZDO (ZDOVars.s_items),
+ * written as an Inventory saves them.
+ */
+using UnityEngine;
+
+public class Container : MonoBehaviour
+{
+    public int m_width = 3;
+    public int m_height = 2;
+    ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() == null) return;
+        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
+    }
+
+    void RPC_RequestOpen(long uid, long playerID)
+    {
+        var zdo = m_nview.GetZDO();
+        bool free = zdo.GetInt(ZDOVars.s_inUse) == 0;
+        if (free) zdo.SetOwner(uid);
+        m_nview.InvokeRPC(uid, "RPC_OpenResponse", free);
+    }
+}
