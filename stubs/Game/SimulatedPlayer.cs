@@ -137,6 +137,43 @@ public class SimulatedPlayer : ISocket
 
     public void Leave() => Send("Disconnect");
 
+    /// <summary>The object of that prefab nearest the character among those the server sent.</summary>
+    public ZDO Nearest(string prefab) => m_zdos.Values.Where(z => z.GetPrefab() == prefab.GetStableHashCode())
+        .OrderBy(z => (z.GetPosition() - m_character.GetPosition()).sqrMagnitude).FirstOrDefault();
+
+    /// <summary>Asks to open a container, as the game does on use; true when the server's answer was yes (the player then holds it).</summary>
+    public bool OpenContainer(ZDOID container)
+    {
+        int before = m_routed.Count;
+        SendRouted(ZNet.GetUID(), container, "RequestOpen", m_uid);
+        var answer = m_routed.Skip(before).LastOrDefault(r => r.m_methodHash == "RPC_OpenResponse".GetStableHashCode());
+        answer?.m_parameters.SetPos(0);
+        return answer != null && answer.m_parameters.ReadBool();
+    }
+
+    /// <summary>Puts items into a container this player holds (its copy as the server last sent it) and closes it: the items are saved into it and it is sent.</summary>
+    public void CloseContainer(ZDOID container, params (string item, int count)[] items)
+    {
+        var zdo = m_zdos[container];
+        var size = ZNetScene.instance.GetPrefab(zdo.GetPrefab()).GetComponent<Container>();
+        var inventory = new Inventory("", null, size.m_width, size.m_height);
+        if (zdo.GetByteArray(ZDOVars.s_items) is { } saved) inventory.Load(new ZPackage(saved));
+        foreach (var (item, count) in items) inventory.AddItem(ObjectDB.instance.GetItemPrefab(item), count);
+        var pkg = new ZPackage();
+        inventory.Save(pkg);
+        zdo.Set(ZDOVars.s_items, pkg.GetArray());
+        zdo.Set(ZDOVars.s_inUse, 0);
+        SendZDOs(zdo);
+    }
+
+    /// <summary>The items of a container as the server last sent it, by item name.</summary>
+    public Dictionary<string, int> ContainerItems(ZDOID container)
+    {
+        var inventory = new Inventory("", null, 8, 8);
+        if (m_zdos[container].GetByteArray(ZDOVars.s_items) is { } saved) inventory.Load(new ZPackage(saved));
+        return inventory.GetAllItems().GroupBy(i => i.m_dropPrefab.name).ToDictionary(g => g.Key, g => g.Sum(i => i.m_stack));
+    }
+
     void Receive(ZPackage pkg)
     {
         pkg.SetPos(0);

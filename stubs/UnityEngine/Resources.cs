@@ -22,7 +22,7 @@ namespace UnityEngine
 
     public class TextAsset(string text) : Object
     {
-        public string text => text;
+        public string text { get; } = text;
     }
 
     public class Sprite : Object
