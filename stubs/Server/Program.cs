@@ -6,11 +6,16 @@
  * world, `quit` or the end of input saves and shuts down, a registered command runs and shows its
  * answer. `join NAME [HOST]` and `leave NAME` bring simulated players in and out; `move NAME X Y Z`,
  * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send.
+ * `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
+ * player open the nearest trade chest and close it with those items put in; `messages NAME` prints
+ * what the player was shown.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BepInEx.Bootstrap;
@@ -58,6 +63,21 @@ while (true)
             var player = SimulatedPlayer.Join(words[1], words.Length > 2 ? words[2] : "host-" + words[1], Vector3.zero, FejdStartup.s_password);
             if (player.Joined) players[words[1]] = player;
             else Console.WriteLine($"{words[1]} was refused: {player.m_error}");
+            break;
+        case "camp" when words.Length > 2:
+            var camp = ZoneSystem.instance.PlaceLocation(words.Length > 3 ? words[3] : "Mistlands_DvergrCamp", new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), 0f, float.Parse(words[2], CultureInfo.InvariantCulture)));
+            Console.WriteLine($"camp placed at {camp}");
+            break;
+        case "open" when words.Length > 1 && players.TryGetValue(words[1], out var opener):
+            var chest = opener.Nearest("TreasureChest_dvergrtown");
+            Console.WriteLine(chest != null && opener.OpenContainer(chest.m_uid) ? $"{words[1]} opened the chest at {chest.GetPosition()}" : $"{words[1]} cannot open a chest");
+            break;
+        case "close" when words.Length > 1 && players.TryGetValue(words[1], out var closer) && closer.Nearest("TreasureChest_dvergrtown") is { } closed:
+            closer.CloseContainer(closed.m_uid, words[2..].Select(w => (w.Split(':')[0], int.Parse(w.Split(':')[1]))).ToArray());
+            Console.WriteLine($"{words[1]} closed the chest with {string.Join(" ", words[2..])}");
+            break;
+        case "messages" when words.Length > 1 && players.TryGetValue(words[1], out var reader):
+            foreach (var (type, text) in reader.Messages()) Console.WriteLine($"{words[1]} was shown ({type}): {text.Replace("\n", " ")}");
             break;
         case "leave" when words.Length > 1 && players.Remove(words[1], out var leaving): leaving.Leave(); break;
         case "move" when words.Length > 4 && players.TryGetValue(words[1], out var mover):
