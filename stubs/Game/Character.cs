@@ -8,7 +8,10 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public enum Faction { Players, Dverger }
+
     public string m_name = "";
+    public Faction m_faction;
     public float m_health = 10f;
     public bool m_boss;
     public ZNetView m_nview;
@@ -38,5 +41,4 @@ public class Character : MonoBehaviour
         if (health <= 0f) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
     }
 
-    public enum Faction { Players }
 }
