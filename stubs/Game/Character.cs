@@ -1,8 +1,9 @@
 /*
  * Stand-in for the game's Character, a living thing: its name token, level and boss flag, its
  * health in its ZDO, and damage. Damage sends the hit to the character's owner as the routed
- * RPC_Damage; the owner's RPC_Damage takes the health off and marks the character dead at zero. Its
- * factions.
+ * RPC_Damage; the owner's ApplyDamage takes the health off and marks the character dead at zero. The
+ * owner's next frame destroys a dead one, leaving the catalogue's prefab name + "_ragdoll" where it
+ * fell when there is one. Its factions.
  */
 using UnityEngine;
 
@@ -32,10 +33,22 @@ public class Character : MonoBehaviour
 
     void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner() || IsDead()) return;
+        if (m_nview.IsOwner() && !IsDead()) ApplyDamage(hit);
+    }
+
+    public void ApplyDamage(HitData hit)
+    {
         float health = GetHealth() - hit.GetTotalDamage();
         m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
         if (health <= 0f) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
+    }
+
+    void Update()
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner() || !IsDead()) return;
+        var ragdoll = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject) + "_ragdoll");
+        if (ragdoll) ZDOMan.instance.CreateNewZDO(m_nview.GetZDO().GetPosition(), ragdoll.name.GetStableHashCode());
+        ZNetScene.instance.Destroy(gameObject);
     }
 
     public enum Faction { Players }

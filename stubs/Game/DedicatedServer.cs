@@ -21,6 +21,7 @@ public static class DedicatedServer
         s_root = new GameObject("_GameMain");
         s_root.AddComponent<ZoneSystem>();
         s_root.AddComponent<ZNetScene>();
+        s_root.AddComponent<ObjectDB>();
         s_root.AddComponent<Game>();
         s_root.AddComponent<ZNet>();
         ZSteamMatchmaking.instance.RegisterServer(FejdStartup.s_serverName, !string.IsNullOrEmpty(FejdStartup.s_password), "1.0.0", FejdStartup.s_public, worldName);

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's HitData, one blow: its damage by type, where it landed, who dealt it and
- * what kind of hit it is. Serialize / Deserialize carry it through a ZPackage, as routed RPCs send it.
+ * what kind of hit it is, the skill and item level behind it. Serialize / Deserialize carry it
+ * through a ZPackage, as routed RPCs send it.
  */
 using UnityEngine;
 
@@ -20,6 +21,11 @@ public class HitData
     public Vector3 m_point;
     public ZDOID m_attacker = ZDOID.None;
     public HitType m_hitType;
+    public Skills.SkillType m_skill;
+    public float m_skillLevel;
+    public short m_itemLevel;
+    public bool m_ranged;
+    public float m_backstabBonus = 1f;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public bool HaveAttacker() => !m_attacker.IsNone();
@@ -39,6 +45,11 @@ public class HitData
         pkg.Write(m_point);
         pkg.Write(m_attacker);
         pkg.Write((int)m_hitType);
+        pkg.Write((int)m_skill);
+        pkg.Write(m_skillLevel);
+        pkg.Write(m_itemLevel);
+        pkg.Write(m_ranged);
+        pkg.Write(m_backstabBonus);
     }
 
     public void Deserialize(ref ZPackage pkg)
@@ -52,5 +63,10 @@ public class HitData
         m_point = pkg.ReadVector3();
         m_attacker = pkg.ReadZDOID();
         m_hitType = (HitType)pkg.ReadInt();
+        m_skill = (Skills.SkillType)pkg.ReadInt();
+        m_skillLevel = pkg.ReadSingle();
+        m_itemLevel = pkg.ReadShort();
+        m_ranged = pkg.ReadBool();
+        m_backstabBonus = pkg.ReadSingle();
     }
 }

@@ -20,6 +20,12 @@ public static class Prefabs
         Make("BossStone_Eikthyr", go => go.AddComponent<BossStone>()),
         Make("wood_wall", go => go.AddComponent<Piece>()),
         Make("piece_workbench", go => go.AddComponent<Piece>()),
+        Make("Boar", go => go.AddComponent<Character>().m_health = 10f),
+        Make("Boar_ragdoll"),
+        Make("Wood", go => go.AddComponent<ItemDrop>()),
+        Make("Club", go => go.AddComponent<ItemDrop>()),
+        Make("ShieldWood", go => go.AddComponent<ItemDrop>()),
+        Make("ArmorRagsChest", go => go.AddComponent<ItemDrop>()),
     };
 
     static GameObject Make(string name, System.Action<GameObject> setUp = null)

@@ -140,6 +140,19 @@ public class SimulatedPlayer : ISocket
 
     public void Leave() => Send("Disconnect");
 
+    /// <summary>Asks for these objects to be destroyed, as the game does when a player removes a piece or picks an item up.</summary>
+    public void Destroy(params ZDO[] zdos)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(zdos.Length);
+        foreach (var zdo in zdos) pkg.Write(zdo.m_uid);
+        SendRouted(ZRoutedRpc.Everybody, ZDOID.None, "DestroyZDO", pkg);
+    }
+
+    /// <summary>Hits the object with this player's character, as a swing that lands does.</summary>
+    public void Hit(ZDOID target, float slash) => SendRouted(ZRoutedRpc.Everybody, target, "RPC_Damage",
+        new HitData { m_attacker = m_character.m_uid, m_damage = new HitData.DamageTypes { m_slash = slash }, m_hitType = HitData.HitType.PlayerHit, m_skill = Skills.SkillType.Swords, m_point = m_character.GetPosition() });
+
     void Receive(ZPackage pkg)
     {
         pkg.SetPos(0);
@@ -186,4 +199,16 @@ public static class ZDOVars
     public static readonly int s_stamina = "stamina".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_rightItem = "RightItem".GetStableHashCode();
+    public static readonly int s_leftItem = "LeftItem".GetStableHashCode();
+    public static readonly int s_chestItem = "ChestItem".GetStableHashCode();
+    public static readonly int s_legItem = "LegItem".GetStableHashCode();
+    public static readonly int s_helmetItem = "HelmetItem".GetStableHashCode();
+    public static readonly int s_shoulderItem = "ShoulderItem".GetStableHashCode();
+    public static readonly int s_utilityItem = "UtilityItem".GetStableHashCode();
+    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
+    public static readonly int s_eitr = "eitr".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_stack = "stack".GetStableHashCode();
 }

@@ -63,7 +63,7 @@ public class ZNet : MonoBehaviour
         foreach (var peer in m_peers.ToList()) Disconnect(peer);
     }
 
-    void OnDestroy()
+    public void OnDestroy()
     {
         if (instance == this) instance = null;
     }

@@ -10,7 +10,9 @@
  * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
  * sent on objects are shown. `place`, `remove` and `sneak` make and take away objects, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
- * line to its guard log.
+ * line to its guard log. `equip NAME ITEM` puts an item in a player's right hand, and `attack NAME
+ * PREFAB DAMAGE` has a player slash the world's first creature of that prefab (the server making one
+ * near the player when there is none).
  */
 using System;
 using System.Collections.Concurrent;
@@ -121,6 +123,16 @@ while (true)
             var online = ZNet.instance.GetConnectedPeers().FirstOrDefault(p => ZDOMan.instance.GetZDO(p.m_characterID)?.GetLong(ZDOVars.s_playerID) == playerId);
             Console.WriteLine($"{playerId}: account {CharacterGuard.AccountOf(playerId) ?? "unknown"}, name {CharacterGuard.NameOfCharacter(playerId) ?? "unknown"}"
                 + (online != null ? $", online, brand new: {CharacterGuard.IsBrandNew(online, ZDOMan.instance.GetZDO(online.m_characterID), playerId)}" : ""));
+            break;
+        case "equip" when words.Length > 2 && players.TryGetValue(words[1], out var equipper):
+            equipper.m_character.Set(ZDOVars.s_rightItem, words[2].GetStableHashCode());
+            equipper.SendZDOs(equipper.m_character);
+            break;
+        case "attack" when words.Length > 3 && players.TryGetValue(words[1], out var slasher):
+            int kind = words[2].GetStableHashCode();
+            var creature = ZDOMan.instance.m_objectsByID.Values.FirstOrDefault(z => z.GetPrefab() == kind) ?? ZDOMan.instance.CreateNewZDO(slasher.m_character.GetPosition() + new Vector3(3, 0, 3), kind);
+            ZNetScene.instance.CreateDestroyObjects();
+            slasher.Hit(creature.m_uid, float.Parse(words[3]));
             break;
         default:
             if (!console.TryRunCommand(line)) Console.WriteLine("unknown command: " + words[0]);

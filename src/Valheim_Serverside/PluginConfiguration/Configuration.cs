@@ -13,6 +13,10 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<float> messageSecondsPerLine;
         public static ConfigEntry<bool> deathLogEnabled;
         public static ConfigEntry<bool> fixStatCredit;
+        public static ConfigEntry<bool> activityLogEnabled;
+        public static ConfigEntry<int> activityLogDays;
+        public static ConfigEntry<float> activityLogMaxMegabytes;
+        public static ConfigEntry<float> activityLogPositionSeconds;
 
         public static void Bind(ConfigFile config)
         {
@@ -28,6 +32,14 @@ namespace Valheim_Serverside.PluginConfiguration
                 "Writes one JSON line for each player death, with its cause, to <world>.deaths.log beside the world save");
             fixStatCredit = config.Bind("StatCredit", "Fix", false,
                 "Hits on trees, logs and rocks the server owns are handed to the attacking player's game, so that player gets the skill credit for them");
+            activityLogEnabled = config.Bind("ActivityLog", "Enabled", false,
+                "Records player and creature activity, one JSON line an event, to one file a UTC day in <world>.activity beside the world save");
+            activityLogDays = config.Bind("ActivityLog", "Days", 0,
+                "Day files older than this many days are removed; 0 or less keeps every day");
+            activityLogMaxMegabytes = config.Bind("ActivityLog", "MaxMegabytes", 5f,
+                "A day's file stops growing at this many megabytes (only session edges, deaths and creature endings are still written); 0 or less has no cap");
+            activityLogPositionSeconds = config.Bind("ActivityLog", "PositionSeconds", 10f,
+                "Seconds between a player's position lines (an idle player's at most once a minute)");
         }
     }
 }

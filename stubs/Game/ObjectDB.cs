@@ -1,0 +1,26 @@
+/*
+ * Stand-in for the game's item database: the item prefabs (those of the scene's catalogue with an
+ * ItemDrop), by hash.
+ */
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new();
+
+    void Awake()
+    {
+        instance = this;
+        m_items = ZNetScene.instance.m_prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList();
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(p => p.name.GetStableHashCode() == hash);
+}
