@@ -59,6 +59,7 @@ public class SimulatedPlayer : ISocket
         player.m_character.Set(ZDOVars.s_playerName, name);
         player.m_character.Set(ZDOVars.s_playerID, player.m_uid);
         player.m_character.Set(ZDOVars.s_health, 25f);
+        player.m_character.Set(ZDOVars.s_stamina, 50f);
         player.SendZDOs(player.m_character);
         player.Send("CharacterID", player.m_character.m_uid);
         return player;
