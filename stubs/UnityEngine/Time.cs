@@ -1,7 +1,7 @@
 /*
  * Stand-in for Unity's clock and frame loop. Time's values move only when PlayerLoop.Step runs a
  * frame: the stand-in server steps at real pace, a test steps frames without waiting. Each frame
- * calls Update on every live MonoBehaviour, as Unity does.
+ * calls Update on every live MonoBehaviour of an active object, as Unity does.
  */
 using System.Linq;
 using System.Reflection;
@@ -27,7 +27,7 @@ namespace UnityEngine
             Time.frameCount++;
             foreach (var behaviour in MonoBehaviour.s_live.ToList())
             {
-                if (!behaviour || !behaviour.enabled) continue;
+                if (!behaviour || !behaviour.isActiveAndEnabled) continue;
                 behaviour.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null)
                     ?.Invoke(behaviour, null);
             }

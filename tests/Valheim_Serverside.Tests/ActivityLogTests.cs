@@ -56,7 +56,7 @@ public class ActivityLogTests
         b.Destroy(wall);
         a.MoveTo(new Vector3(100, 0, 0));
         PlayerLoop.Run(3f);
-        Set(a, ZDOVars.s_dead, 1);
+        a.Die();
         PlayerLoop.Run(1f);
         Assert.Null(ZDOMan.instance.GetZDO(boar.m_uid));
         a.Leave();
@@ -125,7 +125,7 @@ public class ActivityLogTests
             a.MoveTo(new Vector3(i * 3, 0, 0));
             PlayerLoop.Run(1f);
         }
-        Set(a, ZDOVars.s_dead, 1);
+        a.Die();
         PlayerLoop.Run(1f);
         DedicatedServer.Stop();
 
