@@ -38,7 +38,8 @@ namespace Valheim_Serverside
                 .AddFeature(new DeathLog())
                 .AddFeature(new StatCredit())
                 .AddFeature(new WorldIndex())
-                .AddFeature(new DvergrTrade());
+                .AddFeature(new DvergrTrade())
+                .AddFeature(new ActivityLog());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

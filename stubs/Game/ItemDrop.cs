@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's item component: an item prefab's data (its name token and stack size),
- * and a stack of it in an inventory (ItemData: how many, and the item prefab it drops as).
+ * a stack of it in an inventory (ItemData: how many, and the item prefab it drops as), and an item
+ * lying in the world, whose ItemData LoadFromZDO reads from the object's fields.
  */
 using UnityEngine;
 
@@ -19,5 +20,11 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public int m_maxStackSize = 1;
         }
+    }
+
+    /// <summary>Reads the item's fields from the object (index -1: a dropped item's own fields).</summary>
+    public static void LoadFromZDO(ItemData itemData, ZDO zdo, int index)
+    {
+        itemData.m_stack = zdo.GetInt(ZDOVars.s_stack, itemData.m_stack);
     }
 }

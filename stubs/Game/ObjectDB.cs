@@ -1,6 +1,6 @@
 /*
- * Stand-in for the game's item database: the item prefabs of the catalogue (Prefabs.Items), found
- * by name.
+ * Stand-in for the game's item database: the item prefabs (those of the scene's catalogue with an
+ * ItemDrop), by name and by hash.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +14,7 @@ public class ObjectDB : MonoBehaviour
     void Awake()
     {
         instance = this;
-        m_items = Prefabs.Items();
+        m_items = ZNetScene.instance.m_prefabs.Where(p => p.GetComponent<ItemDrop>() != null).ToList();
     }
 
     void OnDestroy()
@@ -23,4 +23,5 @@ public class ObjectDB : MonoBehaviour
     }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
+    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(p => p.name.GetStableHashCode() == hash);
 }

@@ -7,8 +7,8 @@ using UnityEngine;
 
 public static class Prefabs
 {
-    public static List<GameObject> Make() => new()
-    {
+    public static List<GameObject> Make() =>
+    [
         Make("Player", go => go.AddComponent<Player>().m_health = 25f),
         Make("Greydwarf", go => { var c = go.AddComponent<Character>(); c.m_name = "$enemy_greydwarf"; c.m_health = 40f; }),
         Make("Beech1", go => go.AddComponent<TreeBase>()),
@@ -32,7 +32,10 @@ public static class Prefabs
             go.AddComponent<Character>().m_faction = Character.Faction.Dverger;
             go.AddComponent<BaseAI>();
         }),
-    };
+        Make("Boar", go => go.AddComponent<Character>().m_health = 10f),
+        Make("Boar_ragdoll"),
+        .. Items(),
+    ];
 
     /// <summary>The items of the item database: name token and stack size.</summary>
     public static List<GameObject> Items() => new()
@@ -40,6 +43,9 @@ public static class Prefabs
         Item("Stone", "$item_stone", 50),
         Item("Wood", "$item_wood", 50),
         Item("Coins", "$item_coins", 999),
+        Item("Club", "$item_club", 1),
+        Item("ShieldWood", "$item_shield_wood", 1),
+        Item("ArmorRagsChest", "$item_chest_rags", 1),
     };
 
     /// <summary>The locations the world can hold: a dwarf camp in the Mistlands and in the Ashlands, each a ward and two dvergrs.</summary>

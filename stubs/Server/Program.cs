@@ -10,10 +10,11 @@
  * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
  * sent on objects are shown. `place`, `remove` and `sneak` make and take away objects, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
- * line to its guard log.
- * `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
+ * line to its guard log. `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
  * player open the nearest trade chest and close it with those items put in; `messages NAME` prints
- * what the player was shown.
+ * what the player was shown. `equip NAME ITEM` puts an item in a player's right hand, and `attack NAME
+ * PREFAB DAMAGE` has a player slash the world's first creature of that prefab (the server making one
+ * near the player when there is none).
  */
 using System;
 using System.Collections.Concurrent;
@@ -140,6 +141,16 @@ while (true)
             var online = ZNet.instance.GetConnectedPeers().FirstOrDefault(p => ZDOMan.instance.GetZDO(p.m_characterID)?.GetLong(ZDOVars.s_playerID) == playerId);
             Console.WriteLine($"{playerId}: account {CharacterGuard.AccountOf(playerId) ?? "unknown"}, name {CharacterGuard.NameOfCharacter(playerId) ?? "unknown"}"
                 + (online != null ? $", online, brand new: {CharacterGuard.IsBrandNew(online, ZDOMan.instance.GetZDO(online.m_characterID), playerId)}" : ""));
+            break;
+        case "equip" when words.Length > 2 && players.TryGetValue(words[1], out var equipper):
+            equipper.m_character.Set(ZDOVars.s_rightItem, words[2].GetStableHashCode());
+            equipper.SendZDOs(equipper.m_character);
+            break;
+        case "attack" when words.Length > 3 && players.TryGetValue(words[1], out var slasher):
+            int kind = words[2].GetStableHashCode();
+            var creature = ZDOMan.instance.m_objectsByID.Values.FirstOrDefault(z => z.GetPrefab() == kind) ?? ZDOMan.instance.CreateNewZDO(slasher.m_character.GetPosition() + new Vector3(3, 0, 3), kind);
+            ZNetScene.instance.CreateDestroyObjects();
+            slasher.Hit(creature.m_uid, float.Parse(words[3]));
             break;
         default:
             if (!console.TryRunCommand(line)) Console.WriteLine("unknown command: " + words[0]);

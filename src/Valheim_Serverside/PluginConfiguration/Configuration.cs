@@ -30,6 +30,10 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<string> dvergrTradeMessageWardOn;
         public static ConfigEntry<string> dvergrTradeMessageWardOff;
         public static ConfigEntry<string> dvergrTradeMessageWardMax;
+        public static ConfigEntry<bool> activityLogEnabled;
+        public static ConfigEntry<int> activityLogDays;
+        public static ConfigEntry<float> activityLogMaxMegabytes;
+        public static ConfigEntry<float> activityLogPositionSeconds;
 
         public static void Bind(ConfigFile config)
         {
@@ -79,6 +83,14 @@ namespace Valheim_Serverside.PluginConfiguration
                 "Told to players near a ward that was switched off ({hours}: the hours it is off for)");
             dvergrTradeMessageWardMax = config.Bind("DvergrTrade", "MessageWardMax", "The ward is off for {hours} h, at most {max} h",
                 "Told when a Ward offer would pass the cap ({hours}: the hours it would be off for; {max}: the cap)");
+            activityLogEnabled = config.Bind("ActivityLog", "Enabled", false,
+                "Records player and creature activity, one JSON line an event, to one file a UTC day in <world>.activity beside the world save");
+            activityLogDays = config.Bind("ActivityLog", "Days", 0,
+                "Day files older than this many days are removed; 0 or less keeps every day");
+            activityLogMaxMegabytes = config.Bind("ActivityLog", "MaxMegabytes", 5f,
+                "A day's file stops growing at this many megabytes (only session edges, deaths and creature endings are still written); 0 or less has no cap");
+            activityLogPositionSeconds = config.Bind("ActivityLog", "PositionSeconds", 10f,
+                "Seconds between a player's position lines (an idle player's at most once a minute)");
         }
     }
 }
