@@ -22,7 +22,7 @@ public class ZRpc
         }
     }
 
-    readonly Dictionary<int, RpcMethodBase> m_functions = new();
+    public readonly Dictionary<int, RpcMethodBase> m_functions = new();
 
     /// <summary>Where this end's packages go: the other end's HandlePackage, or a simulated player's record.</summary>
     public Action<ZPackage> m_send;

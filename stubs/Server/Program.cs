@@ -10,7 +10,8 @@
  * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
  * sent on objects are shown. `place`, `remove` and `sneak` make and take away objects, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
- * line to its guard log.
+ * line to its guard log. `rpc NAME METHOD [char] [TEXT]` has NAME send a routed call to
+ * everybody, on its character when `char` is given, with TEXT as its one parameter.
  */
 using System;
 using System.Collections.Concurrent;
@@ -70,6 +71,11 @@ while (true)
             var player = SimulatedPlayer.Join(words[1], words.Length > 2 ? words[2] : "host-" + words[1], Vector3.zero, FejdStartup.s_password);
             if (player.Joined) players[words[1]] = player;
             else Console.WriteLine($"{words[1]} was refused: {player.m_error}");
+            break;
+        case "rpc" when words.Length > 2 && players.TryGetValue(words[1], out var sender):
+            bool onCharacter = words.Length > 3 && words[3] == "char";
+            var text = string.Join(' ', words.Skip(onCharacter ? 4 : 3));
+            sender.SendRouted(ZRoutedRpc.Everybody, onCharacter ? sender.m_character.m_uid : ZDOID.None, words[2], text.Length > 0 ? [text] : []);
             break;
         case "leave" when words.Length > 1 && players.Remove(words[1], out var leaving): leaving.Leave(); break;
         case "move" when words.Length > 4 && players.TryGetValue(words[1], out var mover):

@@ -13,6 +13,7 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<float> messageSecondsPerLine;
         public static ConfigEntry<bool> deathLogEnabled;
         public static ConfigEntry<bool> fixStatCredit;
+        public static ConfigEntry<bool> rpcCensusEnabled;
 
         public static void Bind(ConfigFile config)
         {
@@ -28,6 +29,8 @@ namespace Valheim_Serverside.PluginConfiguration
                 "Writes one JSON line for each player death, with its cause, to <world>.deaths.log beside the world save");
             fixStatCredit = config.Bind("StatCredit", "Fix", false,
                 "Hits on trees, logs and rocks the server owns are handed to the attacking player's game, so that player gets the skill credit for them");
+            rpcCensusEnabled = config.Bind("RpcCensus", "Enabled", false,
+                "Counts the RPCs players' games send that the server's game does not have, per player, and keeps the table in <world>.rpcs.txt beside the world");
         }
     }
 }
