@@ -38,7 +38,7 @@ public class RpcCensusTests
     {
         var alice = Start();
         alice.SendRouted(0, ZDOID.None, "ShowMessage", 1, "hi");
-        alice.SendRouted(0, alice.m_character.m_uid, "RPC_Damage");
+        alice.SendRouted(0, alice.m_character.m_uid, "RPC_Damage", new HitData { m_damage = { m_slash = 1f } });
         alice.SendRouted(0, ZDOID.None, "Mod_Sync", "first call");
         alice.SendRouted(0, alice.m_character.m_uid, "Mod_Sync", "second");
         alice.SendRouted(0, alice.m_character.m_uid, "Mod_Sync", "third");
