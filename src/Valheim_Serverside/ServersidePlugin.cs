@@ -39,7 +39,8 @@ namespace Valheim_Serverside
                 .AddFeature(new StatCredit())
                 .AddFeature(new WorldIndex())
                 .AddFeature(new DvergrTrade())
-                .AddFeature(new ActivityLog());
+                .AddFeature(new ActivityLog())
+                .AddFeature(new RpcCensus());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

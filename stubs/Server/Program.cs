@@ -15,6 +15,8 @@
  * what the player was shown. `equip NAME ITEM` puts an item in a player's right hand, and `attack NAME
  * PREFAB DAMAGE` has a player slash the world's first creature of that prefab (the server making one
  * near the player when there is none).
+ * `rpc NAME METHOD [char] [TEXT]` has NAME send a routed call to
+ * everybody, on its character when `char` is given, with TEXT as its one parameter.
  */
 using System;
 using System.Collections.Concurrent;
@@ -90,6 +92,10 @@ while (true)
             break;
         case "messages" when words.Length > 1 && players.TryGetValue(words[1], out var reader):
             foreach (var (type, text) in reader.Messages()) Console.WriteLine($"{words[1]} was shown ({type}): {text.Replace("\n", " ")}");
+        case "rpc" when words.Length > 2 && players.TryGetValue(words[1], out var sender):
+            bool onCharacter = words.Length > 3 && words[3] == "char";
+            var text = string.Join(' ', words.Skip(onCharacter ? 4 : 3));
+            sender.SendRouted(ZRoutedRpc.Everybody, onCharacter ? sender.m_character.m_uid : ZDOID.None, words[2], text.Length > 0 ? [text] : []);
             break;
         case "leave" when words.Length > 1 && players.Remove(words[1], out var leaving): leaving.Leave(); break;
         case "move" when words.Length > 4 && players.TryGetValue(words[1], out var mover):

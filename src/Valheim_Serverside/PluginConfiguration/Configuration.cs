@@ -34,6 +34,7 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<int> activityLogDays;
         public static ConfigEntry<float> activityLogMaxMegabytes;
         public static ConfigEntry<float> activityLogPositionSeconds;
+        public static ConfigEntry<bool> rpcCensusEnabled;
 
         public static void Bind(ConfigFile config)
         {
@@ -91,6 +92,8 @@ namespace Valheim_Serverside.PluginConfiguration
                 "A day's file stops growing at this many megabytes (only session edges, deaths and creature endings are still written); 0 or less has no cap");
             activityLogPositionSeconds = config.Bind("ActivityLog", "PositionSeconds", 10f,
                 "Seconds between a player's position lines (an idle player's at most once a minute)");
+            rpcCensusEnabled = config.Bind("RpcCensus", "Enabled", false,
+                "Counts the RPCs players' games send that the server's game does not have, per player, and keeps the table in <world>.rpcs.txt beside the world");
         }
     }
 }
