@@ -92,10 +92,11 @@ while (true)
             break;
         case "messages" when words.Length > 1 && players.TryGetValue(words[1], out var reader):
             foreach (var (type, text) in reader.Messages()) Console.WriteLine($"{words[1]} was shown ({type}): {text.Replace("\n", " ")}");
+            break;
         case "rpc" when words.Length > 2 && players.TryGetValue(words[1], out var sender):
             bool onCharacter = words.Length > 3 && words[3] == "char";
-            var text = string.Join(' ', words.Skip(onCharacter ? 4 : 3));
-            sender.SendRouted(ZRoutedRpc.Everybody, onCharacter ? sender.m_character.m_uid : ZDOID.None, words[2], text.Length > 0 ? [text] : []);
+            var payload = string.Join(' ', words.Skip(onCharacter ? 4 : 3));
+            sender.SendRouted(ZRoutedRpc.Everybody, onCharacter ? sender.m_character.m_uid : ZDOID.None, words[2], payload.Length > 0 ? [payload] : []);
             break;
         case "leave" when words.Length > 1 && players.Remove(words[1], out var leaving): leaving.Leave(); break;
         case "move" when words.Length > 4 && players.TryGetValue(words[1], out var mover):
