@@ -4,7 +4,9 @@
  * generator and its objects (zone system, scene, game, network) as the game does, and Stop saves,
  * shuts down and takes them away.
  */
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 public static class DedicatedServer
@@ -37,12 +39,44 @@ public static class DedicatedServer
     }
 }
 
-/// <summary>Stand-in for the game's session object.</summary>
+/// <summary>Stand-in for the game's session object, and its pairing of portals by name: each frame the server
+/// connects every named, unconnected portal to a random unconnected one of the same name (taking both as its
+/// own), and disconnects a portal whose partner is gone or named otherwise.</summary>
 public class Game : MonoBehaviour
 {
     public static Game instance;
 
     void Awake() => instance = this;
+
+    void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        var portals = ZDOMan.instance.m_portals;
+        foreach (var zdo in portals.ToList())
+        {
+            var target = zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal);
+            var tag = zdo.GetString(ZDOVars.s_tag);
+            if (!target.IsNone())
+            {
+                var partner = ZDOMan.instance.GetZDO(target);
+                if (partner != null && partner.GetString(ZDOVars.s_tag) == tag) continue;
+                zdo.SetOwner(ZDOMan.GetSessionID());
+                zdo.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOID.None);
+            }
+            if (tag.Length == 0 || FindRandomUnconnectedPortal(portals, zdo, tag) is not { } other) continue;
+            zdo.SetOwner(ZDOMan.GetSessionID());
+            other.SetOwner(ZDOMan.GetSessionID());
+            zdo.SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_uid);
+            other.SetConnection(ZDOExtraData.ConnectionType.Portal, zdo.m_uid);
+        }
+    }
+
+    /// <summary>A random portal of that name other than skip and not yet connected, or null.</summary>
+    public ZDO FindRandomUnconnectedPortal(List<ZDO> portals, ZDO skip, string tag)
+    {
+        var found = portals.Where(p => p != skip && p.GetString(ZDOVars.s_tag) == tag && p.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone()).ToList();
+        return found.Count == 0 ? null : found[Random.Range(0, found.Count)];
+    }
 
     void OnDestroy()
     {

@@ -16,7 +16,7 @@ public static class Prefabs
         Make("MineRock_Tin", go => go.AddComponent<MineRock>()),
         Make("rock4_copper", go => go.AddComponent<MineRock5>()),
         Make("guard_stone", go => { go.AddComponent<Piece>(); go.AddComponent<PrivateArea>().m_ownerFaction = Character.Faction.Players; }),
-        Make("portal_wood", go => { go.AddComponent<Piece>(); go.AddComponent<TeleportWorld>(); }),
+        Make("portal_wood", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); go.AddComponent<TeleportWorld>(); }),
         Make("BossStone_Eikthyr", go => go.AddComponent<BossStone>()),
         Make("wood_wall", go => go.AddComponent<Piece>()),
         Make("piece_workbench", go => go.AddComponent<Piece>()),

@@ -74,6 +74,18 @@ public class SimulatedPlayer : ISocket
         return zdo;
     }
 
+    /// <summary>This game's copy of an object it holds (from the server's), its data revision raised, for the game to change and send.</summary>
+    public ZDO Edit(ZDOID id)
+    {
+        var stored = ZDOMan.instance.GetZDO(id);
+        var data = new ZPackage();
+        stored.Serialize(data);
+        var zdo = new ZDO(id, stored.GetPosition()) { OwnerRevision = stored.OwnerRevision, DataRevision = stored.DataRevision + 1 };
+        zdo.SetOwnerInternal(stored.GetOwner());
+        zdo.Deserialize(new ZPackage(data.GetArray()));
+        return zdo;
+    }
+
     /// <summary>Calls a method on the server's end of this connection, as a packet from the player's game does.</summary>
     public void Send(string method, params object[] parameters)
     {
@@ -186,4 +198,7 @@ public static class ZDOVars
     public static readonly int s_stamina = "stamina".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_tag = "tag".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_permitted = "permitted".GetStableHashCode();
 }

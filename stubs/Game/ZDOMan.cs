@@ -167,11 +167,11 @@ public class ZDOMan
             if (made) zdo = CreateNewZDO(id, position, 0);
             else if (dataRevision <= zdo.DataRevision && ownerRevision <= zdo.OwnerRevision) continue;
             peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(dataRevision, ownerRevision);
+            zdo.OwnerRevision = ownerRevision;
+            zdo.DataRevision = dataRevision;
             zdo.SetOwnerInternal(owner);
             zdo.InternalSetPosition(position);
             zdo.Deserialize(data);
-            zdo.OwnerRevision = ownerRevision;
-            zdo.DataRevision = dataRevision;
             if (made) AddIfPortal(zdo, zdo.GetPrefab());
         }
     }

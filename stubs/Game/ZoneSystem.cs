@@ -1,7 +1,9 @@
 /*
  * Stand-in for the game's zone system: the 64 m zones that sectors follow, the water level, and the
- * ground and lava at a point (from the world generator's map).
+ * ground and lava at a point (from the world generator's map), and the placed locations (the
+ * start temple at the world's centre).
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
@@ -10,7 +12,20 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
 
-    void Awake() => instance = this;
+    public readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new();
+    public bool LocationsGenerated { get; private set; }
+
+    void Awake()
+    {
+        instance = this;
+        m_locationInstances[GetZone(Vector3.zero)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = "StartTemple" }, m_position = Vector3.zero };
+        LocationsGenerated = true;
+    }
+
+    public ICollection<LocationInstance> GetLocationList() => m_locationInstances.Values;
+
+    public class ZoneLocation { public string m_prefabName = ""; }
+    public struct LocationInstance { public ZoneLocation m_location; public Vector3 m_position; }
 
     public static Vector2s GetZone(Vector3 point) =>
         new(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));

@@ -94,9 +94,11 @@ while (true)
             Console.WriteLine($"{stalled.m_name}'s connection is {(stalled.m_sendQueueSize == 0 ? "free" : "backed up")}");
             break;
         case "die" when words.Length > 1 && players.TryGetValue(words[1], out var dying): dying.Die(); break;
-        // place NAME PREFAB X Z: the player builds an object; remove NAME USER:ID: the player asks for one to be destroyed
+        // place NAME PREFAB X Z [TAG]: the player builds an object (named TAG); remove NAME USER:ID: the player asks for one to be destroyed
         case "place" when words.Length > 4 && players.TryGetValue(words[1], out var builder):
             var placed = builder.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
+            placed.Set(ZDOVars.s_creator, builder.m_uid);
+            if (words.Length > 5) placed.Set(ZDOVars.s_tag, words[5]);
             builder.SendZDOs(placed);
             Console.WriteLine($"placed {words[2]} {placed.m_uid}");
             break;
@@ -105,6 +107,26 @@ while (true)
             ids.Write(1);
             ids.Write(new ZDOID(long.Parse(words[2].Split(':')[0]), uint.Parse(words[2].Split(':')[1])));
             remover.SendRouted(ZRoutedRpc.Everybody, ZDOID.None, "DestroyZDO", ids);
+            break;
+        // rename NAME USER:ID TAG, unbuild NAME USER:ID: the player renames a portal, takes a piece down (routed calls on it)
+        case "rename" when words.Length > 3 && players.TryGetValue(words[1], out var renamer):
+            renamer.SendRouted(ZRoutedRpc.Everybody, Id(words[2]), "RPC_SetTag", words[3]);
+            break;
+        case "unbuild" when words.Length > 2 && players.TryGetValue(words[1], out var unbuilder):
+            unbuilder.SendRouted(ZRoutedRpc.Everybody, Id(words[2]), "RPC_Remove");
+            break;
+        // permit NAME USER:ID OTHER: the player's game puts OTHER on its ward's list; seen NAME USER:ID: the object as NAME's game was last sent it
+        case "permit" when words.Length > 3 && players.TryGetValue(words[1], out var warder) && players.TryGetValue(words[3], out var other):
+            var ward = warder.Edit(Id(words[2]));
+            int slots = ward.GetInt(ZDOVars.s_permitted);
+            ward.Set(("pu_id" + slots).GetStableHashCode(), other.m_uid);
+            ward.Set(ZDOVars.s_permitted, slots + 1);
+            warder.SendZDOs(ward);
+            break;
+        case "seen" when words.Length > 2 && players.TryGetValue(words[1], out var seer):
+            var copy = seer.m_zdos.GetValueOrDefault(Id(words[2]));
+            Console.WriteLine(copy == null ? $"{seer.m_name}'s game has no {words[2]}" : $"{seer.m_name}'s game has {words[2]} named '{copy.GetString(ZDOVars.s_tag)}', connected to {copy.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)}"
+                + $"; last message: {seer.Messages().LastOrDefault().text ?? "none"}");
             break;
         // sneak PREFAB X Z: an object put into the store past the methods that report new objects
         case "sneak" when words.Length > 3:
@@ -131,3 +153,5 @@ end:
 DedicatedServer.Stop();
 Application.Quit();
 return 0;
+
+static ZDOID Id(string word) => new(long.Parse(word.Split(':')[0]), uint.Parse(word.Split(':')[1]));

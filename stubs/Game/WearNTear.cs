@@ -1,0 +1,35 @@
+/*
+ * Stand-in for the game's WearNTear, a building piece's health: its owner takes a hit's damage off
+ * the health in its ZDO (routed "RPC_Damage") and takes the piece away at 0 or on a routed
+ * "RPC_Remove".
+ */
+using UnityEngine;
+
+public class WearNTear : MonoBehaviour
+{
+    public float m_health = 100f;
+    public ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+        m_nview.Register("RPC_Remove", RPC_Remove);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage() - hit.m_damage.m_chop - hit.m_damage.m_pickaxe;
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        ZLog.Log($"{name} {m_nview.GetZDO().m_uid} takes a hit on the server: {health} left");
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
+
+    public void RPC_Remove(long sender)
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        ZLog.Log($"{name} {m_nview.GetZDO().m_uid} is taken down on the server");
+        ZNetScene.instance.Destroy(gameObject);
+    }
+}
