@@ -1,6 +1,7 @@
 /*
- * Stand-in for the game's ward: the faction that owns it (a player's ward is Players), its radius, its enabled flag (kept in its ZDO) and the protection
- * it gives while enabled, which CheckInPrivateArea reads for a point.
+ * Stand-in for the game's ward: the faction that owns it (a player's ward is Players), its radius,
+ * its enabled flag and list of permitted players ("permitted" the count, "pu_id0"... the ids) kept
+ * in its ZDO, and the protection it gives while enabled, which CheckInPrivateArea reads for a point.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +10,7 @@ using UnityEngine;
 public class PrivateArea : MonoBehaviour
 {
     public Character.Faction m_ownerFaction;
-    public float m_radius = 10f;
+    public float m_radius = 32f;
     static readonly List<PrivateArea> s_allAreas = new();
     ZNetView m_nview;
 

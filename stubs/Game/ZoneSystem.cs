@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's zone system: the 64 m zones that sectors follow, the water level, the
- * ground and lava at a point (from the world generator's map), and the locations (a camp, a
- * dungeon entrance) placed in the world, one per zone. The stand-in places a catalogue location on
- * demand (PlaceLocation), making its objects on the ground there.
+ * ground and lava at a point (from the world generator's map), and the locations (the start temple
+ * at the world's centre, a camp, a dungeon entrance) placed in the world, one per zone. The
+ * stand-in places a catalogue location on demand (PlaceLocation), making its objects on the ground there.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,11 +29,14 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new();
+    public bool LocationsGenerated { get; private set; }
 
     void Awake()
     {
         instance = this;
         Physics.s_terrain = (x, z) => GetGroundHeight(new Vector3(x, 0f, z));
+        m_locationInstances[GetZone(Vector3.zero)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = "StartTemple" }, m_position = Vector3.zero, m_placed = true };
+        LocationsGenerated = true;
     }
 
     void OnDestroy()
