@@ -37,7 +37,8 @@ namespace Valheim_Serverside
                 .AddFeature(new PublicWithoutPassword())
                 .AddFeature(new DeathLog())
                 .AddFeature(new StatCredit())
-                .AddFeature(new WorldIndex());
+                .AddFeature(new WorldIndex())
+                .AddFeature(new WardGuard());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

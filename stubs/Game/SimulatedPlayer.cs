@@ -186,4 +186,12 @@ public static class ZDOVars
     public static readonly int s_stamina = "stamina".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
+    public static readonly int s_permitted = "permitted".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_owner = "owner".GetStableHashCode();
+    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_TCData = "TCData".GetStableHashCode();
 }

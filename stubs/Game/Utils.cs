@@ -1,6 +1,8 @@
 /*
  * Stand-in for the game's small helpers.
  */
+using System.IO;
+using System.IO.Compression;
 using UnityEngine;
 
 public static class Utils
@@ -11,5 +13,19 @@ public static class Utils
         var name = gameObject.name;
         var clone = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
         return clone >= 0 ? name[..clone] : name;
+    }
+
+    public static byte[] Compress(byte[] data)
+    {
+        var output = new MemoryStream();
+        using (var gzip = new GZipStream(output, CompressionLevel.Fastest)) gzip.Write(data, 0, data.Length);
+        return output.ToArray();
+    }
+
+    public static byte[] Decompress(byte[] data)
+    {
+        var output = new MemoryStream();
+        using (var gzip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress)) gzip.CopyTo(output);
+        return output.ToArray();
     }
 }

@@ -9,7 +9,7 @@ using UnityEngine;
 
 public class ZPackage
 {
-    MemoryStream m_stream = new();
+    public MemoryStream m_stream = new();
     BinaryWriter m_writer;
     BinaryReader m_reader;
 

@@ -118,6 +118,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() =>
             m_components.OfType<T>().Concat(transform.m_children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>();
         public T GetComponentInParent<T>() => GetComponent<T>() is { } own && own is not null ? own : transform.parent != null ? transform.parent.gameObject.GetComponentInParent<T>() : default;
 
         /// <summary>A deep copy of this object's components (their fields copied) and children, put into target.</summary>
@@ -162,6 +163,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => GetComponentInParent<T>();
 
         internal void InvokeMessage(string message) =>
             GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(this, null);

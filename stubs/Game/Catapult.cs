@@ -1,0 +1,8 @@
+/*
+ * Stand-in for the game's catapult component.
+ */
+using UnityEngine;
+
+public class Catapult : MonoBehaviour
+{
+}

@@ -1,0 +1,8 @@
+/*
+ * Stand-in for the game's item stand component.
+ */
+using UnityEngine;
+
+public class ItemStand : MonoBehaviour
+{
+}

@@ -1,0 +1,8 @@
+/*
+ * Stand-in for the game's map table component.
+ */
+using UnityEngine;
+
+public class MapTable : MonoBehaviour
+{
+}

@@ -1,0 +1,8 @@
+/*
+ * Stand-in for the game's smelter component.
+ */
+using UnityEngine;
+
+public class Smelter : MonoBehaviour
+{
+}

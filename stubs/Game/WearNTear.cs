@@ -1,0 +1,35 @@
+/*
+ * Stand-in for the game's WearNTear, a build piece's health: its owner takes a hit's damage off the
+ * health in its ZDO (routed as "RPC_Damage") and destroys the piece at 0; "RPC_Remove" is a player's
+ * taking it down, done by its owner.
+ */
+using UnityEngine;
+
+public class WearNTear : MonoBehaviour
+{
+    public float m_health = 100f;
+    public ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+        m_nview.Register("RPC_Remove", RPC_Remove);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        var d = hit.m_damage;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - d.GetTotalDamage() - d.m_chop - d.m_pickaxe;
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) Destroy(hit);
+    }
+
+    public void RPC_Remove(long sender)
+    {
+        if (m_nview.IsValid() && m_nview.IsOwner()) Destroy();
+    }
+
+    public void Destroy(HitData hitData = null, bool blockDrop = false) => ZNetScene.instance.Destroy(gameObject);
+}
