@@ -18,7 +18,9 @@ public static class Prefabs
         Make("guard_stone", go => { go.AddComponent<Piece>(); go.AddComponent<PrivateArea>().m_ownerFaction = Character.Faction.Players; }),
         Make("portal_wood", go => { go.AddComponent<Piece>(); go.AddComponent<TeleportWorld>(); }),
         Make("BossStone_Eikthyr", go => go.AddComponent<BossStone>()),
-        Make("wood_wall", go => go.AddComponent<Piece>()),
+        Make("wood_wall", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); }),
+        Make("piece_chest_wood", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); go.AddComponent<Container>(); }),
+        Make("_TerrainCompiler", go => go.AddComponent<TerrainComp>()),
         Make("piece_workbench", go => go.AddComponent<Piece>()),
     };
 
