@@ -8,7 +8,8 @@
  * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send. `hit NAME
  * PREFAB [DAMAGE]` has a player hit the world's first object of that prefab (making one when there
  * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
- * sent on objects are shown. `place`, `remove` and `sneak` make and take away objects, `index` and
+ * sent on objects are shown. `place` (a piece with its builder, a ward switched on), `remove` and
+ * `sneak` make and take away objects, `open NAME PREFAB` asks to open a chest, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
  * line to its guard log.
  */
@@ -54,7 +55,13 @@ while (true)
     foreach (var p in players.Values)
         for (int n = shown.GetValueOrDefault(p); n < p.m_routed.Count; shown[p] = ++n)
             if (p.m_routed[n] is { m_targetZDO: var on } call && !on.IsNone())
-                Console.WriteLine($"{p.m_name}'s game was sent {(call.m_methodHash == "Hit".GetStableHashCode() ? "Hit" : "RPC_Damage")} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
+                Console.WriteLine($"{p.m_name}'s game was sent {new[] { "Hit", "RPC_RequestOpen", "RPC_OpenResponse" }.FirstOrDefault(m => m.GetStableHashCode() == call.m_methodHash) ?? "RPC_Damage"} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
+            else if (p.m_routed[n].m_methodHash == "ShowMessage".GetStableHashCode())
+            {
+                var message = p.m_routed[n].m_parameters;
+                message.SetPos(4);
+                Console.WriteLine($"{p.m_name} is shown: {message.ReadString().Replace('\n', ' ')}");
+            }
     if (!lines.TryTake(out var line, (int)Math.Max(1, (stepped - clock.Elapsed.TotalSeconds) * 1000)))
     {
         if (lines.IsCompleted) break;
@@ -97,8 +104,14 @@ while (true)
         // place NAME PREFAB X Z: the player builds an object; remove NAME USER:ID: the player asks for one to be destroyed
         case "place" when words.Length > 4 && players.TryGetValue(words[1], out var builder):
             var placed = builder.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
+            if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<Piece>() != null) placed.Set(ZDOVars.s_creator, builder.m_uid);
+            if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<PrivateArea>() != null) { placed.Set(ZDOVars.s_creatorName, builder.m_name); placed.Set(ZDOVars.s_enabled, true); }
             builder.SendZDOs(placed);
             Console.WriteLine($"placed {words[2]} {placed.m_uid}");
+            break;
+        // open NAME PREFAB: the player asks to open the world's first object of that prefab
+        case "open" when words.Length > 2 && players.TryGetValue(words[1], out var opener) && ZDOMan.instance.m_objectsByID.Values.FirstOrDefault(z => z.GetPrefab() == words[2].GetStableHashCode()) is { } box:
+            opener.SendRouted(ZRoutedRpc.Everybody, box.m_uid, "RPC_RequestOpen", opener.m_uid);
             break;
         case "remove" when words.Length > 2 && players.TryGetValue(words[1], out var remover):
             var ids = new ZPackage();
