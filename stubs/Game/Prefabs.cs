@@ -21,6 +21,9 @@ public static class Prefabs
         Make("wood_wall", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); }),
         Make("piece_chest_wood", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); go.AddComponent<Container>(); }),
         Make("_TerrainCompiler", go => go.AddComponent<TerrainComp>()),
+        Make("Player_tombstone", go => { go.AddComponent<TombStone>(); go.AddComponent<Container>().m_checkGuardStone = false; }),
+        Make("Cart", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); go.AddComponent<Vagon>(); go.AddComponent<Container>().m_checkGuardStone = false; }),
+        Make("Boar", go => { go.AddComponent<Character>().m_health = 40f; go.AddComponent<Tameable>(); }),
         Make("piece_workbench", go => go.AddComponent<Piece>()),
     };
 

@@ -187,4 +187,48 @@ public class WardGuardTests
         PlayerLoop.Step(0.05f);
         Assert.False(second.GetBool(ZDOVars.s_enabled));
     }
+
+    [Fact]
+    public void AnotherPlayersTombstoneStaysShutToThoseNotOnTheListsOfItsOwnersWards()
+    {
+        var (alice, bob) = Start(("WardGuard.Tombstones", "On"));
+        var carol = TestServer.Join("carol");
+        Build(alice, "guard_stone", 100, 100, true, bob);
+        var tomb = ZDOMan.instance.CreateNewZDO(new Vector3(3, 0, 0), "Player_tombstone".GetStableHashCode());
+        tomb.Set(ZDOVars.s_owner, alice.m_uid);
+        PlayerLoop.Step(0.05f);
+        foreach (var p in new[] { bob, carol }) p.SendRouted(ZRoutedRpc.Everybody, tomb.m_uid, "RPC_RequestOpen", p.m_uid);
+        PlayerLoop.Step(0.05f);
+        Assert.True(bob.RoutedCalls("RPC_OpenResponse").Single().ReadBool());
+        Assert.False(carol.RoutedCalls("RPC_OpenResponse").Single().ReadBool());
+        Assert.Contains(carol.Messages(), m => m.text.StartsWith("This tombstone is not yours"));
+    }
+
+    [Fact]
+    public void ACartIsNotHandedToAPlayerOffItsBuildersSide()
+    {
+        var (alice, bob) = Start(("WardGuard.Vehicles", "On"));
+        var cart = Build(alice, "Cart", 3, 0);
+        bob.SendRouted(ZRoutedRpc.Everybody, cart.m_uid, "RPC_RequestOwn");
+        PlayerLoop.Step(0.05f);
+        Assert.Equal(ZDOMan.GetSessionID(), cart.GetOwner());
+        Assert.Single(bob.RoutedCalls("RPC_RequestDenied"));
+        alice.SendRouted(ZRoutedRpc.Everybody, cart.m_uid, "RPC_RequestOwn");
+        PlayerLoop.Step(0.05f);
+        Assert.Equal(alice.m_uid, cart.GetOwner());
+    }
+
+    [Fact]
+    public void ATamedAnimalInsideAWardIsNotHitByAPlayerOffItsList()
+    {
+        var (alice, bob) = Start(("WardGuard.TamedAnimals", "On"));
+        Build(alice, "guard_stone", 0, 0);
+        var boar = ZDOMan.instance.CreateNewZDO(new Vector3(3, 0, 0), "Boar".GetStableHashCode());
+        boar.Set(ZDOVars.s_tamed, true);
+        PlayerLoop.Step(0.05f);
+        foreach (var p in new[] { bob, alice })
+            p.SendRouted(ZRoutedRpc.Everybody, boar.m_uid, "RPC_Damage", new HitData { m_damage = { m_slash = 10 }, m_attacker = p.m_character.m_uid });
+        PlayerLoop.Step(0.05f);
+        Assert.Equal(30f, boar.GetFloat(ZDOVars.s_health, 40f));
+    }
 }
