@@ -41,7 +41,8 @@ namespace Valheim_Serverside
                 .AddFeature(new DvergrTrade())
                 .AddFeature(new ActivityLog())
                 .AddFeature(new RpcCensus())
-                .AddFeature(new PortalLock());
+                .AddFeature(new PortalLock())
+                .AddFeature(new WardGuard());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

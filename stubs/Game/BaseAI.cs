@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's creature mind: whether it is aggravated (kept in its ZDO), set by the
- * call a player's game routes to it (RPC_SetAggravated, with the reason as a number).
+ * call a player's game routes to it (RPC_SetAggravated, with the reason as a number), and the
+ * creature it is after.
  */
 using UnityEngine;
 
@@ -21,4 +22,6 @@ public class BaseAI : MonoBehaviour
     {
         if (m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_aggravated, aggro);
     }
+
+    public Character GetTargetCreature() => null;
 }

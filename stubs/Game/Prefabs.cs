@@ -18,7 +18,12 @@ public static class Prefabs
         Make("guard_stone", go => { go.AddComponent<Piece>(); go.AddComponent<PrivateArea>().m_ownerFaction = Character.Faction.Players; }),
         Make("portal_wood", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); go.AddComponent<TeleportWorld>(); }),
         Make("BossStone_Eikthyr", go => go.AddComponent<BossStone>()),
-        Make("wood_wall", go => go.AddComponent<Piece>()),
+        Make("wood_wall", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); }),
+        Make("piece_chest_wood", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); go.AddComponent<Container>(); }),
+        Make("_TerrainCompiler", go => go.AddComponent<TerrainComp>()),
+        Make("Player_tombstone", go => { go.AddComponent<TombStone>(); go.AddComponent<Container>().m_checkGuardStone = false; }),
+        Make("Cart", go => { go.AddComponent<Piece>(); go.AddComponent<WearNTear>(); go.AddComponent<Vagon>(); go.AddComponent<Container>().m_checkGuardStone = false; }),
+        Make("Boar", go => { go.AddComponent<Character>().m_health = 40f; go.AddComponent<Tameable>(); }),
         Make("piece_workbench", go => go.AddComponent<Piece>()),
         Make("dverger_guardstone", go =>
         {
@@ -32,7 +37,6 @@ public static class Prefabs
             go.AddComponent<Character>().m_faction = Character.Faction.Dverger;
             go.AddComponent<BaseAI>();
         }),
-        Make("Boar", go => go.AddComponent<Character>().m_health = 10f),
         Make("Boar_ragdoll"),
         .. Items(),
     ];

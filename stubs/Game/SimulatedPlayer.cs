@@ -161,7 +161,7 @@ public class SimulatedPlayer : ISocket
     public bool OpenContainer(ZDOID container)
     {
         int before = m_routed.Count;
-        SendRouted(ZNet.GetUID(), container, "RequestOpen", m_uid);
+        SendRouted(ZNet.GetUID(), container, "RPC_RequestOpen", m_uid);
         var answer = m_routed.Skip(before).LastOrDefault(r => r.m_methodHash == "RPC_OpenResponse".GetStableHashCode());
         answer?.m_parameters.SetPos(0);
         return answer != null && answer.m_parameters.ReadBool();
@@ -269,4 +269,8 @@ public static class ZDOVars
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();
+    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
+    public static readonly int s_owner = "owner".GetStableHashCode();
+    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
+    public static readonly int s_TCData = "TCData".GetStableHashCode();
 }

@@ -1,7 +1,7 @@
 /*
- * Stand-in for the game's WearNTear, a building piece's health: its owner takes a hit's damage off
- * the health in its ZDO (routed "RPC_Damage") and takes the piece away at 0 or on a routed
- * "RPC_Remove".
+ * Stand-in for the game's WearNTear, a build piece's health: its owner takes a hit's damage off the
+ * health in its ZDO (routed as "RPC_Damage") and destroys the piece at 0; "RPC_Remove" is a player's
+ * taking it down, done by its owner.
  */
 using UnityEngine;
 
@@ -26,13 +26,15 @@ public class WearNTear : MonoBehaviour
         float health = GetHealth() - hit.GetTotalDamage() - hit.m_damage.m_chop - hit.m_damage.m_pickaxe;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         ZLog.Log($"{name} {m_nview.GetZDO().m_uid} takes a hit on the server: {health} left");
-        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+        if (health <= 0f) Destroy(hit);
     }
 
     public void RPC_Remove(long sender)
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
         ZLog.Log($"{name} {m_nview.GetZDO().m_uid} is taken down on the server");
-        ZNetScene.instance.Destroy(gameObject);
+        Destroy();
     }
+
+    public void Destroy(HitData hitData = null, bool blockDrop = false) => ZNetScene.instance.Destroy(gameObject);
 }

@@ -8,7 +8,8 @@
  * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send. `hit NAME
  * PREFAB [DAMAGE]` has a player hit the world's first object of that prefab (making one when there
  * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
- * sent on objects are shown. `place`, `remove` and `sneak` make and take away objects, `index` and
+ * sent on objects are shown. `place` (a piece with its builder, a ward switched on), `remove` and
+ * `sneak` make and take away objects, `open NAME PREFAB` asks to open a chest, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
  * line to its guard log. `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
  * player open the nearest trade chest and close it with those items put in; `messages NAME` prints
@@ -61,7 +62,13 @@ while (true)
     foreach (var p in players.Values)
         for (int n = shown.GetValueOrDefault(p); n < p.m_routed.Count; shown[p] = ++n)
             if (p.m_routed[n] is { m_targetZDO: var on } call && !on.IsNone())
-                Console.WriteLine($"{p.m_name}'s game was sent {(call.m_methodHash == "Hit".GetStableHashCode() ? "Hit" : "RPC_Damage")} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
+                Console.WriteLine($"{p.m_name}'s game was sent {new[] { "Hit", "RPC_RequestOpen", "RPC_OpenResponse" }.FirstOrDefault(m => m.GetStableHashCode() == call.m_methodHash) ?? "RPC_Damage"} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
+            else if (p.m_routed[n].m_methodHash == "ShowMessage".GetStableHashCode())
+            {
+                var message = p.m_routed[n].m_parameters;
+                message.SetPos(4);
+                Console.WriteLine($"{p.m_name} is shown: {message.ReadString().Replace('\n', ' ')}");
+            }
     if (!lines.TryTake(out var line, (int)Math.Max(1, (stepped - clock.Elapsed.TotalSeconds) * 1000)))
     {
         if (lines.IsCompleted) break;
@@ -82,7 +89,7 @@ while (true)
             var camp = ZoneSystem.instance.PlaceLocation(words.Length > 3 ? words[3] : "Mistlands_DvergrCamp", new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), 0f, float.Parse(words[2], CultureInfo.InvariantCulture)));
             Console.WriteLine($"camp placed at {camp}");
             break;
-        case "open" when words.Length > 1 && players.TryGetValue(words[1], out var opener):
+        case "open" when words.Length == 2 && players.TryGetValue(words[1], out var opener):
             var chest = opener.Nearest("TreasureChest_dvergrtown");
             Console.WriteLine(chest != null && opener.OpenContainer(chest.m_uid) ? $"{words[1]} opened the chest at {chest.GetPosition()}" : $"{words[1]} cannot open a chest");
             break;
@@ -124,10 +131,15 @@ while (true)
         // place NAME PREFAB X Z [TAG]: the player builds an object (named TAG); remove NAME USER:ID: the player asks for one to be destroyed
         case "place" when words.Length > 4 && players.TryGetValue(words[1], out var builder):
             var placed = builder.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
-            placed.Set(ZDOVars.s_creator, builder.m_uid);
+            if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<Piece>() != null) placed.Set(ZDOVars.s_creator, builder.m_uid);
+            if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<PrivateArea>() != null) { placed.Set(ZDOVars.s_creatorName, builder.m_name); placed.Set(ZDOVars.s_enabled, true); }
             if (words.Length > 5) placed.Set(ZDOVars.s_tag, words[5]);
             builder.SendZDOs(placed);
             Console.WriteLine($"placed {words[2]} {placed.m_uid}");
+            break;
+        // open NAME PREFAB: the player asks to open the world's first object of that prefab
+        case "open" when words.Length > 2 && players.TryGetValue(words[1], out var opener) && ZDOMan.instance.m_objectsByID.Values.FirstOrDefault(z => z.GetPrefab() == words[2].GetStableHashCode()) is { } box:
+            opener.SendRouted(ZRoutedRpc.Everybody, box.m_uid, "RPC_RequestOpen", opener.m_uid);
             break;
         case "remove" when words.Length > 2 && players.TryGetValue(words[1], out var remover):
             var ids = new ZPackage();

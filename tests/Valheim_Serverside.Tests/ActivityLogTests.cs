@@ -47,6 +47,7 @@ public class ActivityLogTests
         a.MoveTo(new Vector3(4, 0, 0));
         Set(a, ZDOVars.s_rightItem, "Club".GetStableHashCode());
         var boar = ZDOMan.instance.CreateNewZDO(new Vector3(6, 0, 0), "Boar".GetStableHashCode());
+        boar.Set(ZDOVars.s_health, 10f);
         PlayerLoop.Run(1f);
         a.Hit(boar.m_uid, 4);
         a.Hit(boar.m_uid, 7);
