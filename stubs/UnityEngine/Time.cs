@@ -10,8 +10,10 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
+        // kept as doubles and read as floats, as Unity does, so many short frames add up to the time that passed
+        internal static double s_time, s_realtime;
+        public static float time => (float)s_time;
+        public static float realtimeSinceStartup => (float)s_realtime;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime => realtimeSinceStartup;
         public static int frameCount { get; internal set; }
@@ -22,8 +24,8 @@ namespace UnityEngine
         public static void Step(float seconds)
         {
             Time.deltaTime = seconds;
-            Time.time += seconds;
-            Time.realtimeSinceStartup += seconds;
+            Time.s_time += seconds;
+            Time.s_realtime += seconds;
             Time.frameCount++;
             foreach (var behaviour in MonoBehaviour.s_live.ToList())
             {
