@@ -40,7 +40,8 @@ namespace Valheim_Serverside
                 .AddFeature(new WorldIndex())
                 .AddFeature(new DvergrTrade())
                 .AddFeature(new ActivityLog())
-                .AddFeature(new RpcCensus());
+                .AddFeature(new RpcCensus())
+                .AddFeature(new WebMap());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

@@ -126,8 +126,17 @@ public class SimulatedPlayer : ISocket
     {
         m_character.InternalSetPosition(position);
         m_character.IncreaseDataRevision();
-        m_peer.m_refPos = position;
         SendZDOs(m_character);
+        Send("RefPos", position, m_publicPosition);
+    }
+
+    /// <summary>Whether this player shows its position on the map, sent with each move.</summary>
+    public bool m_publicPosition = true;
+
+    public void ShowPosition(bool show)
+    {
+        m_publicPosition = show;
+        Send("RefPos", m_character.GetPosition(), show);
     }
 
     /// <summary>The character dies, as the game does it: health 0 and the dead flag sent, then the OnDeath call.</summary>
@@ -255,4 +264,5 @@ public static class ZDOVars
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
+    public static readonly int s_tag = "tag".GetStableHashCode();
 }

@@ -98,6 +98,16 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         peer.m_rpc.Register("Disconnect", RPC_Disconnect);
         peer.m_rpc.Register<ZDOID>("CharacterID", RPC_CharacterID);
+        peer.m_rpc.Register<Vector3, bool>("RefPos", RPC_RefPos);
+    }
+
+    /// <summary>A player's game tells where it is and whether it shows its position on the map.</summary>
+    void RPC_RefPos(ZRpc rpc, Vector3 pos, bool publicRefPos)
+    {
+        var peer = GetPeer(rpc);
+        if (peer == null) return;
+        peer.m_refPos = pos;
+        peer.m_publicRefPos = publicRefPos;
     }
 
     void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)

@@ -2,9 +2,10 @@
  * Stand-in for the game's zone system: the 64 m zones that sectors follow, the water level, the
  * ground and lava at a point (from the world generator's map), and the locations (a camp, a
  * dungeon entrance) placed in the world, one per zone. The stand-in places a catalogue location on
- * demand (PlaceLocation), making its objects on the ground there.
+ * demand (PlaceLocation), making its objects on the ground there; and the world's global keys.
  */
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class ZoneSystem : MonoBehaviour
@@ -19,6 +20,7 @@ public class ZoneSystem : MonoBehaviour
         public Heightmap.Biome m_biome;
         /// <summary>The stand-in's: the prefabs the location is made of, by their offset from its centre.</summary>
         public List<(string prefab, Vector3 offset)> m_objects = new();
+        public bool m_unique, m_iconPlaced, m_iconAlways;
     }
 
     public struct LocationInstance
@@ -29,6 +31,7 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new();
+    readonly HashSet<string> m_globalKeys = new();
 
     void Awake()
     {
@@ -58,6 +61,8 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
 
     public ICollection<LocationInstance> GetLocationList() => m_locationInstances.Values;
+
+    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 
     /// <summary>The stand-in's: registers the catalogue's location at the point (on the ground) and makes its objects, owned by the server; a location's wards stand switched on.</summary>
     public Vector3 PlaceLocation(string name, Vector3 point)

@@ -10,7 +10,8 @@
  * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
  * sent on objects are shown. `place`, `remove` and `sneak` make and take away objects, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
- * line to its guard log. `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
+ * line to its guard log; `hide NAME` has a player hide (or show) its position on the map.
+ * `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
  * player open the nearest trade chest and close it with those items put in; `messages NAME` prints
  * what the player was shown. `equip NAME ITEM` puts an item in a player's right hand, and `attack NAME
  * PREFAB DAMAGE` has a player slash the world's first creature of that prefab (the server making one
@@ -121,9 +122,15 @@ while (true)
             Console.WriteLine($"{stalled.m_name}'s connection is {(stalled.m_sendQueueSize == 0 ? "free" : "backed up")}");
             break;
         case "die" when words.Length > 1 && players.TryGetValue(words[1], out var dying): dying.Die(); break;
-        // place NAME PREFAB X Z: the player builds an object; remove NAME USER:ID: the player asks for one to be destroyed
+        case "hide" when words.Length > 1 && players.TryGetValue(words[1], out var hider):
+            hider.ShowPosition(!hider.m_publicPosition);
+            Console.WriteLine($"{hider.m_name} {(hider.m_publicPosition ? "shows" : "hides")} its position");
+            break;
+        // place NAME PREFAB X Z [TAG]: the player builds an object (TAG: a portal's name); remove NAME USER:ID: the player asks for one to be destroyed
         case "place" when words.Length > 4 && players.TryGetValue(words[1], out var builder):
             var placed = builder.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
+            placed.Set(ZDOVars.s_creator, builder.m_uid);
+            if (words.Length > 5) placed.Set(ZDOVars.s_tag, words[5]);
             builder.SendZDOs(placed);
             Console.WriteLine($"placed {words[2]} {placed.m_uid}");
             break;

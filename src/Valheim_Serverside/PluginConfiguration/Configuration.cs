@@ -35,6 +35,17 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<float> activityLogMaxMegabytes;
         public static ConfigEntry<float> activityLogPositionSeconds;
         public static ConfigEntry<bool> rpcCensusEnabled;
+        public static ConfigEntry<bool> webMapEnabled;
+        public static ConfigEntry<string> webMapDirectory;
+        public static ConfigEntry<string> webMapPublicDirectory;
+        public static ConfigEntry<float> webMapInterval;
+        public static ConfigEntry<float> webMapExploreRadius;
+        public static ConfigEntry<bool> webMapOnlyPublicPositions;
+        public static ConfigEntry<bool> webMapPlaces;
+        public static ConfigEntry<string> webMapPortalPrefix;
+        public static ConfigEntry<bool> webMapBases;
+        public static ConfigEntry<int> webMapBaseCell;
+        public static ConfigEntry<int> webMapBaseMinPieces;
 
         public static void Bind(ConfigFile config)
         {
@@ -94,6 +105,28 @@ namespace Valheim_Serverside.PluginConfiguration
                 "Seconds between a player's position lines (an idle player's at most once a minute)");
             rpcCensusEnabled = config.Bind("RpcCensus", "Enabled", false,
                 "Counts the RPCs players' games send that the server's game does not have, per player, and keeps the table in <world>.rpcs.txt beside the world");
+            webMapEnabled = config.Bind("WebMap", "Enabled", false,
+                "Records the cells each account has walked near and writes JSON files for a website (live.json, places.json, explored/<account>.bin)");
+            webMapDirectory = config.Bind("WebMap", "Directory", "",
+                "Folder for places.json and the explored maps; empty uses <world>.webmap beside the world saves");
+            webMapPublicDirectory = config.Bind("WebMap", "PublicDirectory", "",
+                "Folder for live.json; empty uses \"public\" inside the web map folder");
+            webMapInterval = config.Bind("WebMap", "Interval", 10f,
+                "Seconds between writes of live.json");
+            webMapExploreRadius = config.Bind("WebMap", "ExploreRadius", 100f,
+                "Metres around a player that count as explored (cells of 12 m; at least one cell)");
+            webMapOnlyPublicPositions = config.Bind("WebMap", "OnlyPublicPositions", true,
+                "live.json lists only the players who show their position on the map; off lists every player online");
+            webMapPlaces = config.Bind("WebMap", "Places", true,
+                "Writes places.json with the world's places (location instances) and the defeated bosses");
+            webMapPortalPrefix = config.Bind("WebMap", "PortalPrefix", "",
+                "live.json lists the portals whose names start with this text; empty lists none");
+            webMapBases = config.Bind("WebMap", "Bases", true,
+                "live.json lists the squares with many built pieces (bases)");
+            webMapBaseCell = config.Bind("WebMap", "BaseCell", 64,
+                "Size in metres of the squares that built pieces are counted in");
+            webMapBaseMinPieces = config.Bind("WebMap", "BaseMinPieces", 10,
+                "Built pieces a square needs to be listed as a base");
         }
     }
 }
