@@ -126,8 +126,8 @@ public class SimulatedPlayer : ISocket
     {
         m_character.InternalSetPosition(position);
         m_character.IncreaseDataRevision();
-        SendZDOs(m_character);
         Send("RefPos", position, m_publicPosition);
+        SendZDOs(m_character);
     }
 
     /// <summary>Whether this player shows its position on the map, sent with each move.</summary>
