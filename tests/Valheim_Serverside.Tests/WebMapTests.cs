@@ -73,6 +73,7 @@ public class WebMapTests
         foreach (var x in new[] { 10, 20, 30 }) Build(alice, "wood_wall", x, 10);
         Build(bob, "wood_wall", 500, 500);
         bob.ShowPosition(false);
+        ZoneSystem.instance.PlaceLocation("Mistlands_DvergrCamp", new Vector3(-640, 0, 900));
         for (var i = 1; i <= 3; i++)
         {
             alice.MoveTo(new Vector3(i * 120, 40, 0));
@@ -89,8 +90,8 @@ public class WebMapTests
         Assert.Equal("pub_home", Assert.Single(live.GetProperty("portals").EnumerateArray()).GetProperty("t").GetString());
         var @base = Assert.Single(live.GetProperty("bases").GetProperty("cells").EnumerateArray());
         Assert.Equal((0, 0, 3), (@base.GetProperty("i").GetInt32(), @base.GetProperty("j").GetInt32(), @base.GetProperty("n").GetInt32()));
-        var places = Json(Path.Combine(Dir, "places.json")).GetProperty("places").EnumerateArray().Select(p => p.GetProperty("n").GetString());
-        Assert.Equal(["StartTemple", "Eikthyrnir", "Crypt2"], places);
+        var place = Assert.Single(Json(Path.Combine(Dir, "places.json")).GetProperty("places").EnumerateArray());
+        Assert.Equal(("Mistlands_DvergrCamp", -640, 900), (place.GetProperty("n").GetString(), place.GetProperty("x").GetInt32(), place.GetProperty("z").GetInt32()));
 
         ZNet.instance.SaveWorld(true);
         var aliceCells = int.Parse(Index("host-alice")[2]);
