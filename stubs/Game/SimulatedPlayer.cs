@@ -138,8 +138,17 @@ public class SimulatedPlayer : ISocket
     {
         m_character.InternalSetPosition(position);
         m_character.IncreaseDataRevision();
-        m_peer.m_refPos = position;
+        Send("RefPos", position, m_publicPosition);
         SendZDOs(m_character);
+    }
+
+    /// <summary>Whether this player shows its position on the map, sent with each move.</summary>
+    public bool m_publicPosition = true;
+
+    public void ShowPosition(bool show)
+    {
+        m_publicPosition = show;
+        Send("RefPos", m_character.GetPosition(), show);
     }
 
     /// <summary>The character dies, as the game does it: health 0 and the dead flag sent, then the OnDeath call.</summary>

@@ -11,7 +11,8 @@
  * sent on objects are shown. `place` (a piece with its builder, a ward switched on), `remove` and
  * `sneak` make and take away objects, `open NAME PREFAB` asks to open a chest, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
- * line to its guard log. `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
+ * line to its guard log; `hide NAME` has a player hide (or show) its position on the map.
+ * `camp X Z [LOCATION]` places a dwarf camp; `open NAME` and `close NAME [ITEM:COUNT ...]` have a
  * player open the nearest trade chest and close it with those items put in; `messages NAME` prints
  * what the player was shown. `equip NAME ITEM` puts an item in a player's right hand, and `attack NAME
  * PREFAB DAMAGE` has a player slash the world's first creature of that prefab (the server making one
@@ -128,7 +129,11 @@ while (true)
             Console.WriteLine($"{stalled.m_name}'s connection is {(stalled.m_sendQueueSize == 0 ? "free" : "backed up")}");
             break;
         case "die" when words.Length > 1 && players.TryGetValue(words[1], out var dying): dying.Die(); break;
-        // place NAME PREFAB X Z [TAG]: the player builds an object (named TAG); remove NAME USER:ID: the player asks for one to be destroyed
+        case "hide" when words.Length > 1 && players.TryGetValue(words[1], out var hider):
+            hider.ShowPosition(!hider.m_publicPosition);
+            Console.WriteLine($"{hider.m_name} {(hider.m_publicPosition ? "shows" : "hides")} its position");
+            break;
+        // place NAME PREFAB X Z [TAG]: the player builds an object (TAG: a portal's name); remove NAME USER:ID: the player asks for one to be destroyed
         case "place" when words.Length > 4 && players.TryGetValue(words[1], out var builder):
             var placed = builder.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
             if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<Piece>() != null) placed.Set(ZDOVars.s_creator, builder.m_uid);
