@@ -42,7 +42,8 @@ namespace Valheim_Serverside
                 .AddFeature(new ActivityLog())
                 .AddFeature(new RpcCensus())
                 .AddFeature(new PortalLock())
-                .AddFeature(new WardGuard());
+                .AddFeature(new WardGuard())
+                .AddFeature(new Decay());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

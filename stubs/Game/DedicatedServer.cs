@@ -42,10 +42,13 @@ public static class DedicatedServer
 
 /// <summary>Stand-in for the game's session object, and its pairing of portals by name: each frame the server
 /// connects every named, unconnected portal to a random unconnected one of the same name (taking both as its
-/// own), and disconnects a portal whose partner is gone or named otherwise.</summary>
+/// own), and disconnects a portal whose partner is gone or named otherwise; with the world level that raises
+/// pieces' health.</summary>
 public class Game : MonoBehaviour
 {
     public static Game instance;
+    public static int m_worldLevel;
+    public float m_worldLevelPieceHPMultiplier = 1f;
 
     void Awake() => instance = this;
 

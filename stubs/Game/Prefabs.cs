@@ -38,6 +38,8 @@ public static class Prefabs
             go.AddComponent<BaseAI>();
         }),
         Make("Boar_ragdoll"),
+        Make("bed", go => { go.AddComponent<Piece>(); go.AddComponent<Bed>(); go.AddComponent<WearNTear>(); }),
+        Make("Karve", go => { go.AddComponent<Piece>(); go.AddComponent<Ship>(); go.AddComponent<WearNTear>(); }),
         .. Items(),
     ];
 

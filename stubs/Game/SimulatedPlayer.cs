@@ -87,6 +87,21 @@ public class SimulatedPlayer : ISocket
         return zdo;
     }
 
+    /// <summary>A piece this player builds and sends, its builder (and a tag, when given) set; a ward is named after the builder and switched on.</summary>
+    public ZDO Build(string prefab, Vector3 position, string tag = null)
+    {
+        var zdo = NewZDO(prefab, position);
+        zdo.Set(ZDOVars.s_creator, m_uid);
+        if (ZNetScene.instance.GetPrefab(prefab)?.GetComponent<PrivateArea>() != null)
+        {
+            zdo.Set(ZDOVars.s_creatorName, m_name);
+            zdo.Set(ZDOVars.s_enabled, true);
+        }
+        if (tag != null) zdo.Set(ZDOVars.s_tag, tag);
+        SendZDOs(zdo);
+        return zdo;
+    }
+
     /// <summary>Calls a method on the server's end of this connection, as a packet from the player's game does.</summary>
     public void Send(string method, params object[] parameters)
     {
@@ -266,6 +281,7 @@ public static class ZDOVars
     public static readonly int s_eitr = "eitr".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();

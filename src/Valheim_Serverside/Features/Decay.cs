@@ -18,7 +18,6 @@ using System.Linq;
 using System.Text;
 using FeaturesLib;
 using UnityEngine;
-using Valheim_Serverside.Blocking;
 
 namespace Valheim_Serverside.Features
 {

@@ -69,6 +69,19 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<string> wardGuardMaxActiveWardsMessage;
         public static ConfigEntry<string> wardGuardMessage;
         public static ConfigEntry<bool> wardGuardFlash;
+        public static ConfigEntry<Valheim_Serverside.Features.Decay.Mode> decayMode;
+        public static ConfigEntry<float> decayWardGraceDays;
+        public static ConfigEntry<float> decayWardFadeDays;
+        public static ConfigEntry<float> decayWorkbenchGraceDays;
+        public static ConfigEntry<float> decayWorkbenchFadeDays;
+        public static ConfigEntry<float> decayNoneGraceDays;
+        public static ConfigEntry<float> decayNoneFadeDays;
+        public static ConfigEntry<float> decayWorkbenchRadius;
+        public static ConfigEntry<float> decayActiveMinutes;
+        public static ConfigEntry<float> decayScanMinutes;
+        public static ConfigEntry<int> decayMaxRemovals;
+        public static ConfigEntry<bool> decayExemptAdmins;
+        public static ConfigEntry<bool> decayLoginMessage;
 
         public static void Bind(ConfigFile config)
         {
@@ -194,6 +207,32 @@ namespace Valheim_Serverside.PluginConfiguration
                 "Shown to a player whose request inside a ward was refused; empty shows nothing");
             wardGuardFlash = config.Bind("WardGuard", "Flash", false,
                 "A refused request inside a ward flashes the ward's shield");
+            decayMode = config.Bind("Decay", "Mode", Valheim_Serverside.Features.Decay.Mode.Off,
+                "Off, DryRun (only logs what it would take down) or On: the buildings of players who stopped playing decay and go");
+            decayWardGraceDays = config.Bind("Decay", "WardGraceDays", 30f,
+                "Days a base under a player's ward stands after its keepers (the ward's builder and permitted players) were last active");
+            decayWardFadeDays = config.Bind("Decay", "WardFadeDays", 10f,
+                "Days over which a decaying ward base is taken down, its ward first");
+            decayWorkbenchGraceDays = config.Bind("Decay", "WorkbenchGraceDays", 14f,
+                "Days a builder's pieces near their own workbench stand after the builder was last active");
+            decayWorkbenchFadeDays = config.Bind("Decay", "WorkbenchFadeDays", 7f,
+                "Days over which a decaying workbench base is taken down");
+            decayNoneGraceDays = config.Bind("Decay", "NoneGraceDays", 7f,
+                "Days loose pieces (under no ward and near no workbench of their builder) stand after the builder was last active");
+            decayNoneFadeDays = config.Bind("Decay", "NoneFadeDays", 3f,
+                "Days over which decaying loose pieces are taken down");
+            decayWorkbenchRadius = config.Bind("Decay", "WorkbenchRadius", 20f,
+                "Metres around a workbench within which its builder's pieces make a workbench base (at least 1)");
+            decayActiveMinutes = config.Bind("Decay", "ActiveMinutes", 10f,
+                "Minutes a player must stay in one session to count as active");
+            decayScanMinutes = config.Bind("Decay", "ScanMinutes", 10f,
+                "Minutes between passes over the world's pieces (at least 1)");
+            decayMaxRemovals = config.Bind("Decay", "MaxRemovals", 20,
+                "At most this many due pieces are taken down in a pass (at least 1)");
+            decayExemptAdmins = config.Bind("Decay", "ExemptAdmins", true,
+                "The pieces of the server's admins never decay");
+            decayLoginMessage = config.Bind("Decay", "LoginMessage", true,
+                "A player joining is told which of their bases decay or soon will");
         }
     }
 }
