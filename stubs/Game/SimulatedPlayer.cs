@@ -87,17 +87,16 @@ public class SimulatedPlayer : ISocket
         return zdo;
     }
 
-    /// <summary>A piece this player builds and sends, its builder (and a tag, when given) set; a ward is named after the builder and switched on.</summary>
-    public ZDO Build(string prefab, Vector3 position, string tag = null)
+    /// <summary>A piece this player builds and sends, its builder set; a ward is named after the builder and switched on.</summary>
+    public ZDO Build(string prefab, Vector3 position)
     {
         var zdo = NewZDO(prefab, position);
-        zdo.Set(ZDOVars.s_creator, m_uid);
+        zdo.Set(ZDOVars.s_creator, m_character.GetLong(ZDOVars.s_playerID));
         if (ZNetScene.instance.GetPrefab(prefab)?.GetComponent<PrivateArea>() != null)
         {
             zdo.Set(ZDOVars.s_creatorName, m_name);
             zdo.Set(ZDOVars.s_enabled, true);
         }
-        if (tag != null) zdo.Set(ZDOVars.s_tag, tag);
         SendZDOs(zdo);
         return zdo;
     }

@@ -62,7 +62,7 @@ while (true)
     foreach (var p in players.Values)
         for (int n = shown.GetValueOrDefault(p); n < p.m_routed.Count; shown[p] = ++n)
             if (p.m_routed[n] is { m_targetZDO: var on } call && !on.IsNone())
-                Console.WriteLine($"{p.m_name}'s game was sent {new[] { "Hit", "RPC_RequestOpen", "RPC_OpenResponse" }.FirstOrDefault(m => m.GetStableHashCode() == call.m_methodHash) ?? "RPC_Damage"} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
+                Console.WriteLine($"{p.m_name}'s game was sent {new[] { "Hit", "RPC_RequestOpen", "RPC_OpenResponse", "RPC_HealthChanged" }.FirstOrDefault(m => m.GetStableHashCode() == call.m_methodHash) ?? "RPC_Damage"} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
             else if (p.m_routed[n].m_methodHash == "ShowMessage".GetStableHashCode())
             {
                 var message = p.m_routed[n].m_parameters;
