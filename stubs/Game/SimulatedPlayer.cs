@@ -284,7 +284,6 @@ public static class ZDOVars
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
     public static readonly int s_ownerName = "ownerName".GetStableHashCode();
     public static readonly int s_TCData = "TCData".GetStableHashCode();

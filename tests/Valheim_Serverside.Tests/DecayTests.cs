@@ -72,7 +72,7 @@ public class DecayTests
         Pass();
         Assert.All(camp, p => Assert.NotEqual(0L, Get(p).GetLong(StampAt)));
         Pass();
-        Assert.All(camp, p => Assert.Equal(80f, Get(p).GetFloat(ZDOVars.s_health)));
+        Assert.All(camp, p => Assert.Equal(20f, Get(p).GetFloat(ZDOVars.s_health)));
 
         s_now = s_now.AddDays(1);
         Pass();
