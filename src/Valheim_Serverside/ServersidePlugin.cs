@@ -43,7 +43,8 @@ namespace Valheim_Serverside
                 .AddFeature(new RpcCensus())
                 .AddFeature(new PortalLock())
                 .AddFeature(new WardGuard())
-                .AddFeature(new WebMap());
+                .AddFeature(new WebMap())
+                .AddFeature(new Decay());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

@@ -87,6 +87,20 @@ public class SimulatedPlayer : ISocket
         return zdo;
     }
 
+    /// <summary>A piece this player builds and sends, its builder set; a ward is named after the builder and switched on.</summary>
+    public ZDO Build(string prefab, Vector3 position)
+    {
+        var zdo = NewZDO(prefab, position);
+        zdo.Set(ZDOVars.s_creator, m_character.GetLong(ZDOVars.s_playerID));
+        if (ZNetScene.instance.GetPrefab(prefab)?.GetComponent<PrivateArea>() != null)
+        {
+            zdo.Set(ZDOVars.s_creatorName, m_name);
+            zdo.Set(ZDOVars.s_enabled, true);
+        }
+        SendZDOs(zdo);
+        return zdo;
+    }
+
     /// <summary>Calls a method on the server's end of this connection, as a packet from the player's game does.</summary>
     public void Send(string method, params object[] parameters)
     {
@@ -275,10 +289,10 @@ public static class ZDOVars
     public static readonly int s_eitr = "eitr".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
     public static readonly int s_ownerName = "ownerName".GetStableHashCode();
     public static readonly int s_TCData = "TCData".GetStableHashCode();
