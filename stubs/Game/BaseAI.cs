@@ -16,7 +16,6 @@ public class BaseAI : MonoBehaviour
         m_nview.Register<bool, int>("SetAggravated", RPC_SetAggravated);
     }
 
-    public bool IsAggravated() => m_nview.GetZDO().GetBool(ZDOVars.s_aggravated);
 
     void RPC_SetAggravated(long sender, bool aggro, int reason)
     {

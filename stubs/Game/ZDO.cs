@@ -32,8 +32,6 @@ public class ZDO
     Vector3 m_position;
     Quaternion m_rotation = Quaternion.identity;
     readonly Dictionary<int, float> m_floats = new();
-    readonly Dictionary<int, Vector3> m_vecs = new();
-    readonly Dictionary<int, Quaternion> m_quats = new();
     readonly Dictionary<int, int> m_ints = new();
     readonly Dictionary<int, long> m_longs = new();
     readonly Dictionary<int, string> m_strings = new();
@@ -74,13 +72,6 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
 
-    public void SetPosition(Vector3 pos)
-    {
-        if (m_position == pos) return;
-        InternalSetPosition(pos);
-        IncreaseDataRevision();
-    }
-
     public void InternalSetPosition(Vector3 pos)
     {
         var old = GetSector();
@@ -104,8 +95,6 @@ public class ZDO
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out var v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
@@ -117,8 +106,6 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out var v) ? v : defaultValue;
 
     public void Set(int hash, float value) { m_floats[hash] = value; IncreaseDataRevision(); }
-    public void Set(int hash, Vector3 value) { m_vecs[hash] = value; IncreaseDataRevision(); }
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; IncreaseDataRevision(); }
     public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; IncreaseDataRevision(); }
     public void Set(int hash, long value) { m_longs[hash] = value; IncreaseDataRevision(); }
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
@@ -130,7 +117,6 @@ public class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void RemoveLong(int hash) { if (m_longs.Remove(hash)) IncreaseDataRevision(); }
-    public void RemoveInt(int hash) { if (m_ints.Remove(hash)) IncreaseDataRevision(); }
 
     /// <summary>Writes the object's fields: what a peer is sent and what is saved.</summary>
     public void Serialize(ZPackage pkg)
@@ -141,8 +127,6 @@ public class ZDO
         pkg.Write(m_prefab);
         pkg.Write(m_rotation);
         pkg.Write(m_floats.Count); foreach (var (k, v) in m_floats) { pkg.Write(k); pkg.Write(v); }
-        pkg.Write(m_vecs.Count); foreach (var (k, v) in m_vecs) { pkg.Write(k); pkg.Write(v); }
-        pkg.Write(m_quats.Count); foreach (var (k, v) in m_quats) { pkg.Write(k); pkg.Write(v); }
         pkg.Write(m_ints.Count); foreach (var (k, v) in m_ints) { pkg.Write(k); pkg.Write(v); }
         pkg.Write(m_longs.Count); foreach (var (k, v) in m_longs) { pkg.Write(k); pkg.Write(v); }
         pkg.Write(m_strings.Count); foreach (var (k, v) in m_strings) { pkg.Write(k); pkg.Write(v); }
@@ -159,8 +143,6 @@ public class ZDO
         m_prefab = pkg.ReadInt();
         m_rotation = pkg.ReadQuaternion();
         m_floats.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) m_floats[pkg.ReadInt()] = pkg.ReadSingle();
-        m_vecs.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) m_vecs[pkg.ReadInt()] = pkg.ReadVector3();
-        m_quats.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) m_quats[pkg.ReadInt()] = pkg.ReadQuaternion();
         m_ints.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) m_ints[pkg.ReadInt()] = pkg.ReadInt();
         m_longs.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) m_longs[pkg.ReadInt()] = pkg.ReadLong();
         m_strings.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) m_strings[pkg.ReadInt()] = pkg.ReadString();

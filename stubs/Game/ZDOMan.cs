@@ -266,7 +266,6 @@ public class ZDOMan
 public struct SimulationDistance(int area, int distantArea, bool includeDistant)
 {
     public int m_area = area;
-    public int m_distantArea = distantArea;
 }
 
 /// <summary>Stand-in for the game's side store of object connections (a portal's partner), kept on the stored ZDO.</summary>

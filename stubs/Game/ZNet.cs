@@ -75,7 +75,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => true;
-    public bool IsDedicated() => true;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
@@ -84,7 +83,6 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetConnectedPeers() => m_peers.Where(p => p.IsReady()).ToList();
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.FirstOrDefault(p => p.m_rpc == rpc);
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.IsReady() && p.m_playerName == name);
 
     /// <summary>The players in the game: the peers that finished the handshake.</summary>
     public int GetNrOfPlayers() => m_peers.Count(p => p.IsReady());
@@ -204,7 +202,6 @@ public class World
     public string m_name = "";
     public long m_uid;
     public int m_seed;
-    public string m_seedName = "";
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
 
     public string GetDBPath() => Path.Combine(SaveSystem.GetWorldsSaveRootPath(m_fileSource), m_name + ".db");

@@ -19,7 +19,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (!IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethodBase(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethodBase(f);

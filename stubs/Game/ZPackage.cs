@@ -39,8 +39,6 @@ public class ZPackage
     public void Write(double v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(byte v) => m_writer.Write(v);
-    public void Write(sbyte v) => m_writer.Write(v);
-    public void Write(char v) => m_writer.Write(v);
     public void Write(short v) => m_writer.Write(v);
     public void Write(ushort v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
@@ -59,8 +57,6 @@ public class ZPackage
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public string ReadString() => m_reader.ReadString();

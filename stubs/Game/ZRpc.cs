@@ -30,13 +30,11 @@ public class ZRpc
 
     public ZRpc(ISocket socket) => m_socket = socket;
 
-    public ISocket GetSocket() => m_socket;
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RpcMethodBase(f);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethodBase(f);
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethodBase(f);
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethodBase(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {

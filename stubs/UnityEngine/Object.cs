@@ -19,7 +19,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && !this;
         public override int GetHashCode() => base.GetHashCode();
-        public int GetInstanceID() => base.GetHashCode();
 
         public static void Destroy(Object o)
         {
@@ -39,7 +38,6 @@ namespace UnityEngine
             o.m_destroyed = true;
         }
 
-        public static void DestroyImmediate(Object o) => Destroy(o);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -77,7 +75,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
@@ -186,13 +183,10 @@ namespace UnityEngine
         internal readonly List<Transform> m_children = new();
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get; private set; }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform newParent)
         {

@@ -15,7 +15,6 @@ namespace UnityEngine
         public static float time => (float)s_time;
         public static float realtimeSinceStartup => (float)s_realtime;
         public static float deltaTime { get; internal set; }
-        public static float unscaledTime => realtimeSinceStartup;
         public static int frameCount { get; internal set; }
     }
 
