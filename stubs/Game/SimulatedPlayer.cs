@@ -132,17 +132,7 @@ public class SimulatedPlayer : ISocket
     public void SendZDOs(params ZDO[] zdos)
     {
         var pkg = new ZPackage();
-        foreach (var zdo in zdos)
-        {
-            var data = new ZPackage();
-            zdo.Serialize(data);
-            pkg.Write(zdo.m_uid);
-            pkg.Write(zdo.OwnerRevision);
-            pkg.Write(zdo.DataRevision);
-            pkg.Write(zdo.GetOwner());
-            pkg.Write(zdo.GetPosition());
-            pkg.Write(data);
-        }
+        foreach (var zdo in zdos) ZDOMan.WriteEntry(pkg, zdo);
         pkg.Write(ZDOID.None);
         Send("ZDOData", pkg);
     }

@@ -191,14 +191,7 @@ public class ZDOMan
         {
             bool known = peer.m_zdos.TryGetValue(zdo.m_uid, out var info);
             if (!peer.m_forceSend.Remove(zdo.m_uid) && known && info.m_dataRevision == zdo.DataRevision && info.m_ownerRevision == zdo.OwnerRevision) continue;
-            var data = new ZPackage();
-            zdo.Serialize(data);
-            pkg.Write(zdo.m_uid);
-            pkg.Write(zdo.OwnerRevision);
-            pkg.Write(zdo.DataRevision);
-            pkg.Write(zdo.GetOwner());
-            pkg.Write(zdo.GetPosition());
-            pkg.Write(data);
+            WriteEntry(pkg, zdo);
             peer.m_zdos[zdo.m_uid] = new ZDOPeer.PeerZDOInfo(zdo.DataRevision, zdo.OwnerRevision);
             count++;
         }
@@ -206,6 +199,19 @@ public class ZDOMan
         pkg.Write(ZDOID.None);
         peer.m_peer.m_rpc.Invoke("ZDOData", pkg);
         return true;
+    }
+
+    /// <summary>One entry of object data as RPC_ZDOData reads it: id, owner revision, data revision, owner, position and the fields.</summary>
+    internal static void WriteEntry(ZPackage pkg, ZDO zdo)
+    {
+        var data = new ZPackage();
+        zdo.Serialize(data);
+        pkg.Write(zdo.m_uid);
+        pkg.Write(zdo.OwnerRevision);
+        pkg.Write(zdo.DataRevision);
+        pkg.Write(zdo.GetOwner());
+        pkg.Write(zdo.GetPosition());
+        pkg.Write(data);
     }
 
     public void PrepareSave() { }
