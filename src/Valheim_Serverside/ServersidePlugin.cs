@@ -44,7 +44,8 @@ namespace Valheim_Serverside
                 .AddFeature(new PortalLock())
                 .AddFeature(new WardGuard())
                 .AddFeature(new WebMap())
-                .AddFeature(new Decay());
+                .AddFeature(new Decay())
+                .AddFeature(new AntiCheat());
             var requirements = new PatchRequirements().AddRequirement(new PatchRequirement.DebugBuild());
 
             s_harmony = new Harmony(GUID);

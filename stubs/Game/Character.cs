@@ -24,6 +24,9 @@ public class Character : MonoBehaviour
     }
 
     public bool IsPlayer() => this is Player;
+
+    /// <summary>Inside a dungeon: the game puts dungeons' interiors high above the world, from 4000 m up.</summary>
+    public static bool InInterior(Vector3 point) => point.y > 4000f;
     public bool IsBoss() => m_boss;
     public int GetLevel() => m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 1) : 1;
     public float GetHealth() => m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;

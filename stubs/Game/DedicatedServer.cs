@@ -48,7 +48,12 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
+    public static float m_enemyDamageRate = 1f, m_staminaRate = 1f, m_skillGainRate = 1f;
     public float m_worldLevelPieceHPMultiplier = 1f;
+    public int m_worldLevelGearBaseDamage = 120, m_worldLevelGearBaseAC = 38;
+
+    /// <summary>How much harder creatures hit a player at the point: the stand-in has no difficulty by players nearby.</summary>
+    public float GetDifficultyDamageScalePlayer(Vector3 playerPos) => 1f;
 
     void Awake() => instance = this;
 

@@ -3,6 +3,7 @@
  * what kind of hit it is, the skill and item level behind it. Serialize / Deserialize carry it
  * through a ZPackage, as routed RPCs send it.
  */
+using System.Linq;
 using UnityEngine;
 
 public class HitData
@@ -11,7 +12,37 @@ public class HitData
 
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit, m_nonPlayer;
+
+        /// <summary>Adds other times count to every type.</summary>
+        public void Add(DamageTypes other, int count = 1)
+        {
+            m_damage += other.m_damage * count; m_blunt += other.m_blunt * count; m_slash += other.m_slash * count; m_pierce += other.m_pierce * count;
+            m_chop += other.m_chop * count; m_pickaxe += other.m_pickaxe * count; m_fire += other.m_fire * count; m_frost += other.m_frost * count;
+            m_lightning += other.m_lightning * count; m_poison += other.m_poison * count; m_spirit += other.m_spirit * count;
+        }
+
+        /// <summary>Spreads the amount over the types the blow already deals (over blunt, slash and pierce when it deals none).</summary>
+        public void IncreaseEqually(float amount, bool seperateUtilityDamage = false)
+        {
+            var types = new[] { m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit };
+            int n = types.Count(v => v > 0f);
+            if (n == 0) { m_blunt += amount / 3f; m_slash += amount / 3f; m_pierce += amount / 3f; return; }
+            float share = amount / n;
+            if (m_blunt > 0f) m_blunt += share; if (m_slash > 0f) m_slash += share; if (m_pierce > 0f) m_pierce += share; if (m_fire > 0f) m_fire += share;
+            if (m_frost > 0f) m_frost += share; if (m_lightning > 0f) m_lightning += share; if (m_poison > 0f) m_poison += share; if (m_spirit > 0f) m_spirit += share;
+        }
+
+        /// <summary>Raises each type by its fraction in percent (0.1: 10% more).</summary>
+        public void Modify(DamageTypes percent)
+        {
+            m_damage *= 1f + percent.m_damage; m_blunt *= 1f + percent.m_blunt; m_slash *= 1f + percent.m_slash; m_pierce *= 1f + percent.m_pierce;
+            m_chop *= 1f + percent.m_chop; m_pickaxe *= 1f + percent.m_pickaxe; m_fire *= 1f + percent.m_fire; m_frost *= 1f + percent.m_frost;
+            m_lightning *= 1f + percent.m_lightning; m_poison *= 1f + percent.m_poison; m_spirit *= 1f + percent.m_spirit;
+        }
+
+        /// <summary>What is left of a damage after armour: the damage less the armour, and never below a quarter of it.</summary>
+        public static float ApplyArmor(float damage, float armor) => Mathf.Max(damage * 0.25f, damage - armor);
 
         /// <summary>The damage a living thing takes: every type but chopping and mining.</summary>
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
@@ -26,6 +57,7 @@ public class HitData
     public short m_itemLevel;
     public bool m_ranged;
     public float m_backstabBonus = 1f;
+    public float m_skillRaiseAmount = 1f;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public bool HaveAttacker() => !m_attacker.IsNone();
@@ -50,6 +82,7 @@ public class HitData
         pkg.Write(m_itemLevel);
         pkg.Write(m_ranged);
         pkg.Write(m_backstabBonus);
+        pkg.Write(m_skillRaiseAmount);
     }
 
     public void Deserialize(ref ZPackage pkg)
@@ -68,5 +101,6 @@ public class HitData
         m_itemLevel = pkg.ReadShort();
         m_ranged = pkg.ReadBool();
         m_backstabBonus = pkg.ReadSingle();
+        m_skillRaiseAmount = pkg.ReadSingle();
     }
 }

@@ -286,4 +286,13 @@ public static class ZDOVars
     public static readonly int s_owner = "owner".GetStableHashCode();
     public static readonly int s_ownerName = "ownerName".GetStableHashCode();
     public static readonly int s_TCData = "TCData".GetStableHashCode();
+    public static readonly int s_debugFly = "DebugFly".GetStableHashCode();
+    public static readonly int s_dodgeinv = "dodgeinv".GetStableHashCode();
+    public static readonly int s_isBlockingHash = "IsBlocking".GetStableHashCode();
+    public static readonly int s_durability = "durability".GetStableHashCode();
+    public static readonly int s_quality = "quality".GetStableHashCode();
+    public static readonly int s_itemData = "itemData".GetStableHashCode();
+    public static readonly int s_leftItemQuality = "LeftItemQuality".GetStableHashCode();
+    public static readonly int s_rightItemQuality = "RightItemQuality".GetStableHashCode();
+    public static readonly int s_plantTime = "plantTime".GetStableHashCode();
 }

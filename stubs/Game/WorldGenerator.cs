@@ -13,6 +13,8 @@ public class WorldGenerator
 
     public float GetHeight(float wx, float wz) => 40f + Mathf.Clamp(wx, -300f, 0f) / 10f + (wz >= 2000f && wz < 6000f ? 100f : 0f);
 
+    public Heightmap.Biome GetBiome(float wx, float wz, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => GetBiome(new Vector3(wx, 0f, wz));
+
     public Heightmap.Biome GetBiome(Vector3 point) =>
         point.z <= -6000f ? Heightmap.Biome.AshLands
         : point.z >= 6000f ? Heightmap.Biome.DeepNorth

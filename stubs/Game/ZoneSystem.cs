@@ -22,6 +22,9 @@ public class ZoneSystem : MonoBehaviour
         /// <summary>The stand-in's: the prefabs the location is made of, by their offset from its centre.</summary>
         public List<(string prefab, Vector3 offset)> m_objects = new();
         public bool m_unique, m_iconPlaced, m_iconAlways;
+        /// <summary>Nothing may be built within its exterior radius.</summary>
+        public bool m_noBuild;
+        public float m_exteriorRadius;
     }
 
     public struct LocationInstance
@@ -39,7 +42,7 @@ public class ZoneSystem : MonoBehaviour
     {
         instance = this;
         Physics.s_terrain = (x, z) => GetGroundHeight(new Vector3(x, 0f, z));
-        m_locationInstances[GetZone(Vector3.zero)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = "StartTemple" }, m_position = Vector3.zero, m_placed = true };
+        m_locationInstances[GetZone(Vector3.zero)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = "StartTemple", m_noBuild = true, m_exteriorRadius = 20f }, m_position = Vector3.zero, m_placed = true };
         LocationsGenerated = true;
     }
 
@@ -67,6 +70,8 @@ public class ZoneSystem : MonoBehaviour
     public ICollection<LocationInstance> GetLocationList() => m_locationInstances.Values;
 
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
+
+    public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
 
     /// <summary>The stand-in's: registers the catalogue's location at the point (on the ground) and makes its objects, owned by the server; a location's wards stand switched on.</summary>
     public Vector3 PlaceLocation(string name, Vector3 point)

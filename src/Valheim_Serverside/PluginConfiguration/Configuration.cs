@@ -93,6 +93,56 @@ namespace Valheim_Serverside.PluginConfiguration
         public static ConfigEntry<int> decayMaxRemovals;
         public static ConfigEntry<bool> decayExemptAdmins;
         public static ConfigEntry<bool> decayLoginMessage;
+        public static ConfigEntry<bool> antiCheatEnabled;
+        public static ConfigEntry<AntiCheat.Action> antiCheatAction;
+        public static ConfigEntry<bool> antiCheatExemptAdmins;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatUnknownPrefabs;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatNotBuildable;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatCreator;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatDistance;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatRate;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatItems;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatCheatMarks;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatCheatMarksOther;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatFly;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatWards;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatNoBuild;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatBiome;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatDungeon;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatCultivated;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatBurst;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatHealth;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatRotation;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatFields;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatTeleport;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatSpeed;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatForged;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatIdentity;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatFlood;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatLevel;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatUnhurt;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatStamina;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatDamage;
+        public static ConfigEntry<AntiCheat.Mode> antiCheatSkills;
+        public static ConfigEntry<float> antiCheatMaxDistance;
+        public static ConfigEntry<float> antiCheatMinInterval;
+        public static ConfigEntry<int> antiCheatRatePlants;
+        public static ConfigEntry<bool> antiCheatPaidPlanting;
+        public static ConfigEntry<float> antiCheatPlantStamina;
+        public static ConfigEntry<int> antiCheatBurstPieces;
+        public static ConfigEntry<int> antiCheatMaxQuality;
+        public static ConfigEntry<int> antiCheatMaxLevel;
+        public static ConfigEntry<float> antiCheatTeleportMetres;
+        public static ConfigEntry<float> antiCheatSpeedLimit;
+        public static ConfigEntry<int> antiCheatUnhurtHits;
+        public static ConfigEntry<int> antiCheatStaminaAttacks;
+        public static ConfigEntry<float> antiCheatMaxDamage;
+        public static ConfigEntry<float> antiCheatSkillGainFactor;
+        public static ConfigEntry<float> antiCheatSkillAllowance;
+        public static ConfigEntry<int> antiCheatSoftStrikes;
+        public static ConfigEntry<string> antiCheatMessage;
+        public static ConfigEntry<string> antiCheatWarnMessage;
+        public static ConfigEntry<float> itemLedgerGraceHours;
 
         public static void Bind(ConfigFile config)
         {
@@ -266,6 +316,106 @@ namespace Valheim_Serverside.PluginConfiguration
                 "The pieces of the server's admins never decay");
             decayLoginMessage = config.Bind("Decay", "LoginMessage", true,
                 "A player joining is told which of their bases decay or soon will");
+            antiCheatEnabled = config.Bind("AntiCheat", "Enabled", false,
+                "Judges the objects, calls and characters players' games send against the game's own data (the rules below: Off, LogOnly or On)");
+            antiCheatAction = config.Bind("AntiCheat", "Action", AntiCheat.Action.Log,
+                "What a finding of a rule set On does: Log, Revert (takes the object away) or Kick (also warns and kicks the player)");
+            antiCheatExemptAdmins = config.Bind("AntiCheat", "ExemptAdmins", false,
+                "Admins are not held to the anti-cheat's rules");
+            antiCheatUnknownPrefabs = config.Bind("AntiCheat", "UnknownPrefabs", AntiCheat.Mode.LogOnly,
+                "Objects of prefabs the server's game does not have");
+            antiCheatNotBuildable = config.Bind("AntiCheat", "NotBuildable", AntiCheat.Mode.LogOnly,
+                "Pieces that no tool of the game places");
+            antiCheatCreator = config.Bind("AntiCheat", "Creator", AntiCheat.Mode.LogOnly,
+                "Pieces whose creator is not the character of the player who sent them");
+            antiCheatDistance = config.Bind("AntiCheat", "Distance", AntiCheat.Mode.LogOnly,
+                "Pieces placed farther from the player than MaxDistance");
+            antiCheatRate = config.Bind("AntiCheat", "Rate", AntiCheat.Mode.LogOnly,
+                "Plants planted faster than the cultivator allows");
+            antiCheatItems = config.Bind("AntiCheat", "Items", AntiCheat.Mode.LogOnly,
+                "Items above the game's maximum stack, quality or durability, and items with the game's cheat mark");
+            antiCheatCheatMarks = config.Bind("AntiCheat", "CheatMarks", AntiCheat.Mode.LogOnly,
+                "Creatures marked by the game as spawned by cheating");
+            antiCheatCheatMarksOther = config.Bind("AntiCheat", "CheatMarksOther", AntiCheat.Mode.LogOnly,
+                "Other objects marked by the game as made by cheating");
+            antiCheatFly = config.Bind("AntiCheat", "Fly", AntiCheat.Mode.LogOnly,
+                "A character with fly mode on");
+            antiCheatWards = config.Bind("AntiCheat", "Wards", AntiCheat.Mode.LogOnly,
+                "Pieces built in a ward that does not have the player on its list");
+            antiCheatNoBuild = config.Bind("AntiCheat", "NoBuild", AntiCheat.Mode.LogOnly,
+                "Pieces built where the game lets nothing be built");
+            antiCheatBiome = config.Bind("AntiCheat", "Biome", AntiCheat.Mode.LogOnly,
+                "Pieces built outside the biome they are limited to");
+            antiCheatDungeon = config.Bind("AntiCheat", "Dungeon", AntiCheat.Mode.LogOnly,
+                "Pieces built in a dungeon that may not be built there");
+            antiCheatCultivated = config.Bind("AntiCheat", "Cultivated", AntiCheat.Mode.LogOnly,
+                "Plants planted on ground that is not cultivated");
+            antiCheatBurst = config.Bind("AntiCheat", "Burst", AntiCheat.Mode.LogOnly,
+                "Many pieces of one player at once (BurstPieces within 3 s)");
+            antiCheatHealth = config.Bind("AntiCheat", "Health", AntiCheat.Mode.LogOnly,
+                "Pieces with more health than they can have");
+            antiCheatRotation = config.Bind("AntiCheat", "Rotation", AntiCheat.Mode.LogOnly,
+                "Pieces turned in a way the build mode does not offer");
+            antiCheatFields = config.Bind("AntiCheat", "Fields", AntiCheat.Mode.LogOnly,
+                "Objects with the field overrides of an admin tool");
+            antiCheatTeleport = config.Bind("AntiCheat", "Teleport", AntiCheat.Mode.LogOnly,
+                "A character that moves farther than TeleportMetres in a moment with no portal");
+            antiCheatSpeed = config.Bind("AntiCheat", "Speed", AntiCheat.Mode.LogOnly,
+                "A character that moves faster than SpeedLimit");
+            antiCheatForged = config.Bind("AntiCheat", "Forged", AntiCheat.Mode.LogOnly,
+                "Objects made under the name of another game");
+            antiCheatIdentity = config.Bind("AntiCheat", "Identity", AntiCheat.Mode.LogOnly,
+                "A game that has no character of its own, or names another's");
+            antiCheatFlood = config.Bind("AntiCheat", "Flood", AntiCheat.Mode.LogOnly,
+                "A flood of objects from one game");
+            antiCheatLevel = config.Bind("AntiCheat", "Level", AntiCheat.Mode.LogOnly,
+                "Creatures of a level above MaxLevel");
+            antiCheatUnhurt = config.Bind("AntiCheat", "Unhurt", AntiCheat.Mode.LogOnly,
+                "A character that a lethal hit leaves at exactly 1 health, or that hits do not hurt");
+            antiCheatStamina = config.Bind("AntiCheat", "Stamina", AntiCheat.Mode.LogOnly,
+                "Attacks that use no stamina");
+            antiCheatDamage = config.Bind("AntiCheat", "Damage", AntiCheat.Mode.LogOnly,
+                "Hits stronger than anything in the game deals (or than MaxDamage)");
+            antiCheatSkills = config.Bind("AntiCheat", "Skills", AntiCheat.Mode.LogOnly,
+                "Skill levels the character cannot have earned on this server (the ledger in <world>.skills.txt)");
+            antiCheatMaxDistance = config.Bind("AntiCheat", "MaxDistance", 24f,
+                "Metres from the player beyond which a placed piece is found by Distance; 0 or less turns it off");
+            antiCheatMinInterval = config.Bind("AntiCheat", "MinInterval", 0.3f,
+                "Seconds within which plants of one player follow each other too fast (Rate)");
+            antiCheatRatePlants = config.Bind("AntiCheat", "RatePlants", 5,
+                "How many too-fast plants in a row Rate needs (at least 2)");
+            antiCheatPaidPlanting = config.Bind("AntiCheat", "PaidPlanting", false,
+                "Rate also holds groups of plants to the stamina the game charges for planting");
+            antiCheatPlantStamina = config.Bind("AntiCheat", "PlantStamina", 5f,
+                "Stamina one plant costs when PaidPlanting is on");
+            antiCheatBurstPieces = config.Bind("AntiCheat", "BurstPieces", 30,
+                "How many pieces within 3 s Burst needs (at least 2)");
+            antiCheatMaxQuality = config.Bind("AntiCheat", "MaxQuality", 4,
+                "Items above the larger of this and the item's own maximum quality are found; 0 or less turns the quality check off");
+            antiCheatMaxLevel = config.Bind("AntiCheat", "MaxLevel", 3,
+                "Creatures above this level are found (Level)");
+            antiCheatTeleportMetres = config.Bind("AntiCheat", "TeleportMetres", 100f,
+                "Metres moved in 1 to 8 s with no portal that Teleport finds");
+            antiCheatSpeedLimit = config.Bind("AntiCheat", "SpeedLimit", 20f,
+                "Metres a second faster than which Speed finds a character");
+            antiCheatUnhurtHits = config.Bind("AntiCheat", "UnhurtHits", 5,
+                "Hits in a row that leave health where it was before Unhurt finds them");
+            antiCheatStaminaAttacks = config.Bind("AntiCheat", "StaminaAttacks", 5,
+                "Attacks without stamina within a short time before Stamina finds them");
+            antiCheatMaxDamage = config.Bind("AntiCheat", "MaxDamage", 0f,
+                "A hit above this is found by Damage; 0 or less takes the strongest hit of the game's weapons (automatic)");
+            antiCheatSkillGainFactor = config.Bind("AntiCheat", "SkillGainFactor", 1f,
+                "Times the experience counted here that a skill level may rest on (Skills)");
+            antiCheatSkillAllowance = config.Bind("AntiCheat", "SkillAllowance", 5f,
+                "Experience a skill level may rest on beyond what was counted (Skills)");
+            antiCheatSoftStrikes = config.Bind("AntiCheat", "SoftStrikes", 2,
+                "Strikes of a soft rule before Kick kicks (the ones before warn)");
+            antiCheatMessage = config.Bind("AntiCheat", "Message", "You were kicked by the anti-cheat: {0}",
+                "Shown to a player before the kick ({0}: why); empty shows nothing");
+            antiCheatWarnMessage = config.Bind("AntiCheat", "WarnMessage", "The anti-cheat found {0}; the next time you are kicked",
+                "Shown to a player warned by a soft rule ({0}: the rule); empty shows nothing");
+            itemLedgerGraceHours = config.Bind("AntiCheat", "ItemLedgerGraceHours", 24f,
+                "Hours the skills ledger counts before a brand-new character's skills are held to it exactly");
         }
     }
 }
