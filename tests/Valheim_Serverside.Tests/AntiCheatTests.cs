@@ -159,4 +159,44 @@ public class AntiCheatTests
         var patches = HarmonyLib.Harmony.GetAllPatchedMethods().Select(HarmonyLib.Harmony.GetPatchInfo);
         Assert.DoesNotContain(patches.SelectMany(p => p.Prefixes.Concat(p.Postfixes).Concat(p.Finalizers)), p => p.PatchMethod.DeclaringType.DeclaringType == typeof(Valheim_Serverside.Features.AntiCheat));
     }
+
+    /// <summary>Forgets the loaded ledger, as a new server process starts without it.</summary>
+    static void NewProcess()
+    {
+        var type = typeof(Valheim_Serverside.Features.AntiCheat);
+        type.GetField("s_skillsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        ((System.Collections.IDictionary)type.GetField("s_skillAccounts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+    }
+
+    static double Experience(long id)
+    {
+        var line = File.ReadAllLines(Path.Combine(TestServer.Folder, "saves", "worlds_local", "TestWorld.skills.txt")).Single(l => l.StartsWith(id + "\t"));
+        return double.Parse(line.Split("Swords=")[1].Split(':')[1].Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    [Fact]
+    public void TheSkillsLedgerKeepsCountedExperienceAcrossARestart()
+    {
+        NewProcess();
+        var alice = Start(("AntiCheat.Skills", "LogOnly"));
+        var greydwarf = Greydwarf();
+        alice.Hit(greydwarf.m_uid, 1f);
+        PlayerLoop.Run(16f, 0.5f);
+        alice.Hit(greydwarf.m_uid, 1f);
+        PlayerLoop.Run(1f, 0.5f);
+        TestServer.Restart();
+        long id = alice.m_uid;
+        double first = Experience(id);
+        Assert.True(first > 0);
+
+        NewProcess();
+        alice = TestServer.Join("alice", new Vector3(100, 0, 0));
+        alice.m_character.Set(ZDOVars.s_playerID, id);
+        alice.SendZDOs(alice.m_character);
+        greydwarf = Greydwarf();
+        alice.Hit(greydwarf.m_uid, 1f);
+        PlayerLoop.Run(1f, 0.5f);
+        TestServer.Restart();
+        Assert.True(Experience(id) > first);
+    }
 }
