@@ -126,7 +126,8 @@ public class AntiCheatTests
         alice.Build("wood_wall", new Vector3(98, 0, 0));
         for (int i = 1; i <= 10; i++)
         {
-            alice.m_character.SetPosition(new Vector3(100 + i * 25f, 40f, 0));
+            alice.m_character.InternalSetPosition(new Vector3(100 + i * 25f, 40f, 0));
+            alice.m_character.IncreaseDataRevision();
             alice.SendZDOs(alice.m_character);
             PlayerLoop.Run(1f, 0.1f);
         }
