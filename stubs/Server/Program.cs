@@ -172,6 +172,13 @@ while (true)
             Console.WriteLine(copy == null ? $"{seer.m_name}'s game has no {words[2]}" : $"{seer.m_name}'s game has {words[2]} named '{copy.GetString(ZDOVars.s_tag)}', connected to {copy.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)}"
                 + $"; last message: {seer.Messages().LastOrDefault().text ?? "none"}");
             break;
+        // drop NAME ITEM X Z QUALITY: the player's game drops an item of that quality
+        case "drop" when words.Length > 5 && players.TryGetValue(words[1], out var dropper):
+            var dropped = dropper.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
+            dropped.Set(ZDOVars.s_quality, int.Parse(words[5]));
+            dropper.SendZDOs(dropped);
+            Console.WriteLine($"dropped {words[2]} {dropped.m_uid}");
+            break;
         // sneak PREFAB X Z: an object put into the store past the methods that report new objects
         case "sneak" when words.Length > 3:
             var sneaked = ZDOMan.instance.CreateNewZDO(new Vector3(float.Parse(words[2]), 0, float.Parse(words[3])), 0);
