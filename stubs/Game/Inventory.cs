@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's inventory: up to width x height stacks of items, each at most its item's
- * stack size, saved to and loaded from a ZPackage (each stack's item prefab name and size), as a
- * chest keeps its items in its ZDO.
+ * stack size, saved to and loaded from a ZPackage (the data version, then each stack's item prefab
+ * name, size, durability, quality and cheat mark), as a chest keeps its items in its ZDO.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -50,11 +50,15 @@ public class Inventory
 
     public void Save(ZPackage pkg)
     {
-        pkg.Write(m_inventory.Count);
+        pkg.Write((int)Version.Item.Current);
+        pkg.Write((ushort)m_inventory.Count);
         foreach (var item in m_inventory)
         {
             pkg.Write(item.m_dropPrefab ? item.m_dropPrefab.name : "");
             pkg.Write(item.m_stack);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_cheated);
         }
     }
 
@@ -62,11 +66,16 @@ public class Inventory
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
-        for (int n = pkg.ReadInt(); n > 0; n--)
+        var version = (Version.Item)pkg.ReadInt();
+        for (int n = pkg.ReadUShort(); n > 0; n--)
         {
             var prefab = ObjectDB.instance.GetItemPrefab(pkg.ReadString());
-            int stack = pkg.ReadInt();
-            if (prefab) m_inventory.Add(new ItemDrop.ItemData { m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared, m_dropPrefab = prefab, m_stack = stack });
+            var item = new ItemDrop.ItemData();
+            ItemDrop.ItemData.Load(pkg, item, version);
+            if (!prefab) continue;
+            item.m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            item.m_dropPrefab = prefab;
+            m_inventory.Add(item);
         }
     }
 }

@@ -146,7 +146,17 @@ public class AntiCheatTests
 
         var planted = ZDOMan.instance.CreateNewZDO(new Vector3(105, 0, 5), NoTool.GetStableHashCode());
         planted.Set(ZDOVars.s_creator, alice.m_uid);
-        Assert.Contains(NoTool + " at 105,5 by alice: in no build table (revert takes it away)", Run("anticheat scan"));
+        var chest = ZDOMan.instance.CreateNewZDO(new Vector3(108, 0, 8), "piece_chest_wood".GetStableHashCode());
+        chest.Set(ZDOVars.s_creator, alice.m_uid);
+        var inventory = new Inventory("", null, 3, 2);
+        inventory.AddItem(ObjectDB.instance.GetItemPrefab("Club"), 1);
+        inventory.GetAllItems()[0].m_quality = 9;
+        var items = new ZPackage();
+        inventory.Save(items);
+        chest.Set(ZDOVars.s_items, items.GetArray());
+        var scan = Run("anticheat scan");
+        Assert.Contains(NoTool + " at 105,5 by alice: in no build table (revert takes it away)", scan);
+        Assert.Matches("piece_chest_wood at 108,8.*holds Club", scan);
         Assert.Contains("taken away: 1", Run("anticheat revert"));
         Assert.False(Stands(planted));
     }
