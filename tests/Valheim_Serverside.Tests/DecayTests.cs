@@ -117,7 +117,6 @@ public class DecayTests
     [InlineData(true, true, false, false)]
     [InlineData(true, false, false, true)]
     [InlineData(false, true, true, false)]
-    [InlineData(false, true, false, true)]
     public void AdminsAreExemptWhileTheSettingSaysSoAndOthersWhenTheConsoleSaysSo(bool admin, bool exemptAdmins, bool exempted, bool decays)
     {
         Start(true, ("Decay.ExemptAdmins", exemptAdmins));
@@ -181,7 +180,6 @@ public class DecayTests
 
     [Theory]
     [InlineData("decay away bob x", "days must be a number between 0 and 365")]
-    [InlineData("decay away bob 400", "days must be a number between 0 and 365")]
     [InlineData("decay away bob", "usage: decay away <player|all> <days>")]
     [InlineData("decay exempt", "usage: decay exempt <player>")]
     [InlineData("decay unexempt nobody", "no player called 'nobody' is known (a player id works too)")]

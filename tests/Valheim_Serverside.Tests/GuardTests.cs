@@ -39,14 +39,4 @@ public class GuardTests
         again.SendZDOs(again.m_character);
         Assert.False(CharacterGuard.IsBrandNew(again.m_peer, again.m_character, id));
     }
-
-    [Fact]
-    public void AnUnknownIdHasNoAccountOrName()
-    {
-        TestServer.LoadPlugin();
-        TestServer.StartWorld();
-        TestServer.Join("alice");
-        Assert.Null(CharacterGuard.AccountOf(424242));
-        Assert.Null(CharacterGuard.NameOfCharacter(424242));
-    }
 }

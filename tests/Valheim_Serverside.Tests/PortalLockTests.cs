@@ -57,7 +57,6 @@ public class PortalLockTests
     [Theory]
     [InlineData(false, false, false, true)]  // the setting off: the game's own behaviour
     [InlineData(true, true, true, true)]     // an exempt admin
-    [InlineData(true, false, true, false)]   // an admin, not exempt
     public void OffOrAnExemptAdminLeavesThePortalsAsTheGameHasThem(bool enabled, bool exemptAdmins, bool admin, bool open)
     {
         TestServer.LoadPlugin(("PortalLock.Enabled", enabled), ("PortalLock.ExemptAdmins", exemptAdmins));

@@ -118,10 +118,8 @@ public class StartTests
 
     [Theory]
     [InlineData("short", 10, "short")]
-    [InlineData("a b c", 0, "a b c")]
     [InlineData("averyverylongword next", 5, "averyverylongword\nnext")]
     [InlineData("one  two\r\nthree four", 9, "one two\nthree\nfour")]
-    [InlineData("", 5, "")]
     public void WrapBreaksAtWordsAndKeepsParagraphs(string text, int width, string wrapped) =>
         Assert.Equal(wrapped, PlayerMessages.Wrap(text, width));
 

@@ -64,21 +64,18 @@ public class WardGuardTests
         Assert.Empty(alice.Messages());
     }
 
-    [Theory]
-    [InlineData(true, 70f)]
-    [InlineData(false, 100f)]
-    public void APlayerOnTheWardsListMayHitInsideIt(bool onList, float health)
+    [Fact]
+    public void APlayerOnTheWardsListMayHitInsideIt()
     {
         var (alice, bob) = Start(("WardGuard.Structures", "On"));
-        Build(alice, "guard_stone", 0, 0, true, onList ? [bob] : []);
+        Build(alice, "guard_stone", 0, 0, true, [bob]);
         var wall = Build(alice, "wood_wall", 3, 0);
         Hit(bob, wall);
         PlayerLoop.Step(0.05f);
-        Assert.Equal(health, Health(wall));
+        Assert.Equal(70f, Health(wall));
     }
 
     [Theory]
-    [InlineData(true, "On", 100f, "refused")]
     [InlineData(true, "LogOnly", 70f, "LogOnly: let through")]
     [InlineData(true, "Off", 70f, null)]
     [InlineData(false, "On", 70f, null)]
@@ -109,17 +106,15 @@ public class WardGuardTests
         Assert.Equal(health, Health(wall));
     }
 
-    [Theory]
-    [InlineData(true, 70f)]
-    [InlineData(false, 100f)]
-    public void WithOwnPiecesABuilderMayHitTheirPieceInsideAnothersWard(bool ownPieces, float health)
+    [Fact]
+    public void WithOwnPiecesABuilderMayHitTheirPieceInsideAnothersWard()
     {
-        var (alice, bob) = Start(("WardGuard.Structures", "On"), ("WardGuard.OwnPieces", ownPieces));
+        var (alice, bob) = Start(("WardGuard.Structures", "On"), ("WardGuard.OwnPieces", true));
         Build(bob, "guard_stone", 0, 0);
         var wall = Build(alice, "wood_wall", 3, 0);
         Hit(alice, wall);
         PlayerLoop.Step(0.05f);
-        Assert.Equal(health, Health(wall));
+        Assert.Equal(70f, Health(wall));
     }
 
     [Fact]

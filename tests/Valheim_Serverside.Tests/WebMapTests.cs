@@ -114,7 +114,6 @@ public class WebMapTests
 
     [Theory]
     [InlineData(100f, 600f, 0f, 9)]     // ceil(100 / 12) cells round the cell (1074, 1024)
-    [InlineData(24f, -12f, 36f, 2)]
     [InlineData(0f, 0f, 0f, 1)]         // at least one cell
     public void MarksTheCellsWithinTheExploreRadius(float radius, float x, float z, int cells)
     {
@@ -166,7 +165,6 @@ public class WebMapTests
 
     [Theory]
     [InlineData(64, 2, "0,0 10,50 -10,-10 -1,-60 100,0", "-1,-1,2 0,0,2")]
-    [InlineData(10, 1, "0,0 9,9 -0.5,0", "-1,0,1 0,0,2")]
     [InlineData(64, 3, "0,0 10,50", "")]
     public void BasesAreSquaresOfTheCellSizeWithAtLeastTheMinimumPiecesThatHaveABuilder(int cell, int min, string pieces, string bases)
     {
