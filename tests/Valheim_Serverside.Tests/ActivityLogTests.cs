@@ -106,7 +106,7 @@ public class ActivityLogTests
     {
         Start();
         TestServer.StartWorld();
-        ActivityLog.Guard(text);
+        GuardLog.Write(text);
         DedicatedServer.Stop();
         var raw = File.ReadAllText(Path.Combine(Dir, Today + ".jsonl"), Encoding.UTF8);
         Assert.Contains("\"line\":\"" + escaped + "\"}\n", raw);

@@ -1,6 +1,7 @@
 /*
  * The guard log: the lines the guarding features (anti-cheat, decay, portal lock, ward guard) keep
- * for the admins, each after its UTC time, in one plain file beside the world save.
+ * for the admins, each after its UTC time, in one plain file beside the world save; with the
+ * activity log on, its day file carries each line as a guard event as well.
  */
 using System;
 using System.IO;
@@ -18,6 +19,7 @@ namespace Valheim_Serverside.Features
             World world = ZNet.World;
             if (world == null)
                 return;
+            ActivityLog.Guard(line);
             try
             {
                 string dir = SaveSystem.GetWorldsSaveRootPath(world.m_fileSource);
