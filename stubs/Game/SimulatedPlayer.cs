@@ -1,6 +1,7 @@
 /*
  * The stand-in's client side: one simulated player's game, joined as an in-process peer. It joins
- * through ZNet.RPC_PeerInfo as a real join goes, owns a character ZDO, and sends what a player's
+ * through ZNet.RPC_PeerInfo as a real join goes with a new connection id, owns a character ZDO
+ * with its player id (the same for its name in every run), and sends what a player's
  * game sends through the methods that a real client's packets reach (ZRpc.HandlePackage, and so
  * ZDOMan.RPC_ZDOData and ZRoutedRpc.RPC_RoutedRPC). It records what the server sends it.
  */
@@ -11,11 +12,12 @@ using UnityEngine;
 
 public class SimulatedPlayer : ISocket
 {
-    static long s_nextUid = 1000;
-
     public readonly string m_hostName;
     public readonly string m_name;
+    /// <summary>The connection's id, new each join: the user part of the ids its game makes.</summary>
     public readonly long m_uid;
+    /// <summary>The character's player id, kept with the character: the same for its name in every run.</summary>
+    public readonly long m_playerID;
     public ZNetPeer m_peer;
     public ZDO m_character;
     public ZNet.ConnectionStatus m_error = ZNet.ConnectionStatus.None;
@@ -30,7 +32,8 @@ public class SimulatedPlayer : ISocket
     {
         m_name = name;
         m_hostName = hostName;
-        m_uid = s_nextUid++;
+        m_uid = System.Random.Shared.NextInt64(1, long.MaxValue);
+        m_playerID = (uint)name.GetStableHashCode();
     }
 
     public string GetHostName() => m_hostName;
@@ -57,7 +60,7 @@ public class SimulatedPlayer : ISocket
         if (!player.Joined) return player;
         player.m_character = player.NewZDO("Player", position);
         player.m_character.Set(ZDOVars.s_playerName, name);
-        player.m_character.Set(ZDOVars.s_playerID, player.m_uid);
+        player.m_character.Set(ZDOVars.s_playerID, player.m_playerID);
         player.m_character.Set(ZDOVars.s_health, 25f);
         player.m_character.Set(ZDOVars.s_stamina, 50f);
         player.SendZDOs(player.m_character);
@@ -174,7 +177,7 @@ public class SimulatedPlayer : ISocket
     public bool OpenContainer(ZDOID container)
     {
         int before = m_routed.Count;
-        SendRouted(ZNet.GetUID(), container, "RPC_RequestOpen", m_uid);
+        SendRouted(ZNet.GetUID(), container, "RPC_RequestOpen", m_playerID);
         var answer = m_routed.Skip(before).LastOrDefault(r => r.m_methodHash == "RPC_OpenResponse".GetStableHashCode());
         answer?.m_parameters.SetPos(0);
         return answer != null && answer.m_parameters.ReadBool();

@@ -136,7 +136,7 @@ while (true)
         // place NAME PREFAB X Z [TAG]: the player builds an object (TAG: a portal's name); remove NAME USER:ID: the player asks for one to be destroyed
         case "place" when words.Length > 4 && players.TryGetValue(words[1], out var builder):
             var placed = builder.NewZDO(words[2], new Vector3(float.Parse(words[3]), 0, float.Parse(words[4])));
-            if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<Piece>() != null) placed.Set(ZDOVars.s_creator, builder.m_uid);
+            if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<Piece>() != null) placed.Set(ZDOVars.s_creator, builder.m_playerID);
             if (ZNetScene.instance.GetPrefab(words[2])?.GetComponent<PrivateArea>() != null) { placed.Set(ZDOVars.s_creatorName, builder.m_name); placed.Set(ZDOVars.s_enabled, true); }
             if (words.Length > 5) placed.Set(ZDOVars.s_tag, words[5]);
             builder.SendZDOs(placed);
@@ -144,7 +144,7 @@ while (true)
             break;
         // open NAME PREFAB: the player asks to open the world's first object of that prefab
         case "open" when words.Length > 2 && players.TryGetValue(words[1], out var opener) && ZDOMan.instance.m_objectsByID.Values.FirstOrDefault(z => z.GetPrefab() == words[2].GetStableHashCode()) is { } box:
-            opener.SendRouted(ZRoutedRpc.Everybody, box.m_uid, "RPC_RequestOpen", opener.m_uid);
+            opener.SendRouted(ZRoutedRpc.Everybody, box.m_uid, "RPC_RequestOpen", opener.m_playerID);
             break;
         case "remove" when words.Length > 2 && players.TryGetValue(words[1], out var remover):
             var ids = new ZPackage();
@@ -163,7 +163,7 @@ while (true)
         case "permit" when words.Length > 3 && players.TryGetValue(words[1], out var warder) && players.TryGetValue(words[3], out var other):
             var ward = warder.Edit(Id(words[2]));
             int slots = ward.GetInt(ZDOVars.s_permitted);
-            ward.Set(("pu_id" + slots).GetStableHashCode(), other.m_uid);
+            ward.Set(("pu_id" + slots).GetStableHashCode(), other.m_playerID);
             ward.Set(ZDOVars.s_permitted, slots + 1);
             warder.SendZDOs(ward);
             break;

@@ -52,7 +52,7 @@ public class ActivityLogTests
         a.Hit(boar.m_uid, 4);
         a.Hit(boar.m_uid, 7);
         var wall = b.NewZDO("wood_wall", new Vector3(3, 0, 2));
-        wall.Set(ZDOVars.s_creator, b.m_uid);
+        wall.Set(ZDOVars.s_creator, b.m_playerID);
         b.SendZDOs(wall);
         b.Destroy(wall);
         a.MoveTo(new Vector3(100, 0, 0));

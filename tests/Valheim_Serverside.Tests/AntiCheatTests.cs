@@ -145,9 +145,9 @@ public class AntiCheatTests
         Assert.Matches(@"[1-9]\d* taken away", Run("anticheat"));
 
         var planted = ZDOMan.instance.CreateNewZDO(new Vector3(105, 0, 5), NoTool.GetStableHashCode());
-        planted.Set(ZDOVars.s_creator, alice.m_uid);
+        planted.Set(ZDOVars.s_creator, alice.m_playerID);
         var chest = ZDOMan.instance.CreateNewZDO(new Vector3(108, 0, 8), "piece_chest_wood".GetStableHashCode());
-        chest.Set(ZDOVars.s_creator, alice.m_uid);
+        chest.Set(ZDOVars.s_creator, alice.m_playerID);
         var inventory = new Inventory("", null, 3, 2);
         inventory.AddItem(ObjectDB.instance.GetItemPrefab("Club"), 1);
         inventory.GetAllItems()[0].m_quality = 9;
@@ -196,14 +196,12 @@ public class AntiCheatTests
         alice.Hit(greydwarf.m_uid, 1f);
         PlayerLoop.Run(1f, 0.5f);
         TestServer.Restart();
-        long id = alice.m_uid;
+        long id = alice.m_playerID;
         double first = Experience(id);
         Assert.True(first > 0);
 
         NewProcess();
         alice = TestServer.Join("alice", new Vector3(100, 0, 0));
-        alice.m_character.Set(ZDOVars.s_playerID, id);
-        alice.SendZDOs(alice.m_character);
         greydwarf = Greydwarf();
         alice.Hit(greydwarf.m_uid, 1f);
         PlayerLoop.Run(1f, 0.5f);

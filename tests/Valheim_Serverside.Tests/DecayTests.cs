@@ -156,10 +156,7 @@ public class DecayTests
         bob.Leave();
         s_now = s_now.AddDays(8);
         Pass();
-        var id = bob.m_uid;
         bob = TestServer.Join("bob");
-        bob.m_character.Set(ZDOVars.s_playerID, id);
-        bob.SendZDOs(bob.m_character);
         PlayerLoop.Run(65f, 1f);
         Assert.Contains(bob.Messages(), m => m.text.StartsWith("Your camp is decaying: it is gone in"));
     }

@@ -25,7 +25,7 @@ public class GuardTests
         TestServer.LoadPlugin();
         TestServer.StartWorld();
         var alice = TestServer.Join("alice");
-        var id = alice.m_uid;
+        var id = alice.m_playerID;
         Assert.Equal("host-alice", CharacterGuard.AccountOf(id));
         Assert.True(CharacterGuard.IsBrandNew(alice.m_peer, alice.m_character, id));
         alice.Leave();
@@ -35,8 +35,6 @@ public class GuardTests
         Assert.Equal("alice", CharacterGuard.NameOfCharacter(id));
         // the same character comes back in a new game session
         var again = TestServer.Join("alice");
-        again.m_character.Set(ZDOVars.s_playerID, id);
-        again.SendZDOs(again.m_character);
         Assert.False(CharacterGuard.IsBrandNew(again.m_peer, again.m_character, id));
     }
 

@@ -12,9 +12,9 @@ public class PortalLockTests
     static ZDOID Place(SimulatedPlayer player, string prefab, float x, string tag = null, bool creator = true, params SimulatedPlayer[] listed)
     {
         var zdo = player.NewZDO(prefab, new Vector3(x, 0, x));
-        if (creator) zdo.Set(ZDOVars.s_creator, player.m_uid);
+        if (creator) zdo.Set(ZDOVars.s_creator, player.m_playerID);
         if (tag != null) zdo.Set(ZDOVars.s_tag, tag);
-        for (int i = 0; i < listed.Length; i++) zdo.Set(("pu_id" + i).GetStableHashCode(), listed[i].m_uid);
+        for (int i = 0; i < listed.Length; i++) zdo.Set(("pu_id" + i).GetStableHashCode(), listed[i].m_playerID);
         if (listed.Length > 0) zdo.Set(ZDOVars.s_permitted, listed.Length);
         player.SendZDOs(zdo);
         return zdo.m_uid;
@@ -46,7 +46,7 @@ public class PortalLockTests
 
         var list = alice.Edit(ward);
         list.Set(ZDOVars.s_permitted, 1);
-        list.Set("pu_id0".GetStableHashCode(), bob.m_uid);
+        list.Set("pu_id0".GetStableHashCode(), bob.m_playerID);
         alice.SendZDOs(list);
         PlayerLoop.Run(2.1f);
         Assert.Equal(there, Seen(bob, here));
@@ -189,7 +189,7 @@ public class PortalLockTests
         {
             Assert.Contains(bob.Messages(), m => m.text.StartsWith("The ward over this portal"));
             var log = File.ReadAllText(Path.Combine(TestServer.Folder, "saves", "worlds_local", "TestWorld.guard.log"));
-            Assert.Contains("bob (" + bob.m_uid + ") tried to take down portal_wood at 300,300, which the ward over its other end at 10,10 protects", log);
+            Assert.Contains("bob (" + bob.m_playerID + ") tried to take down portal_wood at 300,300, which the ward over its other end at 10,10 protects", log);
         }
     }
 }

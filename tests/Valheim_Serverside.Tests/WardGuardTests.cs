@@ -12,13 +12,13 @@ public class WardGuardTests
     static ZDO Build(SimulatedPlayer by, string prefab, float x, float z, bool serverOwned = true, params SimulatedPlayer[] permitted)
     {
         var zdo = by.NewZDO(prefab, new Vector3(x, 0, z));
-        zdo.Set(ZDOVars.s_creator, by.m_uid);
+        zdo.Set(ZDOVars.s_creator, by.m_playerID);
         if (prefab == "guard_stone")
         {
             zdo.Set(ZDOVars.s_creatorName, by.m_name);
             zdo.Set(ZDOVars.s_enabled, true);
             zdo.Set(ZDOVars.s_permitted, permitted.Length);
-            for (int i = 0; i < permitted.Length; i++) zdo.Set(("pu_id" + i).GetStableHashCode(), permitted[i].m_uid);
+            for (int i = 0; i < permitted.Length; i++) zdo.Set(("pu_id" + i).GetStableHashCode(), permitted[i].m_playerID);
         }
         by.SendZDOs(zdo);
         var held = ZDOMan.instance.GetZDO(zdo.m_uid);
@@ -91,7 +91,7 @@ public class WardGuardTests
         PlayerLoop.Step(0.05f);
         Assert.Equal(health, Health(wall));
         if (logged == null) Assert.False(File.Exists(Path.Combine(TestServer.Folder, "saves", "worlds_local", "TestWorld.guard.log")));
-        else Assert.Contains("bob (" + bob.m_uid + ") tried to hit wood_wall at 3,0; ward of alice at 0,0 [1x since the last line] -- " + logged, GuardLog());
+        else Assert.Contains("bob (" + bob.m_playerID + ") tried to hit wood_wall at 3,0; ward of alice at 0,0 [1x since the last line] -- " + logged, GuardLog());
         Assert.Equal(mode == "On" && enabled, bob.Messages().Any(m => m.text.StartsWith(Told)));
     }
 
@@ -183,7 +183,7 @@ public class WardGuardTests
         Assert.False(second.GetBool(ZDOVars.s_enabled));
         Assert.Contains(alice.Messages(), m => m.text.StartsWith("You may have at most 1 ward"));
 
-        alice.SendRouted(ZRoutedRpc.Everybody, second.m_uid, "ToggleEnabled", alice.m_uid);
+        alice.SendRouted(ZRoutedRpc.Everybody, second.m_uid, "ToggleEnabled", alice.m_playerID);
         PlayerLoop.Step(0.05f);
         Assert.False(second.GetBool(ZDOVars.s_enabled));
     }
@@ -195,7 +195,7 @@ public class WardGuardTests
         var carol = TestServer.Join("carol");
         Build(alice, "guard_stone", 100, 100, true, bob);
         var tomb = ZDOMan.instance.CreateNewZDO(new Vector3(3, 0, 0), "Player_tombstone".GetStableHashCode());
-        tomb.Set(ZDOVars.s_owner, alice.m_uid);
+        tomb.Set(ZDOVars.s_owner, alice.m_playerID);
         PlayerLoop.Step(0.05f);
         foreach (var p in new[] { bob, carol }) p.SendRouted(ZRoutedRpc.Everybody, tomb.m_uid, "RPC_RequestOpen", p.m_uid);
         PlayerLoop.Step(0.05f);

@@ -56,7 +56,7 @@ public class WebMapTests
     static ZDO Build(SimulatedPlayer player, string prefab, float x, float z, string tag = null)
     {
         var zdo = player.NewZDO(prefab, new Vector3(x, 0, z));
-        zdo.Set(ZDOVars.s_creator, player.m_uid);
+        zdo.Set(ZDOVars.s_creator, player.m_playerID);
         if (tag != null) zdo.Set(ZDOVars.s_tag, tag);
         player.SendZDOs(zdo);
         return zdo;
