@@ -3,7 +3,9 @@
  * beyond the sector grid are kept apart), creating and destroying them (destroying raises
  * m_onZDODestroyed), the object data that peers send (RPC_ZDOData) and the destroy requests they
  * route (RPC_DestroyZDO), sending each peer what changed since it was last sent (SendZDOs; not
- * while its connection is backed up), and loading and saving the world's objects.
+ * while its connection is backed up), loading and saving the world's objects, and their owners: a
+ * leaving peer's character is taken away, and an object whose owner is not online is released and
+ * taken by the nearest player's game or the server (ReleaseZDOS).
  */
 using System;
 using System.Collections.Generic;
@@ -146,7 +148,27 @@ public class ZDOMan
         netPeer.m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData);
     }
 
-    public void RemovePeer(ZNetPeer netPeer) => m_peers.RemoveAll(p => p.m_peer == netPeer);
+    /// <summary>A peer that leaves: its character is taken away, and the other objects its game owned are released.</summary>
+    public void RemovePeer(ZNetPeer netPeer)
+    {
+        m_peers.RemoveAll(p => p.m_peer == netPeer);
+        if (GetZDO(netPeer.m_characterID) is { } character) DestroyZDO(character);
+        ReleaseZDOS();
+    }
+
+    /// <summary>An object whose owner is not online is owned by nobody, and an unowned one is taken by the game of the nearest player within two zones of it, else by the server.</summary>
+    void ReleaseZDOS()
+    {
+        foreach (var zdo in m_objectsByID.Values.ToList())
+        {
+            if (zdo.GetOwner() != GetSessionID() && !m_peers.Any(p => p.m_peer.m_uid == zdo.GetOwner())) zdo.SetOwner(0);
+            if (zdo.HasOwner()) continue;
+            var near = m_peers.Select(p => p.m_peer).Where(p => Vector3.Distance(p.m_refPos, zdo.GetPosition()) < 2 * ZoneSystem.c_ZoneSize)
+                .OrderBy(p => Vector3.Distance(p.m_refPos, zdo.GetPosition())).FirstOrDefault();
+            if (near != null) zdo.SetOwner(near.m_uid);
+            if (!zdo.HasOwner()) zdo.SetOwner(GetSessionID());
+        }
+    }
 
     public ZDOPeer FindPeer(ZRpc rpc) => m_peers.FirstOrDefault(p => p.m_peer.m_rpc == rpc);
 
@@ -178,6 +200,7 @@ public class ZDOMan
 
     public void Update(float dt)
     {
+        ReleaseZDOS();
         foreach (var peer in m_peers.ToList()) SendZDOs(peer, false);
     }
 
@@ -253,6 +276,7 @@ public class ZDOMan
             m_loaded.Add(zdo);
         }
         LoadChunks();
+        ReleaseZDOS();
     }
 
     /// <summary>Puts the objects read from the save into the store.</summary>
