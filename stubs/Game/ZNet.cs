@@ -34,7 +34,7 @@ public class ZNet : MonoBehaviour
         LoadWorld();
     }
 
-    /// <summary>Loads the world's objects from its save folder, when a save is there.</summary>
+    /// <summary>Loads the world's objects and placed locations from its save folder, when a save is there (a save from before locations were kept has none).</summary>
     public void LoadWorld()
     {
         var path = World.GetDBPath();
@@ -42,6 +42,7 @@ public class ZNet : MonoBehaviour
         using var reader = new BinaryReader(File.OpenRead(path));
         m_netTime = reader.ReadDouble();
         ZDOMan.instance.Load(reader, 0);
+        if (reader.BaseStream.Position < reader.BaseStream.Length) ZoneSystem.instance.Load(reader);
     }
 
     public void SaveWorld(bool sync)
@@ -52,6 +53,7 @@ public class ZNet : MonoBehaviour
             writer.Write(m_netTime);
             ZDOMan.instance.PrepareSave();
             ZDOMan.instance.SaveAsync(writer);
+            ZoneSystem.instance.SaveAsync(writer);
         }
         ZLog.Log("World saved ( " + World.m_name + " )");
     }

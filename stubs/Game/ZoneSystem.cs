@@ -1,11 +1,12 @@
 /*
  * Stand-in for the game's zone system: the 64 m zones that sectors follow, the water level, the
  * ground and lava at a point (from the world generator's map), the locations (the start temple at
- * the world's centre, a camp, a dungeon entrance) placed in the world, one per zone, and the world's
- * global keys. The stand-in places a catalogue location on demand (PlaceLocation), making its
- * objects on the ground there.
+ * the world's centre, a camp, a dungeon entrance) placed in the world, one per zone, saved with the
+ * world and loaded back, and the world's global keys. The stand-in places a catalogue location on
+ * demand (PlaceLocation), making its objects on the ground there.
  */
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 
@@ -68,6 +69,29 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
 
     public ICollection<LocationInstance> GetLocationList() => m_locationInstances.Values;
+
+    /// <summary>Writes the placed locations into the world save: their count, then each one's name and position.</summary>
+    public void SaveAsync(BinaryWriter writer)
+    {
+        writer.Write(m_locationInstances.Count);
+        foreach (var instance in m_locationInstances.Values)
+        {
+            writer.Write(instance.m_location?.m_prefabName ?? "");
+            writer.Write(instance.m_position.x); writer.Write(instance.m_position.y); writer.Write(instance.m_position.z);
+        }
+    }
+
+    /// <summary>Reads the placed locations back from the world save; those the catalogue does not have (the start temple, made at every start) are left as they are.</summary>
+    public void Load(BinaryReader reader)
+    {
+        for (int n = reader.ReadInt32(); n > 0; n--)
+        {
+            string name = reader.ReadString();
+            var position = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+            if (Prefabs.Locations().Find(l => l.m_prefabName == name) is { } location)
+                m_locationInstances[GetZone(position)] = new LocationInstance { m_location = location, m_position = position, m_placed = true };
+        }
+    }
 
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 
