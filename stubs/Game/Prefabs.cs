@@ -44,7 +44,7 @@ public static class Prefabs
         Make("piece_workbench", go => go.AddComponent<Piece>()),
         Make("dverger_guardstone", go =>
         {
-            go.AddComponent<PrivateArea>().m_radius = 32f;
+            go.AddComponent<PrivateArea>().m_ownerFaction = Character.Faction.Dverger;
             go.AddComponent<WearNTear>().m_health = 1000f;
         }),
         Make("TreasureChest_dvergrtown", go => { var c = go.AddComponent<Container>(); c.m_width = 4; c.m_height = 2; }),
