@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's ZNet, the dedicated server's network: its peers, the join handshake
- * (RPC_PeerInfo, refusing a join once GetNrOfPlayers() reaches the game's 10), the admin list,
+ * (RPC_PeerInfo, refusing a join once GetNrOfPlayers() reaches the game's 10), the admin list
+ * (read at the start from adminlist.txt in the save folder, one account a line),
  * disconnects, the world with its save folder, saving and shutting down.
  */
 using System;
@@ -31,6 +32,8 @@ public class ZNet : MonoBehaviour
         s_uid = ((long)new System.Random().Next(1, int.MaxValue) << 8) | 1;
         m_routedRpc = new ZRoutedRpc(true);
         m_zdoMan = new ZDOMan(10);
+        var admins = Path.Combine(SaveSystem.s_saveRoot, "adminlist.txt");
+        if (File.Exists(admins)) m_adminList.UnionWith(File.ReadAllLines(admins).Select(l => l.Trim()).Where(l => l.Length > 0));
         LoadWorld();
     }
 
