@@ -60,7 +60,7 @@ public class Game : MonoBehaviour
     void Update()
     {
         if (ZDOMan.instance == null) return;
-        var portals = ZDOMan.instance.m_portals;
+        var portals = ZDOMan.instance.m_portalObjects.Values.SelectMany(l => l).ToList();
         foreach (var zdo in portals.ToList())
         {
             var target = zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal);

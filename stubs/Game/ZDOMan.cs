@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's ZDOMan, the server's store of objects: by id and by sector (objects
- * beyond the sector grid are kept apart), creating and destroying them (destroying raises
+ * beyond the sector grid, and the portals, are kept apart), creating and destroying them (destroying raises
  * m_onZDODestroyed), the object data that peers send (RPC_ZDOData) and the destroy requests they
  * route (RPC_DestroyZDO), sending each peer what changed since it was last sent (SendZDOs; not
  * while its connection is backed up), and loading and saving the world's objects.
@@ -32,9 +32,9 @@ public class ZDOMan
     public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new();
     public readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[SectorWidth * SectorWidth];
     /// <summary>Objects beyond the sector grid, by sector.</summary>
-    public readonly Dictionary<Vector2s, List<ZDO>> m_portalObjects = new();
-    /// <summary>The portals, for the game's pairing by tag.</summary>
-    public readonly List<ZDO> m_portals = new();
+    public readonly Dictionary<Vector2s, List<ZDO>> m_objectsBeyondGrid = new();
+    /// <summary>The world's portals (objects whose prefab has TeleportWorld) by prefab, for the game's pairing by tag.</summary>
+    public readonly Dictionary<int, List<ZDO>> m_portalObjects = new();
     public readonly List<ZDOPeer> m_peers = new();
     public Action<ZDO> m_onZDODestroyed;
     readonly List<ZDO> m_loaded = new();
@@ -63,11 +63,12 @@ public class ZDOMan
         return zdo;
     }
 
-    /// <summary>Keeps the portals in their own list, as the game's pairing reads them.</summary>
+    /// <summary>Keeps the portals in their own lists, as the game's pairing reads them.</summary>
     void AddIfPortal(ZDO zdo, int prefabHash)
     {
-        if (ZNetScene.instance != null && ZNetScene.instance.GetPrefab(prefabHash)?.GetComponent<TeleportWorld>() != null && !m_portals.Contains(zdo))
-            m_portals.Add(zdo);
+        if (ZNetScene.instance == null || ZNetScene.instance.GetPrefab(prefabHash)?.GetComponent<TeleportWorld>() == null) return;
+        if (!m_portalObjects.TryGetValue(prefabHash, out var portals)) m_portalObjects[prefabHash] = portals = new List<ZDO>();
+        if (!portals.Contains(zdo)) portals.Add(zdo);
     }
 
     static int SectorIndex(Vector2s sector)
@@ -81,7 +82,7 @@ public class ZDOMan
         int index = SectorIndex(sector);
         if (index >= 0)
             return m_objectsBySector[index] ??= create ? new List<ZDO>() : null;
-        if (!m_portalObjects.TryGetValue(sector, out var list) && create) m_portalObjects[sector] = list = new List<ZDO>();
+        if (!m_objectsBeyondGrid.TryGetValue(sector, out var list) && create) m_objectsBeyondGrid[sector] = list = new List<ZDO>();
         return list;
     }
 
@@ -109,7 +110,7 @@ public class ZDOMan
         for (int end = Math.Min(index + 4000, m_objectsBySector.Length); index < end; index++)
             if (m_objectsBySector[index] is { } list) zdos.AddRange(list.Where(z => z.GetPrefab() == hash));
         if (index < m_objectsBySector.Length) return false;
-        zdos.AddRange(m_portalObjects.Values.SelectMany(l => l).Where(z => z.GetPrefab() == hash));
+        zdos.AddRange(m_objectsBeyondGrid.Values.SelectMany(l => l).Where(z => z.GetPrefab() == hash));
         return true;
     }
 
@@ -137,7 +138,7 @@ public class ZDOMan
         if (!m_objectsByID.Remove(zdo.m_uid)) return;
         m_onZDODestroyed?.Invoke(zdo);
         RemoveFromSector(zdo, zdo.GetSector());
-        m_portals.Remove(zdo);
+        m_portalObjects.GetValueOrDefault(zdo.GetPrefab())?.Remove(zdo);
     }
 
     public void AddPeer(ZNetPeer netPeer)

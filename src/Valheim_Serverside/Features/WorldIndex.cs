@@ -348,7 +348,7 @@ namespace Valheim_Serverside.Features
             {
                 // the objects kept outside sectors are all walked in the slice that finishes the
                 // sectors, whatever the budget.
-                foreach (var zdos in s_man.m_portalObjects.Values)
+                foreach (var zdos in s_man.m_objectsBeyondGrid.Values)
                 {
                     foreach (var zdo in zdos)
                         Saw(zdo);
