@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's WearNTear, a build piece's health: its owner takes a hit's damage off the
  * health in its ZDO (routed as "RPC_Damage") and destroys the piece at 0; "RPC_Remove" is a player's
- * taking it down, done by its owner.
+ * taking it down, done by its owner; "RPC_HealthChanged" tells players' games of a new health (nothing
+ * on the server).
  */
 using UnityEngine;
 
@@ -16,6 +17,7 @@ public class WearNTear : MonoBehaviour
         if (m_nview.GetZDO() == null) return;
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         m_nview.Register("RPC_Remove", RPC_Remove);
+        m_nview.Register<float>("RPC_HealthChanged", (uid, health) => { });
     }
 
     public float GetHealth() => m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);

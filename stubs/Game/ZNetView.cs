@@ -20,10 +20,10 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethodBase(f);
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethodBase(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethodBase(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new ZRoutedRpc.RoutedMethodBase(f);
+    public void Register(string name, Action<long> f) => m_functions[ZRoutedRpc.HashOf(name)] = new ZRoutedRpc.RoutedMethodBase(f);
+    public void Register<T>(string name, Action<long, T> f) => m_functions[ZRoutedRpc.HashOf(name)] = new ZRoutedRpc.RoutedMethodBase(f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[ZRoutedRpc.HashOf(name)] = new ZRoutedRpc.RoutedMethodBase(f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[ZRoutedRpc.HashOf(name)] = new ZRoutedRpc.RoutedMethodBase(f);
 
     public void InvokeRPC(long targetID, string method, params object[] parameters) => ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZRoutedRpc.Everybody, method, parameters);

@@ -55,6 +55,8 @@ public class ZRoutedRpc
     }
 
     public readonly Dictionary<int, RoutedMethodBase> m_functions = new();
+    /// <summary>The stand-in's: the name of each method registered here or on an object, by its hash.</summary>
+    public static readonly Dictionary<int, string> s_names = new();
     readonly List<ZNetPeer> m_peers = new();
     readonly bool m_server;
     long m_rpcMsgID = 1;
@@ -73,10 +75,18 @@ public class ZRoutedRpc
 
     public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethodBase(f);
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethodBase(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethodBase(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethodBase(f);
+    /// <summary>The method's hash, its name kept in s_names.</summary>
+    public static int HashOf(string name)
+    {
+        int hash = name.GetStableHashCode();
+        s_names[hash] = name;
+        return hash;
+    }
+
+    public void Register(string name, Action<long> f) => m_functions[HashOf(name)] = new RoutedMethodBase(f);
+    public void Register<T>(string name, Action<long, T> f) => m_functions[HashOf(name)] = new RoutedMethodBase(f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[HashOf(name)] = new RoutedMethodBase(f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[HashOf(name)] = new RoutedMethodBase(f);
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);

@@ -7,8 +7,9 @@
  * answer. `join NAME [HOST]` and `leave NAME` bring simulated players in and out; `move NAME X Y Z`,
  * `hit NAME TARGET` (NAME's attack on TARGET) and `die NAME` play what their games send. `hit NAME
  * PREFAB [DAMAGE]` has a player hit the world's first object of that prefab (making one when there
- * is none), `stall NAME` backs up (or frees) a player's connection, and the hits a player's game is
- * sent on objects are shown. `place` (a piece with its builder, a ward switched on), `remove` and
+ * is none), `stall NAME` backs up (or frees) a player's connection, and the calls a player's game is
+ * sent on objects are shown by their registered name (else their hash); the Steam listing's player
+ * maximum is shown at the start. `place` (a piece with its builder, a ward switched on), `remove` and
  * `sneak` make and take away objects, `open NAME PREFAB` asks to open a chest, `index` and
  * `whois` show what the plugin's world index and character guard hold, `guardlog TEXT` writes a
  * line to its guard log; `hide NAME` has a player hide (or show) its position on the map.
@@ -39,6 +40,7 @@ if (!FejdStartup.ParseServerArguments())
     return 1;
 }
 DedicatedServer.Start(FejdStartup.s_worldName, FejdStartup.s_saveDir ?? "saves");
+Console.WriteLine($"Steam listing: {Steamworks.SteamGameServer.MaxPlayerCount} players at most");
 
 var lines = new BlockingCollection<string>();
 new Thread(() =>
@@ -63,7 +65,7 @@ while (true)
     foreach (var p in players.Values)
         for (int n = shown.GetValueOrDefault(p); n < p.m_routed.Count; shown[p] = ++n)
             if (p.m_routed[n] is { m_targetZDO: var on } call && !on.IsNone())
-                Console.WriteLine($"{p.m_name}'s game was sent {new[] { "Hit", "RPC_RequestOpen", "RPC_OpenResponse", "RPC_HealthChanged" }.FirstOrDefault(m => m.GetStableHashCode() == call.m_methodHash) ?? "RPC_Damage"} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
+                Console.WriteLine($"{p.m_name}'s game was sent {ZRoutedRpc.s_names.GetValueOrDefault(call.m_methodHash, call.m_methodHash.ToString())} on {on} by {(call.m_senderPeerID == ZNet.GetUID() ? "the server" : call.m_senderPeerID)}");
             else if (p.m_routed[n].m_methodHash == "ShowMessage".GetStableHashCode())
             {
                 var message = p.m_routed[n].m_parameters;
