@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's ZNet, the dedicated server's network: its peers, the join handshake
- * (RPC_PeerInfo, refusing a join once GetNrOfPlayers() reaches the game's 10), the admin list,
+ * (RPC_PeerInfo, refusing a join once GetNrOfPlayers() reaches the game's 10), the admin list
+ * (read at the start from adminlist.txt in the save folder, one account a line),
  * disconnects, the world with its save folder, saving and shutting down.
  */
 using System;
@@ -31,10 +32,12 @@ public class ZNet : MonoBehaviour
         s_uid = ((long)new System.Random().Next(1, int.MaxValue) << 8) | 1;
         m_routedRpc = new ZRoutedRpc(true);
         m_zdoMan = new ZDOMan(10);
+        var admins = Path.Combine(SaveSystem.s_saveRoot, "adminlist.txt");
+        if (File.Exists(admins)) m_adminList.UnionWith(File.ReadAllLines(admins).Select(l => l.Trim()).Where(l => l.Length > 0));
         LoadWorld();
     }
 
-    /// <summary>Loads the world's objects from its save folder, when a save is there.</summary>
+    /// <summary>Loads the world's objects and placed locations from its save folder, when a save is there (a save from before locations were kept has none).</summary>
     public void LoadWorld()
     {
         var path = World.GetDBPath();
@@ -42,6 +45,7 @@ public class ZNet : MonoBehaviour
         using var reader = new BinaryReader(File.OpenRead(path));
         m_netTime = reader.ReadDouble();
         ZDOMan.instance.Load(reader, 0);
+        if (reader.BaseStream.Position < reader.BaseStream.Length) ZoneSystem.instance.Load(reader);
     }
 
     public void SaveWorld(bool sync)
@@ -52,6 +56,7 @@ public class ZNet : MonoBehaviour
             writer.Write(m_netTime);
             ZDOMan.instance.PrepareSave();
             ZDOMan.instance.SaveAsync(writer);
+            ZoneSystem.instance.SaveAsync(writer);
         }
         ZLog.Log("World saved ( " + World.m_name + " )");
     }
