@@ -59,6 +59,7 @@ public class SimulatedPlayer : ISocket
         player.Send("PeerInfo", info);
         if (!player.Joined) return player;
         player.m_character = player.NewZDO("Player", position);
+        player.m_character.Persistent = false;   // a character is the player's, never kept in the world save
         player.m_character.Set(ZDOVars.s_playerName, name);
         player.m_character.Set(ZDOVars.s_playerID, player.m_playerID);
         player.m_character.Set(ZDOVars.s_health, 25f);
