@@ -486,6 +486,8 @@ public class ActivityLog : FeaturesLib.IFeature
         // With no lines, or before Ready has set the folder, nothing is written and the buffer is
         // kept.
         if (s_buf.Count == 0 || s_dir == null) return;
+        // How many lines at the front of the buffer are already on disk.
+        int written = 0;
         try
         {
             // Created on every write, so a folder deleted while the server runs is made again.
@@ -500,6 +502,7 @@ public class ActivityLog : FeaturesLib.IFeature
                 if (s_bufDay[i] != current)
                 {
                     File.AppendAllText(DayFile(current), text.ToString(), s_utf8);
+                    written = i;
                     text.Clear();
                     current = s_bufDay[i];
                 }
@@ -512,7 +515,9 @@ public class ActivityLog : FeaturesLib.IFeature
         }
         catch (Exception e)
         {
-            // The buffer stays for the next attempt; warn at most once per interval.
+            // The lines not yet written stay for the next attempt; warn at most once per interval.
+            s_buf.RemoveRange(0, written);
+            s_bufDay.RemoveRange(0, written);
             if (Time.realtimeSinceStartup >= s_nextWarn)
             {
                 s_nextWarn = Time.realtimeSinceStartup + ForgetSeconds;

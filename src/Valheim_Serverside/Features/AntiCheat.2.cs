@@ -1031,8 +1031,10 @@ namespace Valheim_Serverside.Features
             {
                 Hit(info.character ? Rule.CheatCreature : Rule.CheatObject, user, peer, zdo, info.name,
                     "it carries the game's mark for cheating", pos);
-                // A creature with the mark goes on to further checks unless its rule is On.
-                if (info.character && ModeOf(Rule.CheatCreature) == Mode.On)
+                // A creature with the mark goes on to further checks unless its rule is On; an
+                // object, unless its rule is On and has removed it.
+                if (ModeOf(info.character ? Rule.CheatCreature : Rule.CheatObject) == Mode.On
+                    && (info.character || (Action)PluginConfiguration.Configuration.antiCheatAction.Value >= Action.Revert))
                 {
                     return;
                 }

@@ -1159,7 +1159,7 @@ namespace Valheim_Serverside.Features
         {
             // Checks run one after another and most findings end the judging, so an object usually
             // gets one finding. The cheat mark continues, except for a marked creature with
-            // CheatCreature On, which has been removed.
+            // CheatCreature On, or a marked object that CheatObject On has removed.
             if (born.forged && ModeOf(Rule.Forged) != Mode.Off)
             {
                 Hit(Rule.Forged, user, peer, zdo, ZNetScene.instance.GetPrefab(hash)?.name ?? "#" + hash, string.Format("its id says it was made by the game with session {0}", born.id.UserID), pos);
@@ -1180,7 +1180,8 @@ namespace Valheim_Serverside.Features
             if (zdo.GetInt(ZDOVars.s_cheated, 0) == 2)
             {
                 Hit(info.character ? Rule.CheatCreature : Rule.CheatObject, user, peer, zdo, info.name, "it carries the game's mark for cheating", pos);
-                if (info.character && ModeOf(Rule.CheatCreature) == Mode.On)
+                if (ModeOf(info.character ? Rule.CheatCreature : Rule.CheatObject) == Mode.On
+                    && (info.character || PluginConfiguration.Configuration.antiCheatAction.Value >= Action.Revert))
                     return;
             }
             // Player characters are exempt. A creature without a level field counts as level 1.
