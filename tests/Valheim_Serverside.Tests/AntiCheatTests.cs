@@ -90,6 +90,11 @@ public class AntiCheatTests
         var lines = GuardLog().Split('\n').Where(l => l.Contains("an object no tool of the game places")).ToList();
         Assert.Equal(2, lines.Count);
         Assert.Contains("and 2 more in the last", lines[1]);
+
+        for (int i = 0; i < 2; i++) alice.Build(NoTool, new Vector3(100 + i, 0, 4));
+        PlayerLoop.Run(3f, 0.5f);
+        TestServer.Restart();
+        Assert.Contains("and 1 more in the last", GuardLog().Split('\n').Last(l => l.Length > 0));
     }
 
     [Fact]

@@ -3487,12 +3487,14 @@ namespace Valheim_Serverside.Features
         public static class ZNet_Disconnect_Patch
         {
             /// <summary>
-            /// Any unsaved ledger changes are written whenever ZNet.Disconnect runs.
+            /// Any unsaved ledger changes, and the repeat counts not yet written, are written
+            /// whenever ZNet.Disconnect runs.
             /// </summary>
             static void Prefix()
             {
                 if (s_skillsLoaded && s_skillsDirty && PluginConfiguration.Configuration.antiCheatEnabled.Value)
                     SaveSkills();
+                Flush(true);
             }
         }
 
