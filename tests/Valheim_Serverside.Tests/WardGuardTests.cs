@@ -192,7 +192,7 @@ public class WardGuardTests
         var tomb = ZDOMan.instance.CreateNewZDO(new Vector3(3, 0, 0), "Player_tombstone".GetStableHashCode());
         tomb.Set(ZDOVars.s_owner, alice.m_playerID);
         PlayerLoop.Step(0.05f);
-        foreach (var p in new[] { bob, carol }) p.SendRouted(ZRoutedRpc.Everybody, tomb.m_uid, "RPC_RequestOpen", p.m_uid);
+        foreach (var p in new[] { bob, carol }) p.SendRouted(ZRoutedRpc.Everybody, tomb.m_uid, "RPC_RequestOpen", p.m_playerID);
         PlayerLoop.Step(0.05f);
         Assert.True(bob.RoutedCalls("RPC_OpenResponse").Single().ReadBool());
         Assert.False(carol.RoutedCalls("RPC_OpenResponse").Single().ReadBool());
