@@ -153,8 +153,8 @@ namespace Valheim_Serverside.Features
                 {
                     // GetConsumingEnumerable waits for jobs, and as a background thread it does
                     // not keep the process alive at exit.
-                    foreach (Action job2 in s_jobs.GetConsumingEnumerable())
-                        try { job2(); }
+                    foreach (Action queued in s_jobs.GetConsumingEnumerable())
+                        try { queued(); }
                         catch (Exception e) { s_messages.Enqueue(e.GetType().Name + ": " + e.Message); }
                 }) { IsBackground = true, Name = "Web map writer" }.Start();
             }
