@@ -571,7 +571,7 @@ namespace Valheim_Serverside.Features
             sb.Append(",\"online\":").Append(online.ToString(Inv)).Append(",\"players\":[").Append(players).Append("],\"portals\":[");
 
             string prefix = PluginConfiguration.Configuration.webMapPortalPrefix.Value;
-            bool firstPortal = true;
+            bool first = true;
             // An empty prefix writes an empty portal list; otherwise only portals whose tag starts
             // with the prefix, compared by ordinal, are listed, with positions rounded to whole
             // metres.
@@ -582,7 +582,7 @@ namespace Valheim_Serverside.Features
                     string tag = zdo != null ? zdo.GetString(ZDOVars.s_tag, "") : "";
                     if (string.IsNullOrEmpty(tag) || !tag.StartsWith(prefix, StringComparison.Ordinal)) continue;
                     Vector3 q = zdo.GetPosition();
-                    sb.Append(firstPortal ? "{\"t\":" : ",{\"t\":"); firstPortal = false;
+                    sb.Append(first ? "{\"t\":" : ",{\"t\":"); first = false;
                     Quote(sb, tag);
                     sb.Append(",\"x\":").Append(Mathf.RoundToInt(q.x).ToString(Inv))
                       .Append(",\"z\":").Append(Mathf.RoundToInt(q.z).ToString(Inv)).Append('}');
@@ -596,15 +596,15 @@ namespace Valheim_Serverside.Features
                 int min = PluginConfiguration.Configuration.webMapBaseMinPieces.Value;
                 sb.Append("{\"cell\":").Append(PluginConfiguration.Configuration.webMapBaseCell.Value.ToString(Inv))
                   .Append(",\"min\":").Append(min.ToString(Inv)).Append(",\"cells\":[");
-                firstPortal = true;
+                first = true;
                 // Only squares with at least min pieces are written, in key order, i.e. by i and
                 // then by j taken as unsigned.
                 foreach (KeyValuePair<long, int> c in s_bases.Where(c => c.Value >= min).OrderBy(c => c.Key))
                 {
-                    sb.Append(firstPortal ? "{\"i\":" : ",{\"i\":").Append(CellI(c.Key).ToString(Inv))
+                    sb.Append(first ? "{\"i\":" : ",{\"i\":").Append(CellI(c.Key).ToString(Inv))
                       .Append(",\"j\":").Append(CellJ(c.Key).ToString(Inv))
                       .Append(",\"n\":").Append(c.Value.ToString(Inv)).Append('}');
-                    firstPortal = false;
+                    first = false;
                 }
                 sb.Append("]}");
             }
