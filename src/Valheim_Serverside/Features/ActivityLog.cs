@@ -1238,8 +1238,7 @@ public class ActivityLog : FeaturesLib.IFeature
                 // Follow the creature's position and health while it still exists.
                 if (s_creatures != null && s_creatures.TryGetValue(t.prefab, out c))
                 {
-                    float hp = CreatureHealth(zdo, c);
-                    t.lastHp = hp;
+                    t.lastHp = CreatureHealth(zdo, c);
                 }
                 continue;
             }
