@@ -384,7 +384,7 @@ public class DeathLog : IFeature {
       cause  = "dot";
       // Reference equality is used because burning and toxic can be the same hit when it carries
       // both fire and poison. In that case it reads as fire.
-      effect = (object)dot == (object)burning ? "fire" : "poison";
+      effect = dot == burning ? "fire" : "poison";
       FromHit(dot);
     }
     else if (biome == Biome.AshLands && ZoneSystem.instance.IsLava(at)) cause = "lava";
