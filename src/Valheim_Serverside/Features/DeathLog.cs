@@ -359,7 +359,7 @@ public class DeathLog : IFeature {
 
     string effect = null;
     level = null; boss = null;
-    Hit direct = Latest(state, now, DirectSeconds, h => h.kind == Kind.Player);
+    Hit player = Latest(state, now, DirectSeconds, h => h.kind == Kind.Player);
     Hit creature = Latest(state, now, DirectSeconds, h => h.kind == Kind.Creature);
     Hit object_ = Latest(state, now, DirectSeconds, h => h.kind == Kind.Object);
     Hit burning = Latest(state, now, FireSeconds, h => h.fire > 0f);
@@ -369,7 +369,7 @@ public class DeathLog : IFeature {
 
     // Order of precedence: player, creature, object, edge, boiled, drowned, fall, damage over
     // time, lava, frozen, unknown. Each hit check uses its own window.
-    if (direct is not null) { cause = "player"; FromHit(direct); }
+    if (player is not null) { cause = "player"; FromHit(player); }
     else if (creature is not null) { cause = "creature"; FromHit(creature); }
     else if (object_ is not null) { cause = "object"; hitName = object_.hitType; }
 
