@@ -724,7 +724,7 @@ namespace Valheim_Serverside.Features
             // buying 24 h gives 34 h; with 160 h left, buying 24 h would give 184 h and is cut to
             // the 168 h cap.
             long now = ZNet.instance.GetTime().Ticks;
-            long until = Math.Max(now, ward.GetLong(s_keyOff, 0L)) + (long)(hours * (double)TimeSpan.TicksPerHour);
+            long until = Math.Max(now, ward.GetLong(s_keyOff, 0L)) + (long)(hours * TimeSpan.TicksPerHour);
             long max = now + (long)(WardCapDays * TimeSpan.TicksPerDay);
             if (until > max) until = max;
 
