@@ -394,8 +394,8 @@ namespace Valheim_Serverside.Features
             {
                 string offer = offerPart.Trim();
                 if (offer.Length == 0) continue;
-                int sign = offer.IndexOf('>');
-                if (sign < 0) { WarnOnce("offer/" + setting + "/" + offer, "DvergrTrade: " + setting + ": the offer '" + offer + "' has no '>' between its price and its reward; skipped"); continue; }
+                int separator = offer.IndexOf('>');
+                if (separator < 0) { WarnOnce("offer/" + setting + "/" + offer, "DvergrTrade: " + setting + ": the offer '" + offer + "' has no '>' between its price and its reward; skipped"); continue; }
 
                 Offer parsed = new Offer();
                 List<string> priceNames = new List<string>();
@@ -403,7 +403,7 @@ namespace Valheim_Serverside.Features
                 bool good = true;
                 // A bad price item drops the whole offer. Repeated items are merged, so
                 // "Stone:2+Stone:3" becomes one entry of Stone 5.
-                foreach (string sidePart in offer.Substring(0, sign).Split('+'))
+                foreach (string sidePart in offer.Substring(0, separator).Split('+'))
                 {
                     string name;
                     int count;
@@ -413,7 +413,7 @@ namespace Valheim_Serverside.Features
                 }
                 if (!good) continue;
 
-                string reward = offer.Substring(sign + 1).Trim();
+                string reward = offer.Substring(separator + 1).Trim();
                 string rewardName;
                 int rewardCount;
                 if (!SplitCount(reward, out rewardName, out rewardCount, true)) { WarnOnce("offer/" + setting + "/" + offer, "DvergrTrade: " + setting + ": the offer '" + offer + "': the reward '" + reward + "' is not an item with a count, nor Ward:<hours>; skipped"); continue; }
