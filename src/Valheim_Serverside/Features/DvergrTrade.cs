@@ -1245,16 +1245,16 @@ namespace Valheim_Serverside.Features
                     // A ward offer is refused when it would push the ward past the cap. With 150 h
                     // left and a cap of 168 h, a 24 h offer stops here and the price stays.
                     if (offer.hours > 0d && had + wardHours + offer.hours > max + 0.001d) { capped = true; break; } // the ward is at its cap
-                    byte[] paidState = null;
+                    byte[] unpaid = null;
                     // For an item reward the inventory is saved before the price is taken, so it
                     // can be restored exactly if the reward does not fit.
-                    if (offer.hours <= 0d) { ZPackage pack = new ZPackage(); inventory.Save(pack); paidState = pack.GetArray(); }
+                    if (offer.hours <= 0d) { ZPackage pack = new ZPackage(); inventory.Save(pack); unpaid = pack.GetArray(); }
                     for (int i = 0; i < offer.priceNames.Length; i++) Remove(inventory, offer.priceNames[i], offer.priceCounts[i]);
                     if (offer.hours <= 0d && !Add(inventory, offer.rewardName, offer.rewardCount))
                     {
                         // Restored and recounted: the price is back in the chest, and later item
                         // offers are skipped by the loop's condition.
-                        inventory.Load(new ZPackage(paidState));
+                        inventory.Load(new ZPackage(unpaid));
                         Recount(inventory);
                         refused = offer; // no room for the reward: the price stays in the chest
                         break;
