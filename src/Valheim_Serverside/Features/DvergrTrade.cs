@@ -1034,19 +1034,19 @@ namespace Valheim_Serverside.Features
             // The surviving part's rotation and position anchor the new one. The sign sits
             // SignOffset to the right of the chest and SignLift above it, and a chest is placed by
             // the inverse of that, matching TrySpot.
-            ZDO founded = ZDOMan.instance.GetZDO(haveChest ? stand.chest : stand.sign);
-            Quaternion turned = founded.GetRotation();
+            ZDO standing = ZDOMan.instance.GetZDO(haveChest ? stand.chest : stand.sign);
+            Quaternion turned = standing.GetRotation();
             Vector3 side = turned * Vector3.right * SignOffset;
             if (haveChest)
             {
-                ZDO sign = CreateObject(s_signHash, founded.GetPosition() + side + Vector3.up * SignLift, turned);
+                ZDO sign = CreateObject(s_signHash, standing.GetPosition() + side + Vector3.up * SignLift, turned);
                 sign.Set(ZDOVars.s_text, SignText(PricesOf(ward)));
                 sign.Set(s_keyTrade, 2);
                 stand.sign = sign.m_uid;
             }
             else
             {
-                ZDO chest = CreateObject(s_chestHash, founded.GetPosition() - side - Vector3.up * SignLift, turned);
+                ZDO chest = CreateObject(s_chestHash, standing.GetPosition() - side - Vector3.up * SignLift, turned);
                 chest.Set(ZDOVars.s_addedDefaultItems, true);
                 chest.Set(ZDOVars.s_cheated, 1, false);
                 chest.Set(s_keyTrade, 1);
