@@ -279,12 +279,12 @@ namespace Valheim_Serverside.Features
         public static void Tick()
         {
             if (!ZNet.instance || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
-            bool living = PluginConfiguration.Configuration.dvergrTradeEnabled.Value;
+            bool enabled = PluginConfiguration.Configuration.dvergrTradeEnabled.Value;
             // With the feature turned off, Tick still runs while wards are switched off, so their
             // time can run out and WardTick switches them on again; the scan and the stands stop.
-            if (!living && s_off.Count == 0) return;
+            if (!enabled && s_off.Count == 0) return;
             if (!Ready()) return;
-            if (living) ScanStep();
+            if (enabled) ScanStep();
 
             float now = Time.time;
             if (now >= s_nextWardTick)
@@ -293,7 +293,7 @@ namespace Valheim_Serverside.Features
                 WardTick();
             }
 
-            if (living && now >= s_nextStandTick)
+            if (enabled && now >= s_nextStandTick)
             {
                 s_nextStandTick = now + 1f;
                 StandTick();
