@@ -751,13 +751,13 @@ namespace Valheim_Serverside.Features
             // the camp radius. Only aggravated creatures of a known dvergr prefab are taken over
             // and calmed.
             Nearby(at, s_campRadius, s_near);
-            foreach (ZDO dvegr in s_near)
+            foreach (ZDO dvergr in s_near)
             {
-                if (!s_dvergr.Contains(dvegr.GetPrefab())) continue;
-                if (FlatSqr(dvegr.GetPosition(), at) > s_campRadius * s_campRadius) continue;
-                if (!dvegr.GetBool(ZDOVars.s_aggravated)) continue;
-                if (dvegr.GetOwner() != me) dvegr.SetOwner(me);
-                dvegr.Set(ZDOVars.s_aggravated, false);
+                if (!s_dvergr.Contains(dvergr.GetPrefab())) continue;
+                if (FlatSqr(dvergr.GetPosition(), at) > s_campRadius * s_campRadius) continue;
+                if (!dvergr.GetBool(ZDOVars.s_aggravated)) continue;
+                if (dvergr.GetOwner() != me) dvergr.SetOwner(me);
+                dvergr.Set(ZDOVars.s_aggravated, false);
                 calmed++;
             }
 
