@@ -996,10 +996,10 @@ namespace Valheim_Serverside.Features
                 // 80 spots, the nearer ring first.
                 for (int turns = 0; turns < 16; turns++)
                 {
-                    Vector3 direct = Quaternion.AngleAxis(turns * 22.5f, Vector3.up) * direction;
+                    Vector3 heading = Quaternion.AngleAxis(turns * 22.5f, Vector3.up) * direction;
                     Vector3 chestAt, signAt;
                     Quaternion turned;
-                    if (!TrySpot(at, direct, distance, out chestAt, out turned, out signAt)) continue;
+                    if (!TrySpot(at, heading, distance, out chestAt, out turned, out signAt)) continue;
                     // Both parts are tagged (1 chest, 2 sign) so FindMarkers can find them again
                     // after the server restarts.
                     ZDO chest = CreateObject(s_chestHash, chestAt, turned);
