@@ -178,8 +178,7 @@ namespace Valheim_Serverside.Features
                         p.target = zdo.GetOwner();
                         if (KnowsOwner(p.target, zdo))
                         {
-                            object[] a = p.args;
-                            ZRoutedRpc.instance.InvokeRoutedRPC(p.target, p.id, p.rpc, a);
+                            ZRoutedRpc.instance.InvokeRoutedRPC(p.target, p.id, p.rpc, p.args);
                         }
                         else if (ZNet.instance.GetPeer(p.target) == null || Time.time - p.since > GiveUpSeconds)
                         {
