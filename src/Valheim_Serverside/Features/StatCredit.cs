@@ -226,18 +226,18 @@ namespace Valheim_Serverside.Features
 
             // The RPC handlers take the sender first. The prefixes let this call pass while
             // s_replaying is set.
-            object[] a = new object[p.args.Length + 1];
+            object[] args = new object[p.args.Length + 1];
             // The server's own UID fills the sender slot. For example, MineRock args {hit, 3}
             // become {uid, hit, 3}.
-            a[0] = ZNet.GetUID();
-            Array.Copy(p.args, 0, a, 1, p.args.Length);
+            args[0] = ZNet.GetUID();
+            Array.Copy(p.args, 0, args, 1, p.args.Length);
 
             // The finally block clears the flag even if the handler throws, so later hits are not
             // let through by mistake.
             s_replaying = true;
             try
             {
-                method.Invoke(component, a);
+                method.Invoke(component, args);
             }
             finally
             {
