@@ -81,14 +81,14 @@ namespace Valheim_Serverside.Features
 
                 // Ships and carts. A vehicle has storage of its own only when a container in the
                 // prefab belongs to the vehicle's own ZNetView.
-                bool inShip = p.GetComponent<Ship>() != null;
-                if (inShip || p.GetComponent<Vagon>() != null)
+                bool isShip = p.GetComponent<Ship>() != null;
+                if (isShip || p.GetComponent<Vagon>() != null)
                 {
                     var hull = p.GetComponent<ZNetView>(); bool mine = false;
                     if (hull != null)
                         foreach (var c in p.GetComponentsInChildren<Container>(true))
                             mine |= c.GetComponentInParent<ZNetView>(true) == hull;
-                    s_vehicles[hash] = new Vehicle { ship = inShip, storage = mine };
+                    s_vehicles[hash] = new Vehicle { ship = isShip, storage = mine };
                 }
 
                 if (p.GetComponent<Piece>() != null)
