@@ -284,7 +284,7 @@ namespace Valheim_Serverside.Features
         // Tombstones are held to their owner and whoever is on the list of the owner's wards.
         static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
         static readonly HashSet<int> s_tombstones = new HashSet<int>();
-        static readonly HashSet<int> s_tombRequests = new HashSet<int> {
+        static readonly HashSet<int> s_containerRequests = new HashSet<int> {
             StringExtensionMethods.GetStableHashCode("RPC_RequestOpen"),
             StringExtensionMethods.GetStableHashCode("RPC_RequestStack"),
             StringExtensionMethods.GetStableHashCode("RPC_RequestTakeAll")
@@ -462,7 +462,7 @@ namespace Valheim_Serverside.Features
 
             Vehicle vehicle;
             if (s_vehicleNames.ContainsKey(h.method) && PluginConfiguration.Configuration.wardGuardVehicles.Value != Mode.Off && s_vehicles.TryGetValue(prefab, out vehicle)
-                && (vehicle.ship && s_shipControls.Contains(h.method) || !vehicle.ship && h.method == s_requestOwn || vehicle.storage && s_tombRequests.Contains(h.method)))
+                && (vehicle.ship && s_shipControls.Contains(h.method) || !vehicle.ship && h.method == s_requestOwn || vehicle.storage && s_containerRequests.Contains(h.method)))
                 return VehicleDecision(peer, h, target);
 
             if (s_catapultCalls.Contains(h.method) && s_catapults.Contains(prefab) && !CatapultAllowed(peer, h, target)) return false;
@@ -543,7 +543,7 @@ namespace Valheim_Serverside.Features
                 return structures != Mode.On;
             }
 
-            if (s_tombstones.Contains(prefab) && s_tombRequests.Contains(h.method))
+            if (s_tombstones.Contains(prefab) && s_containerRequests.Contains(h.method))
             {
                 Mode tombstones = PluginConfiguration.Configuration.wardGuardTombstones.Value;
                 long owner = target.GetLong(ZDOVars.s_owner, 0);
