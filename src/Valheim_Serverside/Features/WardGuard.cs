@@ -1021,7 +1021,7 @@ namespace Valheim_Serverside.Features
                                 int side = Mathf.RoundToInt(Mathf.Sqrt(heights));
                                 if (heights <= 0 || side * side != heights) throw new FormatException(String.Format("{0} heights", heights));
                                 int cells = side - 1;
-                                float step = 64f / cells;
+                                float step = ZoneSystem.c_ZoneSize / cells;
                                 Vector3 corner = ZoneSystem.GetZonePos(zone);
                                 var changed = new HashSet<int>();
                                 for (int v = 0; v < heights; v++)
