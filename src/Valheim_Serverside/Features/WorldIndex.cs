@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Valve = HarmonyLib;
+using HarmonyLib;
 using UnityEngine;
 using FeaturesLib;
 
@@ -229,7 +229,7 @@ namespace Valheim_Serverside.Features
             // instead of audits.
             try
             {
-                var patches = Valve.Harmony.GetPatchInfo(Valve.AccessTools.Method(typeof(ZDOMan), "AddIfPortal"));
+                var patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(ZDOMan), "AddIfPortal"));
                 return patches != null && patches.Postfixes.Any(p => p.PatchMethod.DeclaringType == typeof(TrackMade));
             }
             catch (Exception)
@@ -491,13 +491,13 @@ namespace Valheim_Serverside.Features
         /// HooksInPlace looks for a postfix declared in this class, so moving Postfix elsewhere
         /// turns audits off and timed rebuilds on.
         /// </summary>
-        [Valve.HarmonyPatch(typeof(ZDOMan), "AddIfPortal")]
+        [HarmonyPatch(typeof(ZDOMan), "AddIfPortal")]
         public static class TrackMade
         {
             private static void Postfix(ZDO zdo, int prefabHash) { Made(zdo, prefabHash); }
         }
 
-        [Valve.HarmonyPatch(typeof(ZDOMan), "LoadChunks")]
+        [HarmonyPatch(typeof(ZDOMan), "LoadChunks")]
         public static class LoadedChunks
         {
             /// <summary>
@@ -507,7 +507,7 @@ namespace Valheim_Serverside.Features
             private static void Postfix() { s_built = false; }
         }
 
-        [Valve.HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.Load))]
+        [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.Load))]
         public static class Loaded
         {
             /// <summary>
