@@ -458,9 +458,9 @@ namespace Valheim_Serverside.Features
 					{
 						// Lists the 12 kinds with the highest counts, taken from all, so kinds
 						// already folded at world saves are included.
-						string words = string.Join("; ", visit.all.Values.OrderByDescending(e => e.count).Take(12).Select(e => $"{Describe(e.hash)} x{e.count} {Where(e.kind, "-")}"));
+						string top = string.Join("; ", visit.all.Values.OrderByDescending(e => e.count).Take(12).Select(e => $"{Describe(e.hash)} x{e.count} {Where(e.kind, "-")}"));
 						ServersidePlugin.logger.LogInfo(
-							$"RPC census: {Who(peer)} left; this visit {visit.all.Count} RPC(s) the game does not have: {words}"
+							$"RPC census: {Who(peer)} left; this visit {visit.all.Count} RPC(s) the game does not have: {top}"
 							+ (visit.all.Count > 12 ? ", ..." : "")
 							+ (visit.dropped > 0 ? $"; {visit.dropped} more of more kinds not noted" : "") + ".");
 					}
