@@ -303,7 +303,7 @@ namespace Valheim_Serverside.Features
             // Identifies a protector by tier letter, builder and rounded x,z. For example, a ward
             // by 42 at x 10.4, z -3.6 gives "W:42:10,-4". Moving a protector a metre or more
             // changes its key, so it becomes a different base.
-            return (tier == Tier.Ward ? "W:" : "B:") + Inv(creator) + ":" + Inv((long)Math.Round((double)at.x)) + "," + Inv((long)Math.Round((double)at.z));
+            return (tier == Tier.Ward ? "W:" : "B:") + Inv(creator) + ":" + Inv((long)Math.Round(at.x)) + "," + Inv((long)Math.Round(at.z));
         }
 
         private static bool Ready()
@@ -547,7 +547,7 @@ namespace Valheim_Serverside.Features
         {
             // 3 m grid cell key; isHeld computes the same formula for the nine cells around a
             // piece.
-            return (long)Math.Floor((double)(p.x / TouchMetres)) * 1000003L + (long)Math.Floor((double)(p.z / TouchMetres));
+            return (long)Math.Floor(p.x / TouchMetres) * 1000003L + (long)Math.Floor(p.z / TouchMetres);
         }
 
         // --- passes --------------------------------------------------------------------
@@ -679,7 +679,7 @@ namespace Valheim_Serverside.Features
         private static string Spread(Base b)
         {
             List<IGrouping<long, Piece>> places = b.pieces
-                .GroupBy(p => (long)Math.Floor((double)(p.at.x / 100f)) * 100000L + (long)Math.Floor((double)(p.at.z / 100f)))
+                .GroupBy(p => (long)Math.Floor(p.at.x / 100f) * 100000L + (long)Math.Floor(p.at.z / 100f))
                 .OrderByDescending(g => g.Count())
                 .ToList();
             string text = string.Join("; ", places.Take(3).Select(g => string.Format("{0} around {1:0},{2:0}", g.Count(), g.Average(p => p.at.x), g.Average(p => p.at.z))));
@@ -1660,8 +1660,8 @@ namespace Valheim_Serverside.Features
                 if (s_ships.Contains(piece.prefab) && s_peerPositions.Any(p =>
                         (p.x - piece.at.x) * (p.x - piece.at.x) + (p.z - piece.at.z) * (p.z - piece.at.z) < ShipWatchMetres * ShipWatchMetres))
                     return true;
-                long cx = (long)Math.Floor((double)(piece.at.x / TouchMetres));
-                long cz = (long)Math.Floor((double)(piece.at.z / TouchMetres));
+                long cx = (long)Math.Floor(piece.at.x / TouchMetres);
+                long cz = (long)Math.Floor(piece.at.z / TouchMetres);
                 for (long dx = -1L; dx <= 1L; dx++)
                 {
                     for (long dz = -1L; dz <= 1L; dz++)
@@ -1956,7 +1956,7 @@ namespace Valheim_Serverside.Features
                 for (int i = 0; i < protectors.Count; i++)
                 {
                     Vector3 at = protectors[i].at;
-                    long key = Key((long)Math.Floor((double)(at.x / m_size)), (long)Math.Floor((double)(at.z / m_size)));
+                    long key = Key((long)Math.Floor(at.x / m_size), (long)Math.Floor(at.z / m_size));
                     if (!m_cells.TryGetValue(key, out List<int> cell))
                         m_cells[key] = cell = new List<int>();
                     cell.Add(i);
@@ -1975,8 +1975,8 @@ namespace Valheim_Serverside.Features
             public List<int> Near(Vector3 at)
             {
                 m_near.Clear();
-                long cx = (long)Math.Floor((double)(at.x / m_size));
-                long cz = (long)Math.Floor((double)(at.z / m_size));
+                long cx = (long)Math.Floor(at.x / m_size);
+                long cz = (long)Math.Floor(at.z / m_size);
                 for (long dx = -1L; dx <= 1L; dx++)
                 {
                     for (long dz = -1L; dz <= 1L; dz++)
