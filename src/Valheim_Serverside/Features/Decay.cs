@@ -839,7 +839,7 @@ namespace Valheim_Serverside.Features
             if (zdo == null)
                 return;
             zdo.SetOwner(ZDOMan.GetSessionID());
-            zdo.Set("sgg_decay_at", at);
+            zdo.Set(s_keyAt, at);
             zdo.Set(s_keyEpisode, episodeId, false);
         }
 
