@@ -2850,7 +2850,7 @@ namespace Valheim_Serverside.Features
             float step = s_skillStep.TryGetValue(skill, out float known) ? known : 1f;
             // Each hit adds its raise amount (0..100) × 1.5 × the skill's step × the world's gain
             // rate.
-            account.xp[skill] += Mathf.Clamp(hit.m_skillRaiseAmount, 0f, 100f) * 1.5f * step * Skills_GainRate();
+            account.xp[skill] += Mathf.Clamp(hit.m_skillRaiseAmount, 0f, 100f) * 1.5f * step * SkillGainRate();
             s_skillsDirty = true;
             // The level judged is the claim less the largest status bonus, floored and kept within
             // 0..100.
@@ -2875,7 +2875,7 @@ namespace Valheim_Serverside.Features
         /// <summary>
         /// Never below 0.
         /// </summary>
-        static float Skills_GainRate() => Mathf.Max(0f, Game.m_skillGainRate);
+        static float SkillGainRate() => Mathf.Max(0f, Game.m_skillGainRate);
 
         /// <summary>A terrain operation: pickaxe experience.</summary>
         static void Dug(ZNetPeer peer, ZDO character)
@@ -2891,7 +2891,7 @@ namespace Valheim_Serverside.Features
                 return;
             CombatBounds();
             // Each operation counts 1.5 × step × gain rate, with no raise amount.
-            account.xp[skill] = account.xp[skill] + 1.5 * (s_skillStep.TryGetValue(skill, out float step) ? step : 1f) * Skills_GainRate();
+            account.xp[skill] = account.xp[skill] + 1.5 * (s_skillStep.TryGetValue(skill, out float step) ? step : 1f) * SkillGainRate();
             s_skillsDirty = true;
         }
 
